@@ -381,7 +381,7 @@ namespace Melretro.CoreServices.Repository
             try
             {
                 LogX.VerboseFormat("Loading repository script: {0}", scriptName);
-                script = new StringBuilder(ResourceHelper.GetEmbededResource(_assembly, scriptName));
+                script = new StringBuilder(ResourceHelper.GetEmbeddedResource(_assembly, scriptName));
             }
             catch (Exception exception)
             {

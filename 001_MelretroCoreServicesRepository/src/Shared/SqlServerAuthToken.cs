@@ -2,9 +2,9 @@ using System;
 
 using System.Runtime.Serialization;
 
-using Melretro.CoreServices.Repository.Helpers;
+using Melretro.SQLelements.Common.Helpers;
 
-namespace Melretro.CoreServices.Repository.SqlServer
+namespace Melretro.SQLelements.Common.SqlServer
 {
     /// <summary>
     /// Container for SQLServer authentication information

@@ -29,6 +29,8 @@ namespace Melretro.SQLelements.Common.SqlServer
         /// </summary>
         [OptionalField]
         private readonly bool isCaseSensitive = true;
+        [OptionalField]
+        private string attachFileName;
 
         public SqlServerDatabaseInfo(string instanceName)
         {
@@ -84,6 +86,21 @@ namespace Melretro.SQLelements.Common.SqlServer
             get
             {
                 return isCaseSensitive;
+            }
+        }
+
+        /// <summary>
+        /// The file a LocalDB repository is attached from; it takes no part in equality.
+        /// </summary>
+        public string AttachFileName
+        {
+            get
+            {
+                return attachFileName;
+            }
+            set
+            {
+                attachFileName = value;
             }
         }
 
