@@ -24,7 +24,7 @@ BEGIN
     BEGIN TRANSACTION;
 
     SELECT TOP (1) @AppID = a.ID, @ServiceUserID = u.ID
-    FROM Common.Applications a
+    FROM Common.Applications a WITH (UPDLOCK, HOLDLOCK)
     LEFT JOIN Common.Users u ON u.ID = a.UserID AND u.UTCDeleted IS NULL
     WHERE a.Code = @ShortName
       AND a.Name = @Name

@@ -23,7 +23,7 @@ BEGIN
     BEGIN TRANSACTION;
 
     SELECT @ID = ID
-    FROM Common.Instances
+    FROM Common.Instances WITH (UPDLOCK, HOLDLOCK)
     WHERE Name = @Name;
 
     IF @ID IS NULL

@@ -11,9 +11,13 @@ CREATE PROCEDURE Common.p_CreateUser
 AS
 BEGIN
     SET NOCOUNT ON;
+    SET XACT_ABORT ON;
 
-    IF EXISTS (SELECT 1 FROM Common.Users WHERE Name = @Name AND UTCDeleted IS NULL)
+    BEGIN TRANSACTION;
+
+    IF EXISTS (SELECT 1 FROM Common.Users WITH (UPDLOCK, HOLDLOCK) WHERE Name = @Name AND UTCDeleted IS NULL)
     BEGIN
+        ROLLBACK TRANSACTION;
         RAISERROR(N'A user named %s already exists.', 16, 1, @Name);
         RETURN;
     END
@@ -23,6 +27,7 @@ BEGIN
         DECLARE @sid varbinary(85) = SUSER_SID(@Name);
         IF @sid IS NULL
         BEGIN
+            ROLLBACK TRANSACTION;
             RAISERROR(N'The SQL Server login %s does not exist.', 16, 1, @Name);
             RETURN;
         END
@@ -37,6 +42,8 @@ BEGIN
 
     INSERT INTO Common.Users ([Type], Name, EmailAddress)
     VALUES (@UserType, @Name, @EmailAddress);
+
+    COMMIT TRANSACTION;
 
     SELECT *
     FROM Common.v_Users

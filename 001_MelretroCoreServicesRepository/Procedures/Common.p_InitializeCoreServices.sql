@@ -22,8 +22,13 @@ BEGIN
 
     DELETE FROM @names WHERE LEN(Name) = 0;
 
-    SET NOCOUNT OFF;
     BEGIN TRANSACTION;
+
+    -- Core Services initializes on every start and on requests without credentials: one at a time.
+    DECLARE @Locked int;
+    SELECT @Locked = ID FROM Common.Applications WITH (UPDLOCK, HOLDLOCK) WHERE ID = @AppID;
+
+    SET NOCOUNT OFF;
 
     IF NOT EXISTS (SELECT 1 FROM Common.ApplicationRoles WHERE AppID = @AppID AND Name = N'admin')
         INSERT INTO Common.ApplicationRoles (AppID, Name, [Description])
