@@ -9,6 +9,7 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using Melretro.CoreServices.Common;
+using Melretro.CoreServices.Common.Utility;
 using Melretro.CoreServices.Repository.SqlServer;
 using Microsoft.Win32;
 using TracerX;

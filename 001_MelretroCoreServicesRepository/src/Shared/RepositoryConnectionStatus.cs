@@ -66,6 +66,13 @@ namespace Melretro.SQLelements.Core.Repository
         /// <summary>
         /// Beta version is not supported
         /// </summary>
-        IncompatibleBetaVersion
+        IncompatibleBetaVersion,
+
+        // Names CoreServices' BusService reads for the statuses RepositoryManager sets:
+        Initialized = Connected, // the repository is connected and at this version: ready
+        NotAuthorized = AuthFailure, // the repository refused the service's login
+        NotInitialized = NotConfigured, // no usable repository connection information
+        ServiceUpgradeFoundAndInitializing = MaintenanceRunning, // RepositoryManager reports its upgrade in progress as maintenance
+        UpgradeFoundAndNonUpgradableService = IncompatibleVersion // a version the service could not upgrade to its own (e.g. a newer one)
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Melretro.CoreServices.Common
+namespace Melretro.CoreServices.Common.Utility
 {
     public static class ListHelper
     {
