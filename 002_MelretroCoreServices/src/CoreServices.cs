@@ -307,7 +307,7 @@ namespace Melretro.CoreServices
 
                     var policies = new System.Collections.Generic.List<System.IdentityModel.Policy.IAuthorizationPolicy>();
                     policies.Add(new Authentication.CustomAuthorizationPolicy());
-                    _authHost.Authentication.ServiceAuthenticationManager = new Authentication.CustomAuthenticationManager();
+                    SetAuthenticationManager(_authHost);
                     _authHost.Authorization.ServiceAuthorizationManager = new Authorization.CustomAuthorizationManager();
                     _authHost.Authorization.ExternalAuthorizationPolicies = policies.AsReadOnly();
 
@@ -321,7 +321,7 @@ namespace Melretro.CoreServices
                     // EnableSecurity is set. Otherwise it runs without them.
                     if (Melretro.CoreServices.Properties.Settings.Default.EnableSecurity)
                     {
-                        _busHost.Authentication.ServiceAuthenticationManager = new Authentication.CustomAuthenticationManager();
+                        SetAuthenticationManager(_busHost);
                         _busHost.Authorization.ServiceAuthorizationManager = new Authorization.CustomAuthorizationManager();
                         _busHost.Authorization.ExternalAuthorizationPolicies = policies.AsReadOnly();
                     }
@@ -340,6 +340,30 @@ namespace Melretro.CoreServices
                 }
             }
 
+        }
+
+        /// <summary>
+        /// Gives the host CustomAuthenticationManager. Runtimes without WCF 4.5's
+        /// ServiceAuthenticationManager (Mono) cannot load that class; the host then runs without
+        /// it, so no request carries a principal and CustomAuthorizationPolicy refuses each one.
+        /// </summary>
+        private static void SetAuthenticationManager(ServiceHostBase host)
+        {
+            try
+            {
+                AssignAuthenticationManager(host);
+            }
+            catch (TypeLoadException ex)
+            {
+                LogX.Error("No CustomAuthenticationManager for ", host.Description.Name, ", requests needing authentication are refused: ", ex.Message);
+            }
+        }
+
+        // Kept apart so a runtime that lacks the base class fails here, inside the caller's catch.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void AssignAuthenticationManager(ServiceHostBase host)
+        {
+            host.Authentication.ServiceAuthenticationManager = new Authentication.CustomAuthenticationManager();
         }
 
         internal void StopWebServices()

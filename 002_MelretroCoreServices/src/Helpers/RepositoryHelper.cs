@@ -41,6 +41,13 @@ namespace Melretro.CoreServices.Helpers
             Integrated,
         }
 
+        /// <summary>
+        /// The claim types of a user's roles (such as "admin") and of its groups, the same as the
+        /// SQLelements service reads from a token.
+        /// </summary>
+        internal const string DefaultRoleClaimType = "http://schemas.microsoft.com/ws/2008/06/identity/claims/role";
+        internal const string DefaultGroupClaimType = "http://schemas.xmlsoap.org/claims/Group";
+
         #region Initial Admin Setup
 
         internal static Application Initialize(string serviceUrl, string version, string[] users)

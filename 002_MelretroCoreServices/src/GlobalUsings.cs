@@ -1,0 +1,6 @@
+// The SQL Server types both programs share are declared in 001 (src/Shared) in the namespaces of
+// the SQLelements parts that name them; the CoreServices service files find them through these.
+global using Melretro.SQLelements.Common;
+global using Melretro.SQLelements.Common.Extensions;
+global using Melretro.SQLelements.Common.Helpers;
+global using Melretro.SQLelements.Core.Repository;
