@@ -90,12 +90,12 @@ namespace Melretro.CoreServices.Helpers
 
             try
             {
-                RestClient restClient = new RestClient(url) { Method = HttpVerb.POST, PostData = postData };
+                RestClient restClient = new RestClient(url) { Method = HttpVerb.PUT, PostData = postData };
                 restClient.MakeRequest();
             }
             catch (Exception ex)
             {
-                // A failed POST is only logged, so the remaining applications are still notified.
+                // A failed request is only logged, so the remaining applications are still notified.
                 LogX.ErrorFormat("Application notification failed to '{0}': {1}", url, ex);
             }
         }

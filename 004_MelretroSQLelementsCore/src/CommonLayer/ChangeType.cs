@@ -6,7 +6,7 @@ namespace Melretro.SQLelements.Core.CommonLayer
     /// Namespace and Name form the serialized contract. Changing them breaks peers using the old
     /// contract.
     /// </summary>
-    [DataContract(Namespace = "http://schemas.vendor.example/commonlayer", Name = "ChangeType")]
+    [DataContract(Namespace = "http://schemas.melretro.com/commonlayer", Name = "ChangeType")]
     public enum ChangeType
     {
         Add = 0,
