@@ -1184,7 +1184,16 @@ namespace SqlServerStandIn
                 {
                     var d = new AlterDatabaseStmt { Name = At("CURRENT") ? Next().Text : Ident() };
                     while (!AtEnd && !At(";") && !(Cur.Kind == Tok.Ident && StatementStart.Contains(Cur.Text) && !(d.Words.Count == 0 && At("SET")) && !At("WITH")))
+                    {
+                        if (At("WITH"))
+                        {
+                            d.Words.Add(Next().Text.ToUpperInvariant());
+                            if (Accept("ROLLBACK")) { if (Accept("AFTER")) { Next(); Accept("SECONDS"); } else Expect("IMMEDIATE"); }
+                            else Expect("NO_WAIT");
+                            continue;
+                        }
                         d.Words.Add(Next().Text.ToUpperInvariant());
+                    }
                     return d;
                 }
                 if (Accept("LOGIN")) return ParseLogin("ALTER");

@@ -81,9 +81,9 @@ namespace SqlServerStandIn
 
         public SqliteConnection OpenRaw(string file)
         {
-            var c = new SqliteConnection("Data Source=" + file + ";Version=3;");
+            var c = new SqliteConnection("Data Source=" + file + ";Version=3;Journal Mode=Default;");
             c.Open();
-            using (var cmd = new SqliteCommand("PRAGMA busy_timeout=30000; PRAGMA journal_mode=WAL;", c)) cmd.ExecuteNonQuery();
+            using (var cmd = new SqliteCommand("PRAGMA busy_timeout=30000;", c)) cmd.ExecuteNonQuery();
             return c;
         }
 
@@ -93,6 +93,7 @@ namespace SqlServerStandIn
             bool fresh = !File.Exists(file);
             using (var c = OpenRaw(file))
             {
+                using (var cmd = new SqliteCommand("PRAGMA journal_mode=WAL", c)) cmd.ExecuteNonQuery();
                 using (var cmd = new SqliteCommand("SELECT sqlite_version()", c)) SqliteVersion = (string)cmd.ExecuteScalar();
                 using (var cmd = new SqliteCommand(Database.MetaDdl +
                     "CREATE TABLE IF NOT EXISTS __databases(database_id INTEGER PRIMARY KEY, name TEXT COLLATE NOCASE UNIQUE, create_date TEXT, recovery_model TEXT, user_access TEXT, state INTEGER, compatibility_level INTEGER, is_read_only INTEGER, owner TEXT);" +
@@ -130,7 +131,7 @@ namespace SqlServerStandIn
         /// <summary>Creates the meta tables of a database file if needed and loads its catalog.</summary>
         public void PrepareFile(Database db)
         {
-            using (var c = new SqliteConnection("Data Source=:memory:;Version=3;"))
+            using (var c = new SqliteConnection("Data Source=:memory:;Version=3;Journal Mode=Default;"))
             {
                 c.Open();
                 using (var cmd = new SqliteCommand($"ATTACH DATABASE {Sql.Lit(db.File)} AS {Sql.Q(db.Alias)}; PRAGMA {Sql.Q(db.Alias)}.journal_mode=WAL;", c)) cmd.ExecuteNonQuery();
@@ -143,41 +144,38 @@ namespace SqlServerStandIn
             }
         }
 
-        public Database CreateDatabase(string name)
+        /// <summary>Creates a database; its row in master is written through the creating session's connection.</summary>
+        public Database CreateDatabase(string name, Session s)
         {
             lock (Lock)
             {
                 if (databases.ContainsKey(name))
                     throw new TsqlException(1801, 16, 3, $"Database '{name}' already exists. Choose a different database name.");
-                using (var c = OpenRaw(DatabaseFile("master")))
-                {
-                    int id = (int)(long)CatalogWriter.Scalar(c, "SELECT MAX(database_id) + 1 FROM __databases");
-                    foreach (var suffix in new[] { "", "-wal", "-shm" }) File.Delete(DatabaseFile(name) + suffix);
-                    var db = new Database(name, id, DatabaseFile(name));
-                    PrepareFile(db);
-                    CatalogWriter.Exec(c, "INSERT INTO __databases VALUES (@a0,@a1,@a2,'FULL','MULTI_USER',0,130,0,'sa')", id, name, DateTime.Now);
-                    databases[name] = db;
-                    return db;
-                }
+                string master = Sql.Q(GetDatabase("master").Alias);
+                int id = (int)(long)s.Scalar($"SELECT MAX(database_id) + 1 FROM {master}.__databases");
+                foreach (var suffix in new[] { "", "-wal", "-shm" }) File.Delete(DatabaseFile(name) + suffix);
+                var db = new Database(name, id, DatabaseFile(name));
+                PrepareFile(db);
+                s.RunSql($"INSERT INTO {master}.__databases VALUES (@i, @n, @d, 'FULL', 'MULTI_USER', 0, 130, 0, 'sa')",
+                    new Dictionary<string, object> { ["@i"] = id, ["@n"] = name, ["@d"] = Values.ToStorage(DateTime.Now) });
+                databases[name] = db;
+                return db;
             }
         }
 
-        public void DropDatabase(Database db)
+        public void DropDatabase(Database db, Session s)
         {
             lock (Lock)
             {
                 if (db.Id <= 4) throw new TsqlException(3708, 16, 1, $"Cannot drop the database '{db.Name}' because it is a system database.");
                 lock (Sessions)
-                    if (Sessions.Any(s => s.Db == db))
+                    if (Sessions.Any(x => x.Db == db && x != s))
                         throw new TsqlException(3702, 16, 4, $"Cannot drop database \"{db.Name}\" because it is currently in use.");
-                foreach (var s in Sessions.ToList()) s.Detach(db);
-                using (var c = OpenRaw(DatabaseFile("master")))
-                {
-                    CatalogWriter.Exec(c, "DELETE FROM __databases WHERE database_id = @a0", db.Id);
-                    CatalogWriter.Exec(c, "DELETE FROM __database_options WHERE database_id = @a0", db.Id);
-                }
+                string master = Sql.Q(GetDatabase("master").Alias);
+                var ps = new Dictionary<string, object> { ["@i"] = db.Id };
+                s.RunSql($"DELETE FROM {master}.__databases WHERE database_id = @i", ps);
+                s.RunSql($"DELETE FROM {master}.__database_options WHERE database_id = @i", ps);
                 databases.Remove(db.Name);
-                SqliteConnection.ClearAllPools();
                 foreach (var suffix in new[] { "", "-wal", "-shm" }) File.Delete(db.File + suffix);
             }
         }

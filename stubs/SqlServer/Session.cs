@@ -66,7 +66,7 @@ namespace SqlServerStandIn
         // ================= connection =================
         public void Open(Database db)
         {
-            Conn = new SqliteConnection("Data Source=:memory:;Version=3;");
+            Conn = new SqliteConnection("Data Source=:memory:;Version=3;Journal Mode=Default;");
             Conn.Open();
             RunSql("PRAGMA busy_timeout=30000; PRAGMA legacy_alter_table=ON; PRAGMA foreign_keys=OFF;");
             foreach (var d in Server.AllDatabases().Take(9)) Attach(d);
@@ -89,8 +89,6 @@ namespace SqlServerStandIn
             RunSql($"ATTACH DATABASE {Sql.Lit(db.File)} AS {Sql.Q(db.Alias)}");
             attached.Add(db.Id);
         }
-
-        public void Detach(Database db) { }
 
         void DetachDropped()
         {
@@ -121,7 +119,11 @@ namespace SqlServerStandIn
             using (var cmd = new SqliteCommand(sql, Conn))
             {
                 Bind(cmd, ps);
-                try { return cmd.ExecuteNonQuery(); }
+                try
+                {
+                    cmd.ExecuteNonQuery();
+                    using (var changes = new SqliteCommand("SELECT changes()", Conn)) return (int)(long)changes.ExecuteScalar();
+                }
                 catch (SqliteException e) { throw MapSqliteError(e, sql); }
             }
         }
@@ -741,6 +743,7 @@ namespace SqlServerStandIn
         {
             var savedFrame = Frame; var savedDb = Db;
             if (++nestLevel > 32) { nestLevel--; throw new TsqlException(217, 16, 1, "Maximum stored procedure, function, trigger, or view nesting level exceeded (limit 32)."); }
+            bool noCount = NoCount, xactAbort = XactAbort;
             Frame = frame; Db = db;
             try { body(); }
             finally
@@ -748,6 +751,7 @@ namespace SqlServerStandIn
                 nestLevel--;
                 CleanupFrame(frame);
                 Frame = savedFrame; Db = savedDb;
+                NoCount = noCount; XactAbort = xactAbort;   // SET options made inside a module end with it
             }
         }
 

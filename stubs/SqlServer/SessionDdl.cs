@@ -21,7 +21,7 @@ namespace SqlServerStandIn
                 case CreateSchemaStmt sc: CreateSchema(sc); break;
                 case CreateDatabaseStmt cd:
                     if (TranCount > 0) throw new TsqlException(226, 16, 6, "CREATE DATABASE statement not allowed within multi-statement transaction.");
-                    Attach(Server.CreateDatabase(cd.Name));
+                    Attach(Server.CreateDatabase(cd.Name, this));
                     break;
                 case AlterDatabaseStmt ad: AlterDatabase(ad); break;
                 case LoginStmt l: Logins(l); break;
@@ -583,7 +583,7 @@ namespace SqlServerStandIn
                         if (TranCount > 0) throw new TsqlException(226, 16, 6, "DROP DATABASE statement not allowed within multi-statement transaction.");
                         if (db == Db) throw new TsqlException(3702, 16, 4, $"Cannot drop database \"{db.Name}\" because it is currently in use.");
                         if (attached.Contains(db.Id)) { RunSql($"DETACH DATABASE {Sql.Q(db.Alias)}"); attached.Remove(db.Id); }
-                        Server.DropDatabase(db);
+                        Server.DropDatabase(db, this);
                         break;
                     }
                     case "LOGIN":

@@ -104,12 +104,14 @@ namespace SqlServerStandIn
         {
             var stmts = new Parser(sql).ParseBatch();
             var savedFrame = Frame; var savedDb = Db;
+            bool noCount = NoCount, xactAbort = XactAbort;
             Frame = frame;
             nestLevel++;
             try { ExecBlock(stmts); }
             finally
             {
                 nestLevel--;
+                NoCount = noCount; XactAbort = xactAbort;
                 CleanupFrame(frame);
                 Frame = savedFrame;
                 if (Db != savedDb) { Out.EnvChange(1, savedDb.Name, Db.Name); Db = savedDb; }

@@ -139,6 +139,7 @@ namespace SqlServerStandIn
             var master = s.Server.GetDatabase("master");
             s.Attach(master);
             string sql = def.Sql.Replace("{a}", Sql.Q(db.Alias)).Replace("{m}", Sql.Q(master.Alias)).Replace("{db}", Sql.Lit(db.Name)).Replace("{dbid}", db.Id.ToString());
+            sql = "WITH __v(" + string.Join(", ", def.Columns.Select(c => Sql.Q(c.Name))) + ") AS (" + sql + ") SELECT * FROM __v";
             return new Instance { Sql = sql, Columns = def.Columns };
         }
     }
