@@ -117,7 +117,8 @@ namespace SqlServerStandIn
             "CREATE TABLE IF NOT EXISTS __objects(object_id INTEGER PRIMARY KEY, name TEXT COLLATE NOCASE, schema_id INTEGER, parent_object_id INTEGER, type TEXT, create_date TEXT, modify_date TEXT, definition TEXT);" +
             "CREATE TABLE IF NOT EXISTS __columns(object_id INTEGER, column_id INTEGER, name TEXT COLLATE NOCASE, type_name TEXT, max_length INTEGER, precision INTEGER, scale INTEGER, is_nullable INTEGER, is_identity INTEGER, default_object_id INTEGER, is_computed INTEGER);" +
             "CREATE TABLE IF NOT EXISTS __indexes(object_id INTEGER, index_id INTEGER, name TEXT COLLATE NOCASE, type INTEGER, is_unique INTEGER, is_primary_key INTEGER, is_unique_constraint INTEGER, columns TEXT);" +
-            "CREATE TABLE IF NOT EXISTS __permissions(action TEXT, permission TEXT, object_name TEXT, principal TEXT);";
+            "CREATE TABLE IF NOT EXISTS __permissions(action TEXT, permission TEXT, object_name TEXT, principal TEXT);" +
+            "CREATE TABLE IF NOT EXISTS __principals(principal_id INTEGER PRIMARY KEY, name TEXT COLLATE NOCASE UNIQUE, type TEXT, sid BLOB, default_schema_name TEXT, create_date TEXT);";
 
         /// <summary>Reads the catalog from the meta tables of the file.</summary>
         public void Load(SqliteConnection c)

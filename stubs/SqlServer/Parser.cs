@@ -1263,7 +1263,7 @@ namespace SqlServerStandIn
             if (At("USER") || At("ROLE"))
             {
                 var s = new LoginStmt { Action = "CREATE" + Next().Text.ToUpperInvariant(), Name = Ident() };
-                while (!AtStatementEnd) s.Words.Add(Next().Text);
+                while (!AtEnd && !At(";") && !(Cur.Kind == Tok.Ident && StatementStart.Contains(Cur.Text) && !At("WITH"))) s.Words.Add(Next().Text);
                 return s;
             }
             throw Error();

@@ -589,7 +589,11 @@ namespace SqlServerStandIn
                     case "LOGIN":
                         Logins(new LoginStmt { Action = "DROPLOGIN", Name = n.Name });
                         break;
-                    case "USER": case "ROLE": case "TYPE": case "STATISTICS": case "SYNONYM":
+                    case "USER":
+                        if (d.IfExists && Scalar($"SELECT 1 FROM {Sql.Q(Db.Alias)}.__principals WHERE name = @n", new Dictionary<string, object> { ["@n"] = n.Name }) == null) continue;
+                        Logins(new LoginStmt { Action = "DROPUSER", Name = n.Name });
+                        break;
+                    case "ROLE": case "TYPE": case "STATISTICS": case "SYNONYM":
                         break;   // database principals and the like are not modelled
                     default:
                         throw new TsqlException(8624, 16, 1, $"DROP {d.Kind} is not supported by the stand-in.");
@@ -659,8 +663,30 @@ namespace SqlServerStandIn
                     if (RunSql($"DELETE FROM {master}.__logins WHERE name = @n", ps) == 0)
                         throw new TsqlException(15151, 16, 1, $"Cannot drop the login '{l.Name}', because it does not exist or you do not have permission.");
                     break;
+                case "CREATEUSER":
+                {
+                    int at = l.Words.FindIndex(w => w.Equals("LOGIN", StringComparison.OrdinalIgnoreCase));
+                    bool withoutLogin = l.Words.Any(w => w.Equals("WITHOUT", StringComparison.OrdinalIgnoreCase));
+                    string loginName = at >= 0 && at + 1 < l.Words.Count ? l.Words[at + 1] : l.Name;
+                    var login = withoutLogin ? null : Server.FindLogin(loginName);
+                    if (login == null && !withoutLogin) throw new TsqlException(15007, 16, 1, $"'{loginName}' is not a valid login or you do not have permission.");
+                    string a = Sql.Q(Db.Alias);
+                    if (Scalar($"SELECT 1 FROM {a}.__principals WHERE name = @n", ps) != null)
+                        throw new TsqlException(15023, 16, 1, $"User, group, or role '{l.Name}' already exists in the current database.");
+                    int sch = l.Words.FindIndex(w => w.Equals("DEFAULT_SCHEMA", StringComparison.OrdinalIgnoreCase));
+                    ps["@s"] = login == null ? null : SystemFunctions.Sid(login.Id);
+                    ps["@d"] = sch >= 0 && sch + 2 < l.Words.Count ? l.Words[sch + 2] : "dbo";
+                    ps["@t"] = Values.ToStorage(DateTime.Now);
+                    RunSql($"INSERT INTO {a}.__principals (principal_id, name, type, sid, default_schema_name, create_date) " +
+                           $"VALUES ((SELECT MAX(5, COALESCE(MAX(principal_id), 0) + 1) FROM {a}.__principals), @n, 'S', @s, @d, @t)", ps);
+                    break;
+                }
+                case "DROPUSER":
+                    if (RunSql($"DELETE FROM {Sql.Q(Db.Alias)}.__principals WHERE name = @n", ps) == 0)
+                        throw new TsqlException(15151, 16, 1, $"Cannot drop the user '{l.Name}', because it does not exist or you do not have permission.");
+                    break;
                 default:
-                    break;   // CREATE USER / CREATE ROLE: database principals are not modelled; every login may use every database
+                    break;   // CREATE ROLE: database roles are not modelled
             }
         }
 

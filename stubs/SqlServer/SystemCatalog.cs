@@ -72,6 +72,10 @@ namespace SqlServerStandIn
                 $"SELECT {ObjectCols}, 0, 0, 0, 0, o.definition, 1, 0 FROM {{a}}.__objects o WHERE o.type = 'C'");
             Add("sys.sql_modules", "object_id int, definition nvarchar(max), uses_ansi_nulls bit, uses_quoted_identifier bit, is_schema_bound bit, execute_as_principal_id int",
                 "SELECT o.object_id, o.definition, 1, 1, 0, NULL FROM {a}.__objects o WHERE o.type IN ('P','V','FN','IF','TF','TR')");
+            Add("sys.database_principals", "name sysname, principal_id int, type char(1), type_desc nvarchar(60), default_schema_name sysname, create_date datetime, modify_date datetime, owning_principal_id int, sid varbinary(85), is_fixed_role bit, authentication_type int, authentication_type_desc nvarchar(60)",
+                "SELECT p.name, p.principal_id, p.type, CASE p.type WHEN 'S' THEN 'SQL_USER' WHEN 'U' THEN 'WINDOWS_USER' ELSE 'DATABASE_ROLE' END, p.default_schema_name, p.create_date, p.create_date, NULL, p.sid, 0, CASE WHEN p.sid IS NULL THEN 0 ELSE 1 END, CASE WHEN p.sid IS NULL THEN 'NONE' ELSE 'INSTANCE' END FROM {a}.__principals p " +
+                "UNION ALL SELECT 'dbo', 1, 'S', 'SQL_USER', 'dbo', NULL, NULL, NULL, X'01', 0, 1, 'INSTANCE' UNION ALL SELECT 'guest', 2, 'S', 'SQL_USER', 'guest', NULL, NULL, NULL, X'00', 0, 0, 'NONE' " +
+                "UNION ALL SELECT 'public', 0, 'R', 'DATABASE_ROLE', NULL, NULL, NULL, 1, X'01050000000000090400000083741B006749C04BA943C02702F2A762', 0, 0, 'NONE' UNION ALL SELECT 'db_owner', 16384, 'R', 'DATABASE_ROLE', NULL, NULL, NULL, 1, X'01050000000000090400000000000000000000000000000000400000', 1, 0, 'NONE'");
             Add("sys.schemas", "name sysname, schema_id int, principal_id int", "SELECT s.name, s.schema_id, s.principal_id FROM {a}.__schemas s");
             Add("sys.columns", "object_id int, name sysname, column_id int, system_type_id tinyint, user_type_id int, max_length smallint, precision tinyint, scale tinyint, collation_name sysname, is_nullable bit, is_ansi_padded bit, is_rowguidcol bit, is_identity bit, is_computed bit, default_object_id int, rule_object_id int, is_sparse bit",
                 $"SELECT c.object_id, c.name, c.column_id, ty.system_type_id, ty.user_type_id, c.max_length, c.precision, c.scale, CASE WHEN c.type_name IN ('varchar','nvarchar','char','nchar','text','ntext') THEN '{Collation.Name}' END, c.is_nullable, 1, 0, c.is_identity, c.is_computed, c.default_object_id, 0, 0 FROM {{a}}.__columns c LEFT JOIN {TypesValues} ty ON ty.name = c.type_name");
@@ -196,12 +200,15 @@ namespace SqlServerStandIn
                 case "suser_sname": case "suser_name": case "original_login":
                     if (A(0) is byte[] sid) return LoginById(server, sid.Length > 0 ? sid[sid.Length - 1] : 0, s);
                     return s.Login.Name;
-                case "suser_sid": return Sid(s.Login.Id);
+                case "suser_sid":
+                    if (A(0) == null) return Sid(s.Login.Id);
+                    if (S(a[0]).Equals(s.Login.Name, StringComparison.OrdinalIgnoreCase)) return Sid(s.Login.Id);
+                    return server.FindLogin(S(a[0])) is Login found ? Sid(found.Id) : null;
                 case "sid": return Sid((int)L(a[0]));
                 case "user_name":
-                    if (A(0) != null && L(a[0]) != 1) return null;
-                    return s.Login.Sysadmin ? "dbo" : s.Login.Name;
-                case "user_id": return s.Login.Sysadmin ? 1L : (long)s.Login.Id;
+                    if (A(0) != null) return L(a[0]) == 1 ? "dbo" : (string)s.Scalar($"SELECT name FROM {Sql.Q(s.Db.Alias)}.__principals WHERE principal_id = @i", new Dictionary<string, object> { ["@i"] = L(a[0]) });
+                    return CurrentUser(s).Item2;
+                case "user_id": return (long)CurrentUser(s).Item1;
                 case "host_name": return s.HostName;
                 case "host_id": return System.Diagnostics.Process.GetCurrentProcess().Id.ToString();
                 case "app_name": return s.AppName;
@@ -321,7 +328,15 @@ namespace SqlServerStandIn
             throw new TsqlException(195, 15, 10, $"'{name}' is not a recognized built-in function name.");
         }
 
-        static byte[] Sid(int id) => new byte[] { 1, 5, 0, 0, 0, 0, 0, 5, (byte)(id >> 8), (byte)id };
+        /// <summary>The database user of the session's login: dbo for sysadmins, else the user mapped to the login's sid, else guest.</summary>
+        static (int, string) CurrentUser(Session s)
+        {
+            if (s.Login.Sysadmin) return (1, "dbo");
+            var rows = s.Query($"SELECT principal_id, name FROM {Sql.Q(s.Db.Alias)}.__principals WHERE sid = @s", new Dictionary<string, object> { ["@s"] = Sid(s.Login.Id) }, out _);
+            return rows.Count > 0 ? ((int)(long)rows[0][0], (string)rows[0][1]) : (2, "guest");
+        }
+
+        public static byte[] Sid(int id) => new byte[] { 1, 5, 0, 0, 0, 0, 0, 5, (byte)(id >> 8), (byte)id };
         static string LoginById(Server server, int id, Session s) => id == s.Login.Id ? s.Login.Name : null;
 
         static int SizeOf(SqlType t)

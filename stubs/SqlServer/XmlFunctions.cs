@@ -49,7 +49,8 @@ namespace SqlServerStandIn
             p = p.Trim();
             if (p.StartsWith("data(") && p.EndsWith(")")) p = p.Substring(5, p.Length - 6);
             if (p.StartsWith("string(") && p.EndsWith(")")) p = p.Substring(7, p.Length - 8);
-            return p;
+            // XQuery's namespace wildcard *:name is written with local-name() in XPath 1.0
+            return System.Text.RegularExpressions.Regex.Replace(p, @"\*:([A-Za-z_][\w.\-]*)", "*[local-name()='$1']");
         }
 
         static IEnumerable<XPathNavigator> Select(string xml, string path)
