@@ -129,6 +129,7 @@ namespace SqlServerStandIn
                     case "sp_addsrvrolemember": ServerRole(Text(args, 0), Text(args, 1), true); return 0;
                     case "sp_dropsrvrolemember": ServerRole(Text(args, 0), Text(args, 1), false); return 0;
                     case "sp_rename": Rename(Text(args, 0), Text(args, 1), args.Count > 2 ? Text(args, 2) : null); return 0;
+                    case "xp_servicecontrol": return ServiceControl(Text(args, 0), Text(args, 1));
                 }
             }
             var db = name.Database != null ? Server.GetDatabase(name.Database) : Db;
@@ -138,6 +139,28 @@ namespace SqlServerStandIn
             if (o == null && name.Schema == null) o = db.Find(null, name.Name, x => x.Type == "P");
             if (o == null) throw new TsqlException(2812, 16, 62, $"Could not find stored procedure '{name.Name}'.");
             return CallProcedure(db, o, args);
+        }
+
+        /// <summary>
+        /// xp_servicecontrol for the services of this instance: the database engine is this process and runs;
+        /// the stand-in has no SQL Server Agent, so the agent is stopped and cannot be started.
+        /// </summary>
+        int ServiceControl(string action, string service)
+        {
+            action = (action ?? "").ToUpperInvariant();
+            service = (service ?? "").ToUpperInvariant();
+            bool engine = service == "MSSQLSERVER" || service == "SQLSERVER";
+            if (!engine && service != "SQLSERVERAGENT" && service != "SQLAGENT")
+                throw new TsqlException(22003, 16, 1, "xp_servicecontrol() returned error 1060, 'The specified service does not exist as an installed service.'");
+            if (action == "QUERYSTATE")
+            {
+                SendRows(new List<ResultColumn> { new ResultColumn("Current Service State", SqlType.NVarChar(128)) },
+                    new List<object[]> { new object[] { engine ? "Running." : "Stopped." } });
+                Out.Done(Frame.InProc, Output.CmdSelect, NoCount ? (long?)null : 1);
+                return 0;
+            }
+            if (engine && action == "START") throw new TsqlException(22003, 16, 1, "xp_servicecontrol() returned error 1056, 'An instance of the service is already running.'");
+            throw new TsqlException(22003, 16, 1, "xp_servicecontrol() returned error 1060, 'The specified service does not exist as an installed service.'");
         }
 
         static string Text(List<Arg> args, int i) => i < args.Count ? Values.ToText(args[i].Value, 0) : null;
