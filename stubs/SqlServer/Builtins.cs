@@ -77,7 +77,7 @@ namespace SqlServerStandIn
                     {
                         var v = Values.FromStorage(a[0], src);
                         if (v is string str && dst.IsNumeric && !dst.IsInteger && dst.Kind != TypeKind.Bit && str.Trim().Length == 0) return 0;
-                        if (v is DateTime dt && dst.IsString) return Values.FormatDate(dt, (int)L(a[3]) == 0 ? 0 : (int)L(a[3]));
+                        if (v is DateTime dt && dst.IsString) return Values.Convert(Values.FormatDate(dt, (int)L(a[3])), dst);
                         return Values.Convert(v, dst, (int)L(a[3]));
                     }
                     catch (TsqlException) when (L(a[4]) == 1) { return null; }
