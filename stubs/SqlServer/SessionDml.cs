@@ -66,7 +66,7 @@ namespace SqlServerStandIn
             for (int i = 0; i < cols.Count; i++)
             {
                 var t = cols[i].Type;
-                if (t.Kind == TypeKind.Null || t.Kind == TypeKind.Variant && false)
+                if (t.Kind == TypeKind.Null)
                 {
                     var first = outRows.Select(r => r[i]).FirstOrDefault(v => !Values.IsNull(v));
                     t = first == null ? SqlType.Int : SqlType.OfValue(first);
