@@ -210,8 +210,12 @@ namespace SqlServerStandIn
         /// </summary>
         public Login Authenticate(Login7 l)
         {
-            if (string.IsNullOrEmpty(l.UserName))
+            // Windows authentication: no domain controller here checks the SSPI token, so the caller
+            // is taken as this machine's Windows account, a sysadmin as a local administrator is.
+            if (l.Integrated)
                 return new Login { Id = 259, Name = MachineName + "\\" + Environment.UserName, Sysadmin = true, DefaultDatabase = "master" };
+            if (string.IsNullOrEmpty(l.UserName))
+                return null;
             var login = FindLogin(l.UserName);
             if (login == null || login.Disabled || login.PasswordHash == null || login.PasswordHash != HashPassword(l.Password ?? ""))
                 return null;
@@ -281,7 +285,7 @@ namespace SqlServerStandIn
                 var login7 = Login7.Parse(msg);
                 session = new Session(this, NewSpid()) { HostName = login7.HostName, AppName = login7.AppName };
                 var reply = new Output();
-                var login = login7.Integrated ? null : Authenticate(login7);
+                var login = Authenticate(login7);
                 if (login == null)
                 {
                     string who = login7.Integrated ? "" : login7.UserName;
