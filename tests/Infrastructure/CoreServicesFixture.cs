@@ -1,0 +1,82 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Runtime.Serialization.Json;
+using System.Text;
+using Melretro.CoreServices.Common.Core;
+using Melretro.CoreServices.Common.Extensions;
+using Melretro.CoreServices.Common.Rest;
+using Xunit;
+
+namespace Melretro.Tests.Infrastructure
+{
+    /// <summary>
+    /// Runs CoreServices as the README starts it (mono-service, HOST pointed at a SQL stand-in) and
+    /// waits until it reports that it can run; the tests call its REST API.
+    /// </summary>
+    public sealed class CoreServicesFixture : IDisposable
+    {
+        public const string BaseUrl = "http://localhost:9275/EvbeRen/";
+
+        private readonly Process service;
+        private readonly string workFolder;
+
+        public CoreServicesFixture()
+        {
+            Sql = new StandInSqlServer();
+            workFolder = Path.Combine(Path.GetTempPath(), "melretro-cs-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(workFolder);
+            // Mono's SqlClient asks GSSAPI (gss-ntlmssp) for the integrated login, which reads its account from this file.
+            string ntlmUsers = Path.Combine(workFolder, "ntlm_user");
+            File.WriteAllText(ntlmUsers, "LOCAL:coreservices:secret\n");
+            service = StandInSqlServer.Start("mono", string.Format("/usr/lib/mono/4.5/mono-service.exe -d:\"{0}\" -l:\"{1}\" Melretro.CoreServices.exe HOST:{2}",
+                StandInSqlServer.RepoPath("002_MelretroCoreServices/bin/Debug/net48"), Path.Combine(workFolder, "lock"), Sql.InstanceName),
+                info => info.EnvironmentVariables["NTLM_USER_FILE"] = ntlmUsers);
+            StandInSqlServer.WaitFor(TimeSpan.FromMinutes(3), () => Call<GetServiceStatusResponse>(HttpVerb.GET, "Status").CanRun == true);
+        }
+
+        public StandInSqlServer Sql { get; private set; }
+
+        /// <summary>Sends the request and reads the JSON answer as T.</summary>
+        public T Call<T>(HttpVerb verb, string path, object body = null)
+        {
+            string json = Send(verb, path, body);
+            using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
+            {
+                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
+            }
+        }
+
+        public string Send(HttpVerb verb, string path, object body = null)
+        {
+            return new RestClient(BaseUrl + path) { Method = verb, PostData = body == null ? null : body.ToJSON() }.MakeRequest();
+        }
+
+        /// <summary>The HTTP status the request is answered with.</summary>
+        public HttpStatusCode StatusOf(HttpVerb verb, string path, object body = null)
+        {
+            try
+            {
+                Send(verb, path, body);
+                return HttpStatusCode.OK;
+            }
+            catch (WebException e) when (e.Response is HttpWebResponse)
+            {
+                return ((HttpWebResponse)e.Response).StatusCode;
+            }
+        }
+
+        public void Dispose()
+        {
+            StandInSqlServer.Stop(service);
+            Sql.Dispose();
+            Directory.Delete(workFolder, true);
+        }
+    }
+
+    [CollectionDefinition("CoreServices")]
+    public class CoreServicesCollection : ICollectionFixture<CoreServicesFixture>
+    {
+    }
+}
