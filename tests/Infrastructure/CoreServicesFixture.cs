@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Runtime.Serialization.Json;
 using System.Text;
+using System.Xml.Linq;
 using Melretro.CoreServices.Common.Core;
 using Melretro.CoreServices.Common.Extensions;
 using Melretro.CoreServices.Common.Rest;
@@ -17,8 +19,6 @@ namespace Melretro.Tests.Infrastructure
     /// </summary>
     public sealed class CoreServicesFixture : IDisposable
     {
-        public const string BaseUrl = "http://localhost:9275/EvbeRen/";
-
         private readonly Process service;
         private readonly string workFolder;
 
@@ -30,13 +30,25 @@ namespace Melretro.Tests.Infrastructure
             // Mono's SqlClient asks GSSAPI (gss-ntlmssp) for the integrated login, which reads its account from this file.
             string ntlmUsers = Path.Combine(workFolder, "ntlm_user");
             File.WriteAllText(ntlmUsers, "LOCAL:coreservices:secret\n");
+            // A copy of the program whose settings name a free port, so a test run does not meet a
+            // CoreServices already serving the default port.
+            string program = Path.Combine(workFolder, "bin");
+            CopyFolder(StandInSqlServer.RepoPath("002_MelretroCoreServices/bin/Debug/net48"), program);
+            int port = StandInSqlServer.FreePort();
+            var config = XDocument.Load(Path.Combine(program, "Melretro.CoreServices.exe.config"));
+            config.Descendants("setting").Single(e => (string)e.Attribute("name") == "ServicePort").Element("value").Value = port.ToString();
+            config.Save(Path.Combine(program, "Melretro.CoreServices.exe.config"));
+            BaseUrl = string.Format("http://localhost:{0}/EvbeRen/", port);
             service = StandInSqlServer.Start("mono", string.Format("/usr/lib/mono/4.5/mono-service.exe -d:\"{0}\" -l:\"{1}\" Melretro.CoreServices.exe HOST:{2}",
-                StandInSqlServer.RepoPath("002_MelretroCoreServices/bin/Debug/net48"), Path.Combine(workFolder, "lock"), Sql.InstanceName),
+                program, Path.Combine(workFolder, "lock"), Sql.InstanceName),
                 info => info.EnvironmentVariables["NTLM_USER_FILE"] = ntlmUsers);
             StandInSqlServer.WaitFor(TimeSpan.FromMinutes(3), () => Call<GetServiceStatusResponse>(HttpVerb.GET, "Status").CanRun == true);
         }
 
         public StandInSqlServer Sql { get; private set; }
+
+        /// <summary>Where the bus answers, ending in a slash.</summary>
+        public string BaseUrl { get; private set; }
 
         /// <summary>Sends the request and reads the JSON answer as T.</summary>
         public T Call<T>(HttpVerb verb, string path, object body = null)
@@ -64,6 +76,16 @@ namespace Melretro.Tests.Infrastructure
             catch (WebException e) when (e.Response is HttpWebResponse)
             {
                 return ((HttpWebResponse)e.Response).StatusCode;
+            }
+        }
+
+        private static void CopyFolder(string from, string to)
+        {
+            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(to, file.Substring(from.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
             }
         }
 
