@@ -273,6 +273,7 @@ namespace Melretro.CoreServices
                 userApplication.Claims.Add(new Common.Core.UserApplicationClaim() { ClaimType = "http://schemas.microsoft.com/ws/2008/06/identity/claims/role", Resource = "admin", Right = System.IdentityModel.Claims.Rights.PossessProperty });
                 userApplication.Claims.Add(new Common.Core.UserApplicationClaim() { ClaimType = "http://schemas.microsoft.com/ws/2008/06/identity/claims/role", Resource = "user", Right = System.IdentityModel.Claims.Rights.PossessProperty });
                 user.ApplicationClaims.Add(userApplication);
+                user.HeaderSignature = user.GetSerializedClaimsSignature(System.Text.Encoding.ASCII.GetBytes(Helpers.EncryptionHelper.QuickDecrypt(Properties.Settings.Default.TokenSigningKey)));
                 // Outgoing RestClient requests made by this service are authorised as this service
                 // user.
                 Common.Rest.RestClient.StandardHeaders.Add(HttpRequestHeader.Authorization, user.GetAuthorizationHeader());
@@ -343,27 +344,17 @@ namespace Melretro.CoreServices
         }
 
         /// <summary>
-        /// Gives the host CustomAuthenticationManager. Runtimes without WCF 4.5's
-        /// ServiceAuthenticationManager (Mono) cannot load that class; the host then runs without
-        /// it, so no request carries a principal and CustomAuthorizationPolicy refuses each one.
+        /// Gives the host's endpoints CustomAuthenticationManager, called for each request by
+        /// AuthenticationInspector: Mono has neither WCF 4.5's ServiceAuthenticationManager nor the
+        /// host's Authentication behaviour that would call it.
         /// </summary>
         private static void SetAuthenticationManager(ServiceHostBase host)
         {
-            try
+            var inspector = new Authentication.AuthenticationInspector(new Authentication.CustomAuthenticationManager());
+            foreach (ServiceEndpoint endpoint in host.Description.Endpoints)
             {
-                AssignAuthenticationManager(host);
+                endpoint.Behaviors.Add(inspector);
             }
-            catch (TypeLoadException ex)
-            {
-                LogX.Error("No CustomAuthenticationManager for ", host.Description.Name, ", requests needing authentication are refused: ", ex.Message);
-            }
-        }
-
-        // Kept apart so a runtime that lacks the base class fails here, inside the caller's catch.
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void AssignAuthenticationManager(ServiceHostBase host)
-        {
-            host.Authentication.ServiceAuthenticationManager = new Authentication.CustomAuthenticationManager();
         }
 
         internal void StopWebServices()

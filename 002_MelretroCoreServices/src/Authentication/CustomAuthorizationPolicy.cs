@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.IdentityModel.Claims;
 using System.IdentityModel.Policy;
 using System.Net;
 using System.Security.Principal;
 using System.ServiceModel;
 using System.ServiceModel.Web;
+using Melretro.CoreServices.Common;
 using Melretro.CoreServices.Common.Authentication;
+using Melretro.CoreServices.Common.Core;
 using Melretro.CoreServices.Helpers;
 
 namespace Melretro.CoreServices.Authentication
@@ -14,7 +17,8 @@ namespace Melretro.CoreServices.Authentication
     /// <summary>
     /// Turns the UserPrincipal that CustomAuthenticationManager left in the message properties
     /// into the claims of the call: its identity, its user id and email, and one role claim for
-    /// each of its roles. CustomAuthorizationManager admits calls that hold a role claim.
+    /// each of its roles and of the roles its user holds in CoreServices' own application.
+    /// CustomAuthorizationManager admits calls that hold a role claim.
     /// </summary>
     public class CustomAuthorizationPolicy : IAuthorizationPolicy
     {
@@ -79,6 +83,7 @@ namespace Melretro.CoreServices.Authentication
         private static List<Claim> GetClaims(UserPrincipal principal)
         {
             var claims = new List<Claim> { new Claim(ClaimTypes.NameIdentifier, principal.Identity.Name, Rights.Identity) };
+            var roles = new List<string>(principal.Roles);
             if (principal.User != null)
             {
                 claims.Add(new Claim(ClaimTypes.PPID, principal.User.Id.ToString(), Rights.PossessProperty));
@@ -86,8 +91,13 @@ namespace Melretro.CoreServices.Authentication
                 {
                     claims.Add(new Claim(ClaimTypes.Email, principal.User.EmailAddress, Rights.PossessProperty));
                 }
+                ApplicationUser member = RepositoryHelper.GetApplicationUser(Constants.CoreServicesApplicationID, principal.User.Id);
+                if (member != null)
+                {
+                    roles.AddRange(member.Roles.Select(r => r.Name));
+                }
             }
-            foreach (string role in principal.Roles)
+            foreach (string role in roles.Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 claims.Add(new Claim(RepositoryHelper.DefaultRoleClaimType, role, Rights.PossessProperty));
             }

@@ -1,0 +1,104 @@
+using System;
+using System.Net;
+using System.Reflection;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
+using System.ServiceModel.Security;
+using System.ServiceModel.Web;
+
+namespace Melretro.CoreServices.Authentication
+{
+    /// <summary>
+    /// Calls CustomAuthenticationManager before each operation of the endpoint, in place of WCF
+    /// 4.5's authentication step, which Mono lacks. Where the runtime gives the request no
+    /// security context (Mono neither evaluates the host's authorization policies nor calls its
+    /// ServiceAuthorizationManager), it builds one from those policies and asks that manager.
+    /// It runs inside the operation's invoker because Mono answers a failure through the
+    /// endpoint's error handler only there, and only wrapped as reflection wraps an operation's
+    /// own exception.
+    /// </summary>
+    internal class AuthenticationInspector : IEndpointBehavior
+    {
+        private readonly CustomAuthenticationManager _manager;
+
+        public AuthenticationInspector(CustomAuthenticationManager manager)
+        {
+            _manager = manager;
+        }
+
+        private void Authenticate()
+        {
+            try
+            {
+                OperationContext context = OperationContext.Current;
+                DispatchRuntime runtime = context.EndpointDispatcher.DispatchRuntime;
+                Message request = context.RequestContext.RequestMessage;
+                var policies = _manager.Authenticate(runtime.ExternalAuthorizationPolicies, context.EndpointDispatcher.EndpointAddress.Uri, ref request);
+                if (request.Properties.Security == null)
+                {
+                    request.Properties.Security = new SecurityMessageProperty { ServiceSecurityContext = new ServiceSecurityContext(policies) };
+                    if (!runtime.ServiceAuthorizationManager.CheckAccess(context))
+                    {
+                        throw new WebFaultException(HttpStatusCode.Forbidden);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new TargetInvocationException(ex);
+            }
+        }
+
+        public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+        {
+            foreach (DispatchOperation operation in endpointDispatcher.DispatchRuntime.Operations)
+            {
+                operation.Invoker = new Invoker(this, operation.Invoker);
+            }
+        }
+
+        public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters)
+        {
+        }
+
+        public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
+        {
+        }
+
+        public void Validate(ServiceEndpoint endpoint)
+        {
+        }
+
+        private class Invoker : IOperationInvoker
+        {
+            private readonly AuthenticationInspector _owner;
+            private readonly IOperationInvoker _inner;
+
+            public Invoker(AuthenticationInspector owner, IOperationInvoker inner)
+            {
+                _owner = owner;
+                _inner = inner;
+            }
+
+            public bool IsSynchronous => _inner.IsSynchronous;
+
+            public object[] AllocateInputs() => _inner.AllocateInputs();
+
+            public object Invoke(object instance, object[] inputs, out object[] outputs)
+            {
+                _owner.Authenticate();
+                return _inner.Invoke(instance, inputs, out outputs);
+            }
+
+            public IAsyncResult InvokeBegin(object instance, object[] inputs, AsyncCallback callback, object state)
+            {
+                _owner.Authenticate();
+                return _inner.InvokeBegin(instance, inputs, callback, state);
+            }
+
+            public object InvokeEnd(object instance, out object[] outputs, IAsyncResult result) => _inner.InvokeEnd(instance, out outputs, result);
+        }
+    }
+}
