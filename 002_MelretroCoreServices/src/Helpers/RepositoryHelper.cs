@@ -2300,13 +2300,10 @@ namespace Melretro.CoreServices.Helpers
 
                         using (reader)
                         {
-                            if (reader.Read())
+                            ApplicationUsers users = LoadApplicationUsers(reader);
+                            if (users.Count > 0)
                             {
-                                ApplicationUsers users = LoadApplicationUsers(reader);
-                                if (users.Count > 0)
-                                {
-                                    result = users[0];
-                                }
+                                result = users[0];
                             }
                         }
 
