@@ -53,7 +53,12 @@ namespace Melretro.Tests.Infrastructure
         /// <summary>Sends the request and reads the JSON answer as T.</summary>
         public T Call<T>(HttpVerb verb, string path, object body = null)
         {
-            string json = Send(verb, path, body);
+            return Read<T>(Send(verb, path, body));
+        }
+
+        /// <summary>Reads a JSON answer as T.</summary>
+        public static T Read<T>(string json)
+        {
             using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
             {
                 return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
@@ -63,6 +68,23 @@ namespace Melretro.Tests.Infrastructure
         public string Send(HttpVerb verb, string path, object body = null)
         {
             return new RestClient(BaseUrl + path) { Method = verb, PostData = body == null ? null : body.ToJSON() }.MakeRequest();
+        }
+
+        /// <summary>Sends the request with this Authorization header (RestClient's shared standard headers carry it for this call only).</summary>
+        public string SendAs(string authorization, HttpVerb verb, string path)
+        {
+            lock (RestClient.StandardHeaders)
+            {
+                RestClient.StandardHeaders[HttpRequestHeader.Authorization] = authorization;
+                try
+                {
+                    return Send(verb, path);
+                }
+                finally
+                {
+                    RestClient.StandardHeaders.Remove(HttpRequestHeader.Authorization);
+                }
+            }
         }
 
         /// <summary>The HTTP status the request is answered with.</summary>
