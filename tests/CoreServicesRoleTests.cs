@@ -42,7 +42,7 @@ namespace Melretro.Tests
         }
 
         [Fact]
-        public void UserJoinsApplicationWithRolesAndGainsMore()
+        public void UserJoinsApplicationWithRolesGainsMoreAndLosesSome()
         {
             var app = Register("Members6");
             string users = "Applications/" + app.Id + "/Users";
@@ -61,6 +61,9 @@ namespace Melretro.Tests
             Assert.Equal(user.Id, service.Call<ApplicationUsers>(HttpVerb.GET, users).Single().User.Id);
             Assert.Equal(2, service.Call<ApplicationUser>(HttpVerb.GET, users + "/" + user.Id).Roles.Count);
             Assert.Equal(user.Id, service.Call<ApplicationUser>(HttpVerb.GET, users + "/Name?username=member6").User.Id);
+
+            var fewer = service.Call<ApplicationUser>(HttpVerb.DELETE, users + "/" + user.Id + "/Roles", new Roles { new Role { Name = "viewer" } });
+            Assert.Equal(new[] { "editor" }, fewer.Roles.Select(r => r.Name));
         }
     }
 }

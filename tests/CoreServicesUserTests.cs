@@ -75,6 +75,18 @@ namespace Melretro.Tests
         }
 
         [Fact]
+        public void SeveralUsersAreDeletedInOneRequest()
+        {
+            var first = Create("user6 first of several");
+            var second = Create("user6 second of several");
+            var kept = Create("user6 not of several");
+
+            service.Send(HttpVerb.DELETE, "Users", new IntIds { first.Id, second.Id });
+
+            Assert.Equal(new[] { kept.Id }, service.Call<Users>(HttpVerb.GET, "Users").Where(u => u.Name.EndsWith("of several")).Select(u => u.Id));
+        }
+
+        [Fact]
         public void PreferencesAreAddedUpdatedAndReadOneKeyPerUpdate()
         {
             var user = Create("user6 preferences");

@@ -317,6 +317,7 @@ namespace Melretro.CoreServices
                     ServiceEndpoint sep3 = _busHost.AddServiceEndpoint(typeof(Common.Core.IBusService), busBinding, "");
                     sep3.Behaviors.Add(new Common.Diagnostics.Web.ErrorHandlerBehavior());
                     sep3.Behaviors.Add(new Common.Diagnostics.Web.WebHttpBehaviorEx() { HelpEnabled = true });
+                    sep3.Behaviors.Add(new Common.Diagnostics.Web.DeleteBodyBehavior());
 
                     // The bus gets the authentication and authorization managers only when
                     // EnableSecurity is set. Otherwise it runs without them.
