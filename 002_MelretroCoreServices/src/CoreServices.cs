@@ -314,7 +314,7 @@ namespace Melretro.CoreServices
 
                     _busHost = new WebServiceHost(typeof(BusService), new Uri(Constants.BaseUrl + @"/"));
                     WebHttpBinding busBinding = new WebHttpBinding(WebHttpSecurityMode.TransportCredentialOnly);
-                    ServiceEndpoint sep3 = _busHost.AddServiceEndpoint(typeof(Common.Core.IBusService), busBinding, "");
+                    ServiceEndpoint sep3 = _busHost.AddServiceEndpoint(typeof(Common.Core.IBusService), Common.Diagnostics.Web.EmptyBodyEncodingBindingElement.Wrap(busBinding), "");
                     sep3.Behaviors.Add(new Common.Diagnostics.Web.ErrorHandlerBehavior());
                     sep3.Behaviors.Add(new Common.Diagnostics.Web.WebHttpBehaviorEx() { HelpEnabled = true });
                     sep3.Behaviors.Add(new Common.Diagnostics.Web.DeleteBodyBehavior());
