@@ -93,28 +93,49 @@ namespace Melretro.Tests
             Assert.Equal(new[] { ids[2] }, service.Call<Instances>(HttpVerb.GET, path).Select(i => i.Id));
         }
 
-        [Fact]
-        public void ApplicationTagsCountItsManagedInstancesAndListTheirMembers()
+        /// <summary>
+        /// An application managing A (tags x, y), B (y) and an untagged instance, and ignoring one
+        /// tagged x; the ids in that order.
+        /// </summary>
+        private (string Path, int[] Ids) TaggedApplication(string name)
         {
             var app = service.Call<Application>(HttpVerb.POST, "Applications",
-                new CreateApplication { Name = "Tags5", Abbreviation = "TAG5", Version = "1.0", ServiceBaseUrl = "http://localhost:9/Tags5" });
-            var ids = Instances("I5APPTAGS-A", "I5APPTAGS-B", "I5APPTAGS-UNTAGGED", "I5APPTAGS-IGNORED");
+                new CreateApplication { Name = name, Abbreviation = "TAG5", Version = "1.0", ServiceBaseUrl = "http://localhost:9/" + name });
+            var ids = Instances(name + "-A", name + "-B", name + "-UNTAGGED", name + "-IGNORED");
             var requests = new SetApplicationInstanceRequests { new SetApplicationInstanceIgnored { InstanceId = ids[3], IsIgnored = true } };
             requests.AddRange(ids.Take(3).Select(id => new SetApplicationInstanceManaged { InstanceId = id, IsManaged = true }));
             service.Send(HttpVerb.POST, "Applications/" + app.Id + "/Instances", requests);
             service.Send(HttpVerb.PUT, "Instances/" + ids[0] + "/Tags", Tags("t5app x", "t5app y"));
             service.Send(HttpVerb.PUT, "Instances/" + ids[1] + "/Tags", Tags("t5app y"));
             service.Send(HttpVerb.PUT, "Instances/" + ids[3] + "/Tags", Tags("t5app x"));
-            string path = "Applications/" + app.Id + "/Tags";
+            return ("Applications/" + app.Id, ids);
+        }
 
-            Assert.Equal(new[] { "t5app x 1", "t5app y 2" }, Weighted(path, "t5app"));
-            Assert.Equal(new[] { "t5app x 1", "t5app y 2" }, Weighted("Applications/" + app.Id + "/Instances/" + ids[0] + "/Tags", "t5app"));
-            Assert.Equal(1, service.Call<int>(HttpVerb.GET, path + "/$/Instances?q=count"));
-            Func<GetTagMembers, string[]> members = request => service.Call<TagMembersList>(HttpVerb.POST, path + "/Instances", request)
-                .Select(m => m.Name + ":" + string.Join(",", m.Instances.Select(id => Array.IndexOf(ids, id)))).ToArray();
+        [Fact]
+        public void ApplicationTagsAreWeightedByItsManagedInstances()
+        {
+            var app = TaggedApplication("I5WEIGHTS");
+
+            Assert.Equal(new[] { "t5app x 1", "t5app y 2" }, Weighted(app.Path + "/Tags", "t5app"));
+            Assert.Equal(new[] { "t5app x 1", "t5app y 2" }, Weighted(app.Path + "/Instances/" + app.Ids[0] + "/Tags", "t5app"));
+        }
+
+        [Fact]
+        public void ApplicationTagMembersAreGroupedByTagUntaggedFirst()
+        {
+            var app = TaggedApplication("I5MEMBERS");
+            Func<GetTagMembers, string[]> members = request => service.Call<TagMembersList>(HttpVerb.POST, app.Path + "/Tags/Instances", request)
+                .Select(m => m.Name + ":" + string.Join(",", m.Instances.Select(id => Array.IndexOf(app.Ids, id)))).ToArray();
+
             Assert.Equal(new[] { ":2", "t5app x:0", "t5app y:0,1" }, members(new GetTagMembers { IncludeUntagged = true }));
             Assert.Equal(new[] { "t5app y:0,1" }, members(new GetTagMembers { Top = 1 }));
             Assert.Equal(new[] { "t5app x:0" }, members(new GetTagMembers { Tags = new List<string> { "t5app x", "" } }));
+        }
+
+        [Fact]
+        public void ApplicationCountsItsManagedInstancesWithoutTag()
+        {
+            Assert.Equal(1, service.Call<int>(HttpVerb.GET, TaggedApplication("I5COUNT").Path + "/Tags/$/Instances?q=count"));
         }
     }
 }
