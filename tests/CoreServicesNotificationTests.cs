@@ -51,7 +51,7 @@ namespace Melretro.Tests
                 var user = service.Call<User>(HttpVerb.POST, "Users", new CreateUser { Name = "notified6", Type = "U", Email = "n6@example.test" });
                 ChangeNotification Next() => Receive(received, user.Id).Item2;
                 var created = Next();
-                service.Send(HttpVerb.PUT, "Users/" + user.Id + "?name=notified6&isactive=true&email=m6@example.test", new object());
+                service.Send(HttpVerb.PUT, "Users/" + user.Id + "?email=m6@example.test");
                 var updated = Next();
                 service.Send(HttpVerb.DELETE, "Users/" + user.Id);
                 var deleted = Receive(received, user.Id);

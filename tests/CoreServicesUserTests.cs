@@ -23,10 +23,9 @@ namespace Melretro.Tests
             return service.Call<User>(HttpVerb.POST, "Users", new CreateUser { Name = name, Type = type, Email = email });
         }
 
-        // Mono's WCF channel ends the whole process on a PUT without a body, so these PUTs carry an empty object.
         private string Update(int id, string name, bool active, string email)
         {
-            return service.Send(HttpVerb.PUT, string.Format("Users/{0}?name={1}&isactive={2}&email={3}", id, name, active, email), new object());
+            return service.Send(HttpVerb.PUT, string.Format("Users/{0}?name={1}&isactive={2}&email={3}", id, name, active, email));
         }
 
         [Fact]
