@@ -265,13 +265,13 @@ namespace Melretro.CoreServices
                 // Falls back to a built-in ServiceUser with Id 2 when no application or service
                 // user came back.
                 user.User = (application != null ? application.ServiceUser : null) ?? new Common.Core.User() { Id = 2, Name = "ServiceUser", IsActive = true, UtcRegistered = DateTime.UtcNow };
-                Common.Core.UserApplication userApplication = new Common.Core.UserApplication() { ApplicationId = Constants.CoreServicesApplicationID };
+                UserApplication userApplication = new UserApplication() { ApplicationId = Constants.CoreServicesApplicationID };
                 // The identity carries its name, its Id as PPID, and both the admin and user
                 // roles.
-                userApplication.Claims.Add(new Common.Core.UserApplicationClaim() { ClaimType = System.IdentityModel.Claims.ClaimTypes.NameIdentifier, Resource = user.User.Name, Right = System.IdentityModel.Claims.Rights.Identity });
-                userApplication.Claims.Add(new Common.Core.UserApplicationClaim() { ClaimType = System.IdentityModel.Claims.ClaimTypes.PPID, Resource = user.User.Id.ToString(), Right = System.IdentityModel.Claims.Rights.PossessProperty });
-                userApplication.Claims.Add(new Common.Core.UserApplicationClaim() { ClaimType = "http://schemas.microsoft.com/ws/2008/06/identity/claims/role", Resource = "admin", Right = System.IdentityModel.Claims.Rights.PossessProperty });
-                userApplication.Claims.Add(new Common.Core.UserApplicationClaim() { ClaimType = "http://schemas.microsoft.com/ws/2008/06/identity/claims/role", Resource = "user", Right = System.IdentityModel.Claims.Rights.PossessProperty });
+                userApplication.Claims.Add(new UserApplicationClaim() { ClaimType = System.IdentityModel.Claims.ClaimTypes.NameIdentifier, Resource = user.User.Name, Right = System.IdentityModel.Claims.Rights.Identity });
+                userApplication.Claims.Add(new UserApplicationClaim() { ClaimType = System.IdentityModel.Claims.ClaimTypes.PPID, Resource = user.User.Id.ToString(), Right = System.IdentityModel.Claims.Rights.PossessProperty });
+                userApplication.Claims.Add(new UserApplicationClaim() { ClaimType = "http://schemas.microsoft.com/ws/2008/06/identity/claims/role", Resource = "admin", Right = System.IdentityModel.Claims.Rights.PossessProperty });
+                userApplication.Claims.Add(new UserApplicationClaim() { ClaimType = "http://schemas.microsoft.com/ws/2008/06/identity/claims/role", Resource = "user", Right = System.IdentityModel.Claims.Rights.PossessProperty });
                 user.ApplicationClaims.Add(userApplication);
                 user.HeaderSignature = user.GetSerializedClaimsSignature(System.Text.Encoding.ASCII.GetBytes(Helpers.EncryptionHelper.QuickDecrypt(Properties.Settings.Default.TokenSigningKey)));
                 // Outgoing RestClient requests made by this service are authorised as this service
