@@ -4,6 +4,7 @@ using Melretro.CoreServices.Common.Core;
 using Melretro.CoreServices.Common.Rest;
 using Melretro.CoreServices.Repository.Helpers;
 using Melretro.CoreServices.Repository.SqlServer;
+using Melretro.SQLelements.Core.CommonLayer;
 using Melretro.Tests.Infrastructure;
 using Xunit;
 

@@ -5,6 +5,7 @@ using System.Net;
 using System.Threading.Tasks;
 using Melretro.CoreServices.Common.Core;
 using Melretro.CoreServices.Common.Rest;
+using Melretro.SQLelements.Core.CommonLayer;
 using Melretro.Tests.Infrastructure;
 using Xunit;
 

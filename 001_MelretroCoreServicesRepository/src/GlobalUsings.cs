@@ -6,5 +6,6 @@ global using Melretro.SQLelements.Common.Extensions;
 global using Melretro.SQLelements.Common.Helpers;
 global using Melretro.SQLelements.Common.SqlServer;
 global using Melretro.SQLelements.Core.Enums;
+global using Melretro.SQLelements.Core.CommonLayer;
 global using Melretro.SQLelements.Core.Repository;
 global using Melretro.SQLelements.Service.Security;

@@ -264,7 +264,7 @@ namespace Melretro.CoreServices
                 Common.Core.AuthenticatedUser user = new global::Melretro.CoreServices.Common.Core.AuthenticatedUser();
                 // Falls back to a built-in ServiceUser with Id 2 when no application or service
                 // user came back.
-                user.User = (application != null ? application.ServiceUser : null) ?? new Common.Core.User() { Id = 2, Name = "ServiceUser", IsActive = true, UtcRegistered = DateTime.UtcNow };
+                user.User = (application != null ? application.ServiceUser : null) ?? new User() { Id = 2, Name = "ServiceUser", IsActive = true, UtcRegistered = DateTime.UtcNow };
                 UserApplication userApplication = new UserApplication() { ApplicationId = Constants.CoreServicesApplicationID };
                 // The identity carries its name, its Id as PPID, and both the admin and user
                 // roles.

@@ -51,6 +51,18 @@ namespace Melretro.SQLelements.Core.CommonLayer
         public String EmailAddress { get; set; }
 
         /// <summary>
+        /// The repository's user type: "U" for a regular user, "A" or "M" for an administrator.
+        /// CoreServices sends it with the user.
+        /// </summary>
+        [DataMember(IsRequired = false)]
+        public String Type { get; set; }
+
+        /// <summary>
+        /// The stored (encrypted) password. It stays in CoreServices and is not sent to clients.
+        /// </summary>
+        public String Password { get; set; }
+
+        /// <summary>
         /// Only Id and EmailAddress are carried over. A null user throws NullReferenceException.
         /// </summary>
         public static explicit operator CoreUserSettings(User user)
