@@ -11,6 +11,10 @@ namespace Melretro.SQLelements.Core.CommonLayer
     {
         Add = 0,
         Update,
-        Delete
+        Delete,
+
+        // Names CoreServices' DataSyncHelper sends, with the numbers of Update and Delete:
+        Upsert = Update, // a user was created or changed; the notification carries the whole user to store
+        Deleted = Delete // a user was deleted; the notification carries its id only
     }
 }
