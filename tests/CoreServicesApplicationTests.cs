@@ -2,6 +2,7 @@ using System.Linq;
 using System.Net;
 using Melretro.CoreServices.Common.Core;
 using Melretro.CoreServices.Common.Rest;
+using Melretro.SQLelements.Core.CommonLayer;
 using Melretro.Tests.Infrastructure;
 using Xunit;
 
@@ -26,7 +27,7 @@ namespace Melretro.Tests
         [Fact]
         public void ProgramRegistersItselfAtStart()
         {
-            var own = service.Call<Applications>(HttpVerb.GET, "Applications").Single(a => a.Abbreviation == "SQLcs");
+            var own = service.Call<ApplicationCollection>(HttpVerb.GET, "Applications").Single(a => a.Abbreviation == "SQLcs");
 
             Assert.Equal("EvbeRen", own.Name);
             Assert.Equal(service.BaseUrl.TrimEnd('/'), own.ServiceBaseUrl);
@@ -39,7 +40,7 @@ namespace Melretro.Tests
             var second = Register("Registered twice", "1.1.0.0", "http://localhost:9302/Second");
 
             Assert.Equal(first.Id, second.Id);
-            var listed = service.Call<Applications>(HttpVerb.GET, "Applications").Single(a => a.Name == "Registered twice");
+            var listed = service.Call<ApplicationCollection>(HttpVerb.GET, "Applications").Single(a => a.Name == "Registered twice");
             Assert.Equal("1.1.0.0", listed.Version);
             Assert.Equal("http://localhost:9302/Second", listed.ServiceBaseUrl);
         }
@@ -63,7 +64,7 @@ namespace Melretro.Tests
 
             Assert.Equal(HttpStatusCode.NotFound, service.StatusOf(HttpVerb.GET, "Applications/" + created.Id));
             Assert.Equal(HttpStatusCode.NotFound, service.StatusOf(HttpVerb.DELETE, "Applications/" + created.Id));
-            Assert.DoesNotContain(service.Call<Applications>(HttpVerb.GET, "Applications"), a => a.Id == created.Id);
+            Assert.DoesNotContain(service.Call<ApplicationCollection>(HttpVerb.GET, "Applications"), a => a.Id == created.Id);
         }
     }
 }

@@ -47,7 +47,7 @@ namespace Melretro.Tests
             SqlServerHelper.ExecuteNonQuery(new SqlServerConnectionInfo(service.Sql.InstanceName, "master", "sa", service.Sql.SaPassword),
                 string.Format("CREATE LOGIN [{0}] WITH PASSWORD = '{1}'", name, password));
             var user = service.Call<User>(HttpVerb.POST, "Users", new CreateUser { Name = name, Type = "S", Email = name + "@example.test" });
-            int own = service.Call<Applications>(HttpVerb.GET, "Applications").Single(a => a.Abbreviation == "SQLcs").Id;
+            int own = service.Call<ApplicationCollection>(HttpVerb.GET, "Applications").Single(a => a.Abbreviation == "SQLcs").Id;
             service.Send(HttpVerb.POST, "Applications/" + own + "/Users", new CreateApplicationUser { UserId = user.Id, Roles = roles.ToList() });
             return user;
         }

@@ -248,7 +248,7 @@ namespace Melretro.CoreServices
 
                 Version version = Assembly.GetExecutingAssembly().GetName().Version;
                 
-                Common.Core.Application application = RepositoryHelper.Initialize(Constants.BaseUrl, version.ToString(), initialUsers);
+                Application application = RepositoryHelper.Initialize(Constants.BaseUrl, version.ToString(), initialUsers);
 
                 if (application == null)
                 {

@@ -149,7 +149,7 @@ namespace Melretro.CoreServices.Bus
         /// Gets the list of applications in the coreservices repository
         /// </summary>
         /// <returns></returns>
-        public Applications GetApplications()
+        public ApplicationCollection GetApplications()
         {
             return RepositoryHelper.GetApplications();
         }

@@ -18,7 +18,7 @@ namespace Melretro.CoreServices.Common.Core
 		[OperationContract]
 		[WebInvoke(UriTemplate = "Applications", Method = "GET", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
 		[Description("Get the registered applications")]
-		Applications GetApplications();
+		ApplicationCollection GetApplications();
 
 		/// <summary>
 		/// An application with the same name and abbreviation is updated and returned instead of

@@ -194,13 +194,13 @@ namespace Melretro.CoreServices.Helpers
         /// Returns every application the procedure lists. An empty result gives an empty
         /// collection, not null.
         /// </summary>
-        internal static Applications GetApplications()
+        internal static ApplicationCollection GetApplications()
         {
             using (CallEnder caller = LogX.InfoCall("GetApplications"))
             {
                 try
                 {
-                    Applications result = new Applications();
+                    ApplicationCollection result = new ApplicationCollection();
 
                     using (SqlConnection conn = RepositoryManager.OpenConnection())
                     {

@@ -3,8 +3,6 @@ using System.Runtime.Serialization;
 
 using TracerX;
 
-using Melretro.SQLelements.Core.DataLayer;
-
 namespace Melretro.SQLelements.Core.CommonLayer
 {
     /// <summary>
@@ -42,6 +40,12 @@ namespace Melretro.SQLelements.Core.CommonLayer
         /// </summary>
         [DataMember]
         public DateTime? UtcDeleted { set; get; }
+
+        /// <summary>
+        /// The user the application's service acts as, which CoreServices keeps with the
+        /// application. It is not a DataMember, so it is not sent to clients.
+        /// </summary>
+        public User ServiceUser { set; get; }
 
         #endregion
 
