@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Net;
 using Melretro.CoreServices.Common.Core;
-using Melretro.CoreServices.Common.Rest;
+using Melretro.SQLelements.Common.Rest;
 using Melretro.SQLelements.Core.CommonLayer;
 using Melretro.Tests.Infrastructure;
 using Xunit;

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using Melretro.CoreServices.Common.Core;
-using Melretro.CoreServices.Common.Rest;
+using Melretro.SQLelements.Common.Rest;
 using Melretro.CoreServices.Repository.Helpers;
 using Melretro.CoreServices.Repository.SqlServer;
 using Melretro.SQLelements.Core.CommonLayer;

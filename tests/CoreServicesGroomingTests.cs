@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
 using Melretro.CoreServices.Common.Core;
-using Melretro.CoreServices.Common.Rest;
+using Melretro.SQLelements.Common.Rest;
 using Melretro.CoreServices.Repository.Helpers;
 using Melretro.CoreServices.Repository.SqlServer;
 using Melretro.SQLelements.Core.CommonLayer;

@@ -4,7 +4,7 @@ using System.IO;
 using System.Net;
 using System.Threading.Tasks;
 using Melretro.CoreServices.Common.Core;
-using Melretro.CoreServices.Common.Rest;
+using Melretro.SQLelements.Common.Rest;
 using Melretro.SQLelements.Core.CommonLayer;
 using Melretro.Tests.Infrastructure;
 using Xunit;

@@ -1,5 +1,5 @@
 using Melretro.CoreServices.Common.Core;
-using Melretro.CoreServices.Common.Rest;
+using Melretro.SQLelements.Common.Rest;
 using Melretro.Tests.Infrastructure;
 using Xunit;
 

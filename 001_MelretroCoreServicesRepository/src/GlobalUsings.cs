@@ -4,6 +4,7 @@
 global using Melretro.SQLelements.Common;
 global using Melretro.SQLelements.Common.Extensions;
 global using Melretro.SQLelements.Common.Helpers;
+global using Melretro.SQLelements.Common.Rest;
 global using Melretro.SQLelements.Common.SqlServer;
 global using Melretro.SQLelements.Core.Enums;
 global using Melretro.SQLelements.Core.CommonLayer;

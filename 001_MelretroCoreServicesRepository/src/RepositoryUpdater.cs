@@ -31,7 +31,7 @@ namespace Melretro.CoreServices.Repository
         /// The script lists below are per-instance state but Run guards them with a static lock, so
         /// one Run at a time across all instances fills and consumes them.
         /// </summary>
-        private static readonly Assembly _assembly = typeof(RepositoryUpdater).Assembly;
+        private readonly Assembly _assembly;
         private readonly List<string> _functions = new List<string>();
         private readonly List<string> _procedures = new List<string>();
         private readonly List<string> _tables = new List<string>();
@@ -48,7 +48,7 @@ namespace Melretro.CoreServices.Repository
         /// Resource names are lower-cased before matching, so this prefix must stay lower case or
         /// no script will ever match.
         /// </summary>
-        private static readonly System.String ScriptPrefix = "melretro.coreservices.repository.";
+        private readonly System.String ScriptPrefix;
         private static readonly System.String ScriptSuffix = ".sql";
         /// <summary>
         /// Repositories older than this version are refused instead of upgraded.
@@ -59,6 +59,24 @@ namespace Melretro.CoreServices.Repository
         /// </summary>
         private static object _lock = new object();
         private Version _version;
+
+        /// <summary>
+        /// The updater of the CoreServices repository, whose scripts this assembly embeds.
+        /// </summary>
+        public RepositoryUpdater()
+            : this(typeof(RepositoryUpdater).Assembly, "melretro.coreservices.repository.")
+        {
+        }
+
+        /// <summary>
+        /// An updater of the repository whose scripts the assembly embeds under the (lower case)
+        /// resource name prefix.
+        /// </summary>
+        public RepositoryUpdater(Assembly assembly, string scriptPrefix)
+        {
+            _assembly = assembly;
+            ScriptPrefix = scriptPrefix;
+        }
 
         /// <summary>
         /// Upgrade, downgrade or create a SQL Server repository database.
@@ -89,30 +107,7 @@ namespace Melretro.CoreServices.Repository
                 {
                     try
                     {
-                        // Lists are cleared on every call because the instance may be reused;
-                        // otherwise scripts would be queued and run twice.
-                        _functions.Clear();
-                        _procedures.Clear();
-                        _tables.Clear();
-                        _triggers.Clear();
-                        _updates.Clear();
-                        _views.Clear();
-
-                        _bootstrap_functions.Clear();
-                        _bootstrap_procedures.Clear();
-
-                        _start = string.Empty;
-                        _foreignkeys = string.Empty;
-                        _update = string.Empty;
-                        // Substituted into every script as {repository.version}, so it must be set
-                        // before RunUpdate.
-                        _version = newversion;
-
-                        // get a list of all scripts for repository
-                        foreach (var item in _assembly.GetManifestResourceNames())
-                        {
-                            AddScript(item);
-                        }
+                        LoadScripts(newversion);
 
                         LogX.VerboseFormat("Connecting to {0}...", cloned_connection_info.InstanceName);
                         using (var connection = SqlServerHelper.OpenConnection(cloned_connection_info))
@@ -173,6 +168,58 @@ namespace Melretro.CoreServices.Repository
                         throw;
                     }
                 }
+            }
+        }
+
+        private void LoadScripts(Version newversion)
+        {
+            // Lists are cleared on every call because the instance may be reused;
+            // otherwise scripts would be queued and run twice.
+            _functions.Clear();
+            _procedures.Clear();
+            _tables.Clear();
+            _triggers.Clear();
+            _updates.Clear();
+            _views.Clear();
+
+            _bootstrap_functions.Clear();
+            _bootstrap_procedures.Clear();
+
+            _start = string.Empty;
+            _foreignkeys = string.Empty;
+            _update = string.Empty;
+            // Substituted into every script as {repository.version}, so it must be set
+            // before RunUpdate.
+            _version = newversion;
+
+            // get a list of all scripts for repository
+            foreach (var item in _assembly.GetManifestResourceNames())
+            {
+                AddScript(item);
+            }
+        }
+
+        /// <summary>
+        /// Writes the scripts that create or upgrade the repository, in the order Run runs them
+        /// and with their placeholders filled, for a database administrator to run.
+        /// </summary>
+        public void Export(SqlServerDatabaseInfo di, Version newversion, System.IO.TextWriter writer)
+        {
+            LoadScripts(newversion);
+            var names = new List<string> { _start };
+            names.AddRange(_bootstrap_functions);
+            names.AddRange(_bootstrap_procedures);
+            names.AddRange(_tables);
+            names.AddRange(_functions);
+            names.AddRange(_views);
+            names.AddRange(_procedures);
+            names.AddRange(_triggers);
+            names.AddRange(_updates);
+            names.AddRange(new[] { _foreignkeys, _update, _finish });
+            foreach (string name in names)
+            {
+                writer.WriteLine(GetScript(di, name));
+                writer.WriteLine("GO");
             }
         }
 
@@ -377,28 +424,10 @@ namespace Melretro.CoreServices.Repository
         /// </summary>
         private void RunUpdateScript(SqlConnection connection, SqlServerDatabaseInfo databaseInfo, string scriptName)
         {
-            StringBuilder script;
-            try
-            {
-                LogX.VerboseFormat("Loading repository script: {0}", scriptName);
-                script = new StringBuilder(ResourceHelper.GetEmbeddedResource(_assembly, scriptName));
-            }
-            catch (Exception exception)
-            {
-                ExceptionLogger.Log(LogX, String.Format("Failed to load repository script: {0}", scriptName), exception);
-                throw;
-            }
-
-            string databaseName = databaseInfo.DatabaseName;
-            // Both placeholders get the raw database name; no escaping is done here.
-            script.Replace("SQL_DATABASENAME", databaseName);
-            script.Replace("ESCAPED_DATABASENAME", databaseName);
-            script.Replace("{repository.version}", _version.ToString());
-
             bool first = false;
             // Only the first batch of each script gets the database path filled in, and only on
             // LocalDB.
-            foreach (var sql in SqlParser.Parse(script.ToString(), "GO"))
+            foreach (var sql in SqlParser.Parse(GetScript(databaseInfo, scriptName), "GO"))
             {
                 if(!first)
                 {
@@ -419,6 +448,31 @@ namespace Melretro.CoreServices.Repository
                 
                 SqlServerHelper.ExecuteNonQuery(connection, null, 3600, sql.ToString());
             }
+        }
+
+        /// <summary>
+        /// Loads one embedded script and fills its placeholders.
+        /// </summary>
+        private string GetScript(SqlServerDatabaseInfo databaseInfo, string scriptName)
+        {
+            StringBuilder script;
+            try
+            {
+                LogX.VerboseFormat("Loading repository script: {0}", scriptName);
+                script = new StringBuilder(ResourceHelper.GetEmbeddedResource(_assembly, scriptName));
+            }
+            catch (Exception exception)
+            {
+                ExceptionLogger.Log(LogX, String.Format("Failed to load repository script: {0}", scriptName), exception);
+                throw;
+            }
+
+            string databaseName = databaseInfo.DatabaseName;
+            // Both placeholders get the raw database name; no escaping is done here.
+            script.Replace("SQL_DATABASENAME", databaseName);
+            script.Replace("ESCAPED_DATABASENAME", databaseName);
+            script.Replace("{repository.version}", _version.ToString());
+            return script.ToString();
         }
 
         /// <summary>

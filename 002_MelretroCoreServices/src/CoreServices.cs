@@ -273,10 +273,10 @@ namespace Melretro.CoreServices
                 userApplication.Claims.Add(new UserApplicationClaim() { ClaimType = "http://schemas.microsoft.com/ws/2008/06/identity/claims/role", Resource = "admin", Right = System.IdentityModel.Claims.Rights.PossessProperty });
                 userApplication.Claims.Add(new UserApplicationClaim() { ClaimType = "http://schemas.microsoft.com/ws/2008/06/identity/claims/role", Resource = "user", Right = System.IdentityModel.Claims.Rights.PossessProperty });
                 user.ApplicationClaims.Add(userApplication);
-                user.HeaderSignature = user.GetSerializedClaimsSignature(System.Text.Encoding.ASCII.GetBytes(Helpers.EncryptionHelper.QuickDecrypt(Properties.Settings.Default.TokenSigningKey)));
+                user.HeaderSignature = user.GetSerializedClaimsSignature(System.Text.Encoding.ASCII.GetBytes(EncryptionHelper.QuickDecrypt(Properties.Settings.Default.TokenSigningKey)));
                 // Outgoing RestClient requests made by this service are authorised as this service
                 // user.
-                Common.Rest.RestClient.StandardHeaders.Add(HttpRequestHeader.Authorization, user.GetAuthorizationHeader());
+                RestClient.StandardHeaders.Add(HttpRequestHeader.Authorization, user.GetAuthorizationHeader());
             }
         }
 

@@ -4,6 +4,7 @@
 global using Melretro.SQLelements.Common;
 global using Melretro.SQLelements.Common.Extensions;
 global using Melretro.SQLelements.Common.Helpers;
+global using Melretro.SQLelements.Common.Rest;
 global using Melretro.SQLelements.Core.CommonLayer;
 global using Melretro.SQLelements.Core.Repository;
 global using Melretro.SQLelements.Service.Security;

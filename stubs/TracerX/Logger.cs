@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 
@@ -138,10 +139,10 @@ namespace TracerX
         public void DebugFormat(string format, params object[] args) { WriteFormat(TraceLevel.Debug, format, args); }
         public void VerboseFormat(string format, params object[] args) { WriteFormat(TraceLevel.Verbose, format, args); }
 
-        public CallEnder ErrorCall(string method) { return Call(TraceLevel.Error, method); }
-        public CallEnder InfoCall(string method) { return Call(TraceLevel.Info, method); }
-        public CallEnder DebugCall(string method) { return Call(TraceLevel.Debug, method); }
-        public CallEnder VerboseCall(string method) { return Call(TraceLevel.Verbose, method); }
+        public CallEnder ErrorCall([CallerMemberName] string method = "") { return Call(TraceLevel.Error, method); }
+        public CallEnder InfoCall([CallerMemberName] string method = "") { return Call(TraceLevel.Info, method); }
+        public CallEnder DebugCall([CallerMemberName] string method = "") { return Call(TraceLevel.Debug, method); }
+        public CallEnder VerboseCall([CallerMemberName] string method = "") { return Call(TraceLevel.Verbose, method); }
 
         private CallEnder Call(TraceLevel level, string method)
         {

@@ -7,8 +7,8 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Xml.Linq;
 using Melretro.CoreServices.Common.Core;
-using Melretro.CoreServices.Common.Extensions;
-using Melretro.CoreServices.Common.Rest;
+using Melretro.SQLelements.Common.Extensions;
+using Melretro.SQLelements.Common.Rest;
 using Xunit;
 
 namespace Melretro.Tests.Infrastructure

@@ -7,6 +7,28 @@ using System.Reflection;
 
 namespace Melretro.SQLelements.Common.Helpers
 {
+    public static class ExceptionHelper
+    {
+        /// <summary>
+        /// The exception's type and message followed by those of each inner exception, then the
+        /// outer stack, for logs that must say what failed underneath.
+        /// </summary>
+        public static string GetFullException(Exception exception)
+        {
+            if (exception == null)
+            {
+                return String.Empty;
+            }
+
+            var text = new System.Text.StringBuilder();
+            for (Exception e = exception; e != null; e = e.InnerException)
+            {
+                text.AppendFormat("{0}: {1}", e.GetType().FullName, e.Message).AppendLine();
+            }
+            return text.Append(exception.StackTrace).ToString();
+        }
+    }
+
     internal static class MathHelper
     {
         public static double PageCountToMB(long count)

@@ -95,6 +95,52 @@ namespace Melretro.SQLelements.Common.SqlServer
         }
 
         /// <summary>
+        /// Names a version number given as text, e.g. "13.0.5026.0"; text that is not a version
+        /// number gives Unknown.
+        /// </summary>
+        public static SqlServerVersion FromVersion(string version)
+        {
+            Version parsed;
+            return Version.TryParse(version, out parsed) ? FromVersion(parsed) : Unknown;
+        }
+
+        /// <summary>
+        /// The version text as users see it, e.g. "SQL Server 2016 (13.0.5026.0)"; empty for none.
+        /// </summary>
+        public static string ToDisplayVersion(string version)
+        {
+            if (String.IsNullOrEmpty(version))
+            {
+                return String.Empty;
+            }
+
+            SqlServerVersion known = FromVersion(version);
+            return known == Unknown ? version : String.Format("{0} ({1})", known.Name, version);
+        }
+
+        /// <summary>
+        /// Reads the version of the named instance over a new connection with integrated security;
+        /// false when it cannot be reached or read.
+        /// </summary>
+        public static bool TryRead(string instanceName, out SqlServerVersion version)
+        {
+            version = Unknown;
+            try
+            {
+                var info = new Melretro.CoreServices.Repository.SqlServer.SqlServerConnectionInfo(instanceName, "master", SqlServerSecurityModel.Integrated, String.Empty, String.Empty);
+                using (SqlConnection connection = Melretro.CoreServices.Repository.Helpers.SqlServerHelper.OpenConnection(info))
+                {
+                    return TryRead(connection, out version);
+                }
+            }
+            catch (Exception e)
+            {
+                ExceptionLogger.Log("SqlServerVersion.TryRead(" + instanceName + ") failed.", e);
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Reads the version of the instance the connection is open on; false when it cannot be read.
         /// </summary>
         public static bool TryRead(SqlConnection connection, out SqlServerVersion version)

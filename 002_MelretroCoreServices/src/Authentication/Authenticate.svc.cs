@@ -81,7 +81,7 @@ namespace Melretro.CoreServices.Authentication
 
             activeUserApplication.ApplicationClaims.Add(appl);
 
-            string tokeSigningKey = Helpers.EncryptionHelper.QuickDecrypt(Properties.Settings.Default.TokenSigningKey);
+            string tokeSigningKey = EncryptionHelper.QuickDecrypt(Properties.Settings.Default.TokenSigningKey);
             activeUserApplication.HeaderSignature = activeUserApplication.GetSerializedClaimsSignature(Encoding.ASCII.GetBytes(tokeSigningKey));
             if (includeHeader)
             {

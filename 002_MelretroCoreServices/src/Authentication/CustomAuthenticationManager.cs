@@ -149,7 +149,7 @@ namespace Melretro.CoreServices.Authentication
 
 
 				activeUserApplication.ApplicationClaims.Add(appl);
-				string tokeSigningKey = Helpers.EncryptionHelper.QuickDecrypt(Properties.Settings.Default.TokenSigningKey);
+				string tokeSigningKey = EncryptionHelper.QuickDecrypt(Properties.Settings.Default.TokenSigningKey);
 				activeUserApplication.HeaderSignature = activeUserApplication.GetSerializedClaimsSignature(Encoding.ASCII.GetBytes(tokeSigningKey));
 
                 string cachedUserName = null;
@@ -247,7 +247,7 @@ namespace Melretro.CoreServices.Authentication
 			if (authorizationTokenValues.Length != 2) { throw new SecurityTokenValidationException("User id or password not valid for basic authentication"); }
 
 			AuthenticatedUser user = new AuthenticatedUser(AuthenticatedUser.GetDeserializedClaims(authorizationTokenValues[0]), authorizationTokenValues[1]);
-            string tokeSigningKey = Helpers.EncryptionHelper.QuickDecrypt(Properties.Settings.Default.TokenSigningKey);
+            string tokeSigningKey = EncryptionHelper.QuickDecrypt(Properties.Settings.Default.TokenSigningKey);
             if (user.IsSignatureValid(Encoding.ASCII.GetBytes(tokeSigningKey)) == false)
 			{
 				throw new SecurityTokenValidationException("Authentication token is invalid");

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Melretro.CoreServices.Common;
-using Melretro.CoreServices.Common.Rest;
+using Melretro.SQLelements.Common.Rest;
 using Melretro.CoreServices.Repository;
 using System.Collections.Generic;
 using Melretro.CoreServices.Common.Extensions;

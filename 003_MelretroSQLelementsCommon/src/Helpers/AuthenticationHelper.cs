@@ -22,6 +22,14 @@ namespace Melretro.SQLelements.Common.Helpers
         private static extern bool CloseHandle(IntPtr handle);
 
         /// <summary>
+        /// Impersonates the account for connections to other hosts.
+        /// </summary>
+        public static WindowsImpersonationContext ImpersonateRemoteUser(string username, string password)
+        {
+            return ImpersonateRemoteUser(username, password, true);
+        }
+
+        /// <summary>
         /// Logs on username ("DOMAIN\user" or "user@domain") and impersonates it. A remote logon
         /// keeps this process's identity locally and presents the credentials only to other hosts.
         /// </summary>

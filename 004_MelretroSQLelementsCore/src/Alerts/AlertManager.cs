@@ -56,7 +56,7 @@ namespace Melretro.SQLelements.Core.Alerts
         private Dictionary<AlertMetrics, AlertDefinition> _definitions;
         private Dictionary<AlertKey, List<Alert>> _alerts;
         private Dictionary<int, UserSettings> _userSettings;
-        private Dictionary<int, UserAlertSubscription> _subscriptions;
+        private UserAlertSubscriptionCollection _subscriptions;
 
         private WorkQueue _notifications;
 
@@ -69,7 +69,7 @@ namespace Melretro.SQLelements.Core.Alerts
             _definitions = new Dictionary<AlertMetrics, AlertDefinition>();
             _alerts = new Dictionary<AlertKey, List<Alert>>();
             _userSettings = new Dictionary<int, UserSettings>();
-            _subscriptions = new Dictionary<int, UserAlertSubscription>();
+            _subscriptions = new UserAlertSubscriptionCollection();
 
             // A limit of one means notification work items run one at a time, in the order they
             // were queued.
@@ -119,7 +119,7 @@ namespace Melretro.SQLelements.Core.Alerts
             get { return _userSettings; }
         }
 
-        internal Dictionary<int, UserAlertSubscription> Subscriptions
+        internal UserAlertSubscriptionCollection Subscriptions
         {
             get { return _subscriptions; }
         }

@@ -38,7 +38,7 @@ namespace Melretro.SQLelements.Core.Alerts
         /// Every argument is ignored. The default is returned for any instance, database or
         /// resource, and the thresholds from Add are not consulted.
         /// </summary>
-        internal AlertThreshold GetThreshold(int? instanceId, int? databaseId, int? resourceId, string resourceType)
+        internal AlertThreshold GetThreshold(int? instanceId, int? databaseId = null, int? resourceId = null, string resourceType = null)
         {
             // Return the default threshold:
             return _defaultThreshold;

@@ -27,7 +27,7 @@ namespace Melretro.SQLelements.Core.Alerts
         /// <param name = "instance">instance definition</param>
         /// <param name = "availability">instance availability status</param>
         /// <param name="errorCode">error code</param>
-        internal void Process([NotNull] Instance instance, InstanceAvailability availability, int errorCode)
+        internal void Process([NotNull] Instance instance, InstanceAvailability availability, int errorCode = 0)
         {
             try
             {

@@ -27,7 +27,7 @@ namespace Melretro.SQLelements.Core.Alerts
         /// </summary>
         /// <param name="instanceId">Instance Id (from Instances table)</param>
         /// <returns>The user's default opt-in setting</returns>
-        public bool GetOptIn(int? instanceId)
+        public bool GetOptIn(int? instanceId = null)
         {
             // Both branches return the default opt-in, so neither the instance id nor
             // InstanceOptIns affects the result.

@@ -89,5 +89,26 @@ namespace Melretro.SQLelements.Core.Enums
         PercentIdleTime,
 
         #endregion Processor
+
+        #region Group bounds
+
+        // RawPerformanceCounter groups the disk, network and instance metrics between these
+        // bounds; no collector reads them.
+        [Description("CurrentDiskQueueLength")]
+        DiskReadCurrentQueueLength,
+
+        [Description("CurrentDiskQueueLength")]
+        DiskIoCurrentDiskQueueLength,
+
+        [Description("BytesSentPerSec")]
+        NetworkBytesSentPerSec,
+
+        [Description("OutputQueueLength")]
+        NetworkOutputQueueLength,
+
+        [Description("PageFaultsPerSec")]
+        InstancePageFaultsPerSec,
+
+        #endregion Group bounds
     }
 }

@@ -11,6 +11,7 @@ using Melretro.SQLelements.Core.Repository;
 using TracerX;
 using Melretro.SQLelements.Core.Repository.Data;
 using Melretro.SQLelements.Core.Licensing;
+using LicenseManager = Melretro.SQLelements.Core.Licensing.LicenseManager;
 using Melretro.SQLelements.Common;
 using Melretro.SQLelements.Common.SqlServer;
 using Melretro.SQLelements.Common.Extensions;

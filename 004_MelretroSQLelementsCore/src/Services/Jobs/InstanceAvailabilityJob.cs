@@ -132,7 +132,7 @@ namespace Melretro.SQLelements.Core.Services.Jobs
                         // alerts.
                         if (!IsSupportedVersion(await, out var versionInfo))
                         {
-                            RepositoryManager.p_UpdateInstanceAvailability(SQLInstanceID, (int)InstanceAvailability.UnsupportedVersion);
+                            RepositoryManager.p_UpdateInstanceAvailability(SQLInstanceID, (int)InstanceAvailability.Unsupported);
                             return;
                         }
                         // Takes fresh connection info rather than _connectionInfo, so the

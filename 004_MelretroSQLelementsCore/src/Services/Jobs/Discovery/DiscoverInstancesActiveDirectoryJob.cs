@@ -47,7 +47,7 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery {
         /// </summary>
         /// <param name="scheduler">The scheduler.</param>
         public DiscoverInstancesActiveDirectoryJob(Scheduler scheduler) :
-            base(scheduler, Jobs.JobType.DiscoverInstancesActiveDirectory) {
+            base(scheduler, Jobs.JobType.DiscoverInstancesActiveDirectory, null) {
         }
 
         /// <summary>
@@ -62,7 +62,7 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery {
         /// <param name="scheduler">The scheduler.</param>
         /// <param name="domainIds">The domain ids.</param>
         public DiscoverInstancesActiveDirectoryJob(Scheduler scheduler, int[] domainIds) :
-            base(scheduler, Jobs.JobType.DiscoverInstancesActiveDirectory) {
+            base(scheduler, Jobs.JobType.DiscoverInstancesActiveDirectory, null) {
             this.domainIds = domainIds;
         }
 

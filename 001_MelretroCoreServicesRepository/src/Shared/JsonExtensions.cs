@@ -2,7 +2,7 @@ using System.IO;
 using System.Runtime.Serialization.Json;
 using System.Text;
 
-namespace Melretro.CoreServices.Common.Extensions
+namespace Melretro.SQLelements.Common.Extensions
 {
     public static class JsonExtensions
     {

@@ -3,7 +3,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 
-namespace Melretro.CoreServices.Common.Rest
+namespace Melretro.SQLelements.Common.Rest
 {
     public enum HttpVerb
     {

@@ -3,14 +3,14 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace Melretro.CoreServices.Helpers
+namespace Melretro.SQLelements.Common.Helpers
 {
     /// <summary>
     /// Encrypts short secrets for storage (the service user's password, the token signing key in
     /// the settings) with AES-256 under the service's built-in key. The result is base64 of a
     /// random IV followed by the ciphertext, so the same text encrypts differently each time.
     /// </summary>
-    internal static class EncryptionHelper
+    public static class EncryptionHelper
     {
         private const string Passphrase = "Melretro.CoreServices.EvbeRen";
         private static readonly byte[] Salt = Encoding.ASCII.GetBytes("EvbeRen.QuickEncrypt");
