@@ -1,0 +1,1 @@
+-- Runs after every table, view and procedure exists; the tables declare their own keys.

@@ -1,0 +1,2 @@
+-- Data updates that must follow the schema of this version. Runs after the foreign keys on
+-- every create and upgrade; version 1.1.0 needs none.
