@@ -176,4 +176,7 @@ namespace SqlServerStandIn
     sealed class AlterDatabaseStmt : Stmt { public string Name; public List<string> Words = new List<string>(); }
     sealed class LoginStmt : Stmt { public string Action; public string Name; public string Password; public bool Disable, Enable; public string DefaultDatabase; public List<string> Words = new List<string>(); }
     sealed class ServerRoleStmt : Stmt { public string Role; public string Member; public bool Add; }
+    sealed class DbccStmt : Stmt { public string Command; public List<Expr> Args = new List<Expr>(); public List<string> Options = new List<string>(); }
+    sealed class ReconfigureStmt : Stmt { }
+    sealed class BackupStmt : Stmt { public bool Log; public Expr Database, Disk; public List<string> Options = new List<string>(); }
 }

@@ -46,12 +46,12 @@ namespace SqlServerStandIn
             {
                 case "OBJECT_ID": case "SCHEMA_ID": case "USER_ID": case "DB_ID": case "TYPE_ID": case "DATABASEPROPERTY": case "HAS_DBACCESS":
                 case "IS_SRVROLEMEMBER": case "IS_MEMBER": case "OBJECTPROPERTY": case "COLUMNPROPERTY": case "HAS_PERMS_BY_NAME": case "FILEPAGES":
-                case "INDEXPROPERTY":
+                case "INDEXPROPERTY": case "FILEPROPERTY":
                     return SqlType.Int;
                 case "OBJECT_NAME": case "OBJECT_SCHEMA_NAME": case "SCHEMA_NAME": case "DB_NAME": case "SUSER_SNAME": case "SUSER_NAME":
                 case "USER_NAME": case "HOST_NAME": case "APP_NAME": case "ORIGINAL_LOGIN": case "TYPE_NAME": case "HOST_ID":
                     return SqlType.SysName;
-                case "SERVERPROPERTY": case "DATABASEPROPERTYEX": case "OBJECTPROPERTYEX": case "SESSION_CONTEXT": case "SQL_VARIANT_PROPERTY":
+                case "SERVERPROPERTY": case "DATABASEPROPERTYEX": case "OBJECTPROPERTYEX": case "SESSION_CONTEXT": case "SQL_VARIANT_PROPERTY": case "CONNECTIONPROPERTY":
                     return SqlType.Variant;
                 case "COL_LENGTH": return SqlType.SmallInt;
                 case "SUSER_SID": return new SqlType(TypeKind.VarBinary, 85);
@@ -437,6 +437,7 @@ namespace SqlServerStandIn
                 else
                 {
                     long n = L(v);
+                    if (conv != 'd' && conv != 'i' && !m.Groups[4].Value.StartsWith("I64")) n = (uint)n;   // %x, %o and %u of an int are 32-bit
                     text = conv == 'x' ? n.ToString("x") : conv == 'X' ? n.ToString("X") : conv == 'o' ? Convert.ToString(n, 8) :
                         conv == 'u' ? ((ulong)n).ToString() : n.ToString(Inv);
                     if (flags.Contains("+") && n >= 0 && conv != 'x' && conv != 'X') text = "+" + text;

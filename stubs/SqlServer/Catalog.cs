@@ -109,6 +109,7 @@ namespace SqlServerStandIn
         public Dictionary<string, int> Schemas = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         public List<DbObject> Objects = new List<DbObject>();
         public int Generation;   // bumped on every catalog change
+        public long Transactions;   // transactions started in it, for its Transactions/sec counter
 
         public Database(string name, int id, string file) { Name = name; Id = id; File = file; }
 

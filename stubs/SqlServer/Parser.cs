@@ -20,14 +20,16 @@ namespace SqlServerStandIn
             "INSERT","UPDATE","DELETE","SET","DECLARE","IF","WHILE","BEGIN","RETURN","EXEC","EXECUTE","INTO","VALUES","WITH",
             "OPTION","FOR","BREAK","CONTINUE","COMMIT","ROLLBACK","SAVE","PRINT","RAISERROR","THROW","USE","CREATE","ALTER","DROP",
             "TRUNCATE","MERGE","OUTPUT","GOTO","WAITFOR","DEALLOCATE","OPEN","CLOSE","FETCH","TOP","DISTINCT","ALL","APPLY","PIVOT",
-            "UNPIVOT","COLLATE","ESCAPE","KILL","GRANT","DENY","REVOKE","DBCC","BACKUP","RESTORE","CHECKPOINT","USING","OFFSET","BY","ORDER"
+            "UNPIVOT","COLLATE","ESCAPE","KILL","GRANT","DENY","REVOKE","DBCC","BACKUP","RESTORE","CHECKPOINT","USING","OFFSET","BY","ORDER",
+            "RECONFIGURE"
         };
 
         static readonly HashSet<string> StatementStart = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "SELECT","INSERT","UPDATE","DELETE","DECLARE","SET","IF","WHILE","BEGIN","END","RETURN","EXEC","EXECUTE","COMMIT",
             "ROLLBACK","SAVE","PRINT","RAISERROR","THROW","USE","CREATE","ALTER","DROP","TRUNCATE","MERGE","WITH","BREAK",
-            "CONTINUE","ELSE","WAITFOR","KILL","GRANT","DENY","REVOKE","GOTO","OPEN","CLOSE","FETCH","DEALLOCATE","DBCC"
+            "CONTINUE","ELSE","WAITFOR","KILL","GRANT","DENY","REVOKE","GOTO","OPEN","CLOSE","FETCH","DEALLOCATE","DBCC",
+            "RECONFIGURE","BACKUP"
         };
 
         public Parser(string sql)
@@ -184,6 +186,32 @@ namespace SqlServerStandIn
                     return new WaitforStmt { Delay = delay, Time = ParseExpr() };
                 }
                 case "KILL": Next(); return new KillStmt { Spid = ParseExpr() };
+                case "DBCC":
+                {
+                    Next();
+                    var s = new DbccStmt { Command = Next().Text.ToUpperInvariant() };
+                    if (Accept("("))
+                    {
+                        if (!At(")"))
+                            do s.Args.Add(AtAnyIdent && (PeekTok().Is(",") || PeekTok().Is(")")) ? new Literal { Value = Next().Text, Type = SqlType.NVarChar(128) } : ParseExpr());
+                            while (Accept(","));
+                        Expect(")");
+                    }
+                    if (Accept("WITH")) do s.Options.Add(Next().Text.ToUpperInvariant()); while (Accept(","));
+                    return s;
+                }
+                case "RECONFIGURE": Next(); if (Accept("WITH")) Expect("OVERRIDE"); return new ReconfigureStmt();
+                case "BACKUP":
+                {
+                    Next();
+                    var s = new BackupStmt { Log = Accept("LOG") };
+                    if (!s.Log) Expect("DATABASE");
+                    s.Database = Cur.Kind == Tok.Variable ? ParseExpr() : new Literal { Value = Ident(), Type = SqlType.NVarChar(128) };
+                    Expect("TO"); Expect("DISK"); Expect("=");
+                    s.Disk = ParseExpr();
+                    if (Accept("WITH")) do { s.Options.Add(Next().Text.ToUpperInvariant()); if (Accept("=")) ParseExpr(); } while (Accept(","));
+                    return s;
+                }
                 case "GRANT": case "DENY": case "REVOKE": return ParseGrant();
                 default:
                     throw Error();

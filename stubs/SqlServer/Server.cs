@@ -35,7 +35,7 @@ namespace SqlServerStandIn
         public int Id; public string Name; public string PasswordHash; public bool Disabled, Sysadmin; public string DefaultDatabase; public DateTime Created;
     }
 
-    sealed class Server
+    sealed partial class Server
     {
         public const string ProductVersion = "13.0.6300.2";
         public const string ProductLevel = "SP2";
@@ -113,6 +113,7 @@ namespace SqlServerStandIn
                     foreach (var cfg in Configurations)
                         CatalogWriter.Exec(c, "INSERT INTO __configurations VALUES (@a0,@a1,@a2,@a3,@a4,@a2,@a5,@a6,@a7)", cfg.Item1, cfg.Item2, cfg.Item3, cfg.Item4, cfg.Item5, cfg.Item6, cfg.Item7 ? 1 : 0, cfg.Item8 ? 1 : 0);
                 }
+                CatalogWriter.Exec(c, "UPDATE __configurations SET value_in_use = value");   // a start installs every option's configured value
                 var list = new List<(int, string)>();
                 using (var cmd = new SqliteCommand("SELECT database_id, name FROM __databases", c))
                 using (var r = cmd.ExecuteReader())
@@ -126,6 +127,7 @@ namespace SqlServerStandIn
                     databases[name] = db;
                 }
             }
+            if (fresh) RunSystemBatch("msdb", MsdbTables);
         }
 
         /// <summary>Creates the meta tables of a database file if needed and loads its catalog.</summary>
@@ -240,16 +242,17 @@ namespace SqlServerStandIn
             (1539, "max degree of parallelism", 0, 0, 32767, "maximum degree of parallelism", true, true),
             (1543, "min server memory (MB)", 0, 0, 2147483647, "Minimum size of server memory (MB)", true, true),
             (1544, "max server memory (MB)", 2147483647, 128, 2147483647, "Maximum size of server memory (MB)", true, true),
-            (1545, "query wait (s)", -1, -1, 2147483647, "maximum time to wait for query memory (s)", true, true),
-            (1546, "Database Mail XPs", 0, 0, 1, "Enable or disable Database Mail XPs", true, true),
-            (1548, "Ole Automation Procedures", 0, 0, 1, "Enable or disable Ole Automation Procedures", true, true),
-            (1555, "xp_cmdshell", 0, 0, 1, "Enable or disable command shell", true, true),
+            (1541, "query wait (s)", -1, -1, 2147483647, "maximum time to wait for query memory (s)", true, true),
             (1562, "clr enabled", 0, 0, 1, "CLR user code execution enabled in the server", true, false),
             (1576, "remote admin connections", 0, 0, 1, "Dedicated Admin Connections are allowed from remote clients", true, false),
             (1579, "backup compression default", 0, 0, 1, "Enable compression of backups by default", true, false),
+            (1581, "optimize for ad hoc workloads", 0, 0, 1, "When this option is set, plan cache size is further reduced for single-use adhoc OLTP workload.", true, true),
+            (16384, "Agent XPs", 0, 0, 1, "Enable or disable Agent XPs", true, true),
+            (16386, "Database Mail XPs", 0, 0, 1, "Enable or disable Database Mail XPs", true, true),
             (16387, "SMO and DMO XPs", 1, 0, 1, "Enable or disable SMO and DMO XPs", true, true),
-            (16388, "Ad Hoc Distributed Queries", 0, 0, 1, "Enable or disable Ad Hoc Distributed Queries", true, true),
-            (16390, "Agent XPs", 0, 0, 1, "Enable or disable Agent XPs", true, true),
+            (16388, "Ole Automation Procedures", 0, 0, 1, "Enable or disable Ole Automation Procedures", true, true),
+            (16390, "xp_cmdshell", 0, 0, 1, "Enable or disable command shell", true, true),
+            (16391, "Ad Hoc Distributed Queries", 0, 0, 1, "Enable or disable Ad Hoc Distributed Queries", true, true),
         };
 
         // ---------------- sessions ----------------
@@ -308,6 +311,7 @@ namespace SqlServerStandIn
                 session.Open(db);
                 session.LoginDatabase = db;
                 lock (Sessions) Sessions.Add(session);
+                Interlocked.Increment(ref Logins);
                 int packetSize = login7.PacketSize >= 512 && login7.PacketSize <= 32767 ? login7.PacketSize : 4096;
                 reply.EnvChange(1, db.Name, "master");
                 reply.Message(0xAB, 5701, 2, 0, $"Changed database context to '{db.Name}'.", ServerName, "", 1);
@@ -359,7 +363,7 @@ namespace SqlServerStandIn
             {
                 if (session != null)
                 {
-                    lock (Sessions) Sessions.Remove(session);
+                    lock (Sessions) if (Sessions.Remove(session)) Interlocked.Increment(ref Logouts);
                     session.Close();
                 }
                 try { client.Close(); } catch { }

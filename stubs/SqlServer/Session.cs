@@ -370,6 +370,7 @@ namespace SqlServerStandIn
             }
             var frame = new Frame { Db = Db };
             RunFrame(frame, () => ExecBlock(stmts));
+            oleObjects.Clear();   // OLE Automation objects live until the end of the batch
         }
 
         /// <summary>Runs a batch or procedure body in a frame; a batch-aborting error ends it.</summary>
@@ -455,6 +456,8 @@ namespace SqlServerStandIn
 
         Flow Dispatch(Stmt s)
         {
+            var target = (s as InsertStmt)?.Target ?? (s as UpdateStmt)?.Target ?? (s as DeleteStmt)?.Target ?? (s as MergeStmt)?.Target;
+            if (TranCount == 0 && target != null) CountTransaction(target);
             switch (s)
             {
                 case BlockStmt b: return ExecBlock(b.Body);
@@ -635,6 +638,7 @@ namespace SqlServerStandIn
         {
             if (TranCount == 0)
             {
+                System.Threading.Interlocked.Increment(ref Db.Transactions);
                 RunSql("BEGIN IMMEDIATE");
                 transactionId = ((long)Spid << 32) | (uint)Environment.TickCount;
                 Out.EnvChangeBytes(8, TransactionDescriptor(), new byte[0]);

@@ -26,6 +26,9 @@ namespace SqlServerStandIn
                 case AlterDatabaseStmt ad: AlterDatabase(ad); break;
                 case LoginStmt l: Logins(l); break;
                 case ServerRoleStmt r: ServerRole(r.Member, r.Role, r.Add); break;
+                case DbccStmt d: Dbcc(d); break;
+                case ReconfigureStmt _: Reconfigure(); break;
+                case BackupStmt b: Backup(b); break;
                 default: throw new TsqlException(8624, 16, 1, $"The stand-in does not run {s.GetType().Name} statements.");
             }
         }

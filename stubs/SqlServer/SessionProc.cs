@@ -56,6 +56,7 @@ namespace SqlServerStandIn
                     if (req.Params[i].Output) Out.ReturnValue(i, req.Params[i], args[i].HasResult ? args[i].Result : args[i].Value);
                 Out.Done(false, 0, null, failed, proc: true);
             }
+            oleObjects.Clear();
         }
 
         static ObjectName ParseName(string s)
@@ -130,6 +131,9 @@ namespace SqlServerStandIn
                     case "sp_dropsrvrolemember": ServerRole(Text(args, 0), Text(args, 1), false); return 0;
                     case "sp_rename": Rename(Text(args, 0), Text(args, 1), args.Count > 2 ? Text(args, 2) : null); return 0;
                     case "xp_servicecontrol": return ServiceControl(Text(args, 0), Text(args, 1));
+                    case "sp_configure": return Configure(Text(args, 0), args.Count > 1 ? args[1].Value : null);
+                    case "sp_oacreate": case "sp_oamethod": case "sp_oagetproperty": case "sp_oadestroy": case "sp_oageterrorinfo":
+                        return OleAutomation(n, args);
                 }
             }
             var db = name.Database != null ? Server.GetDatabase(name.Database) : Db;

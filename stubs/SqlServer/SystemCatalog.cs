@@ -87,13 +87,15 @@ namespace SqlServerStandIn
                 "SELECT f.file_id, NULL, f.type, CASE f.type WHEN 0 THEN 'ROWS' ELSE 'LOG' END, CASE f.type WHEN 0 THEN 1 ELSE 0 END, CASE f.type WHEN 0 THEN {db} ELSE {db} || '_log' END, t('dbfile', {dbid}, f.type), 0, 'ONLINE', t('filepages', {dbid}, f.type), -1, 8192, 0, 0, 0, 0, 0 FROM (SELECT 1 AS file_id, 0 AS type UNION ALL SELECT 2, 1) f");
 
             // server-wide views, answered from master whatever the current database
-            const string dbCols = "name sysname, database_id int, source_database_id int, owner_sid varbinary(85), create_date datetime, compatibility_level tinyint, collation_name sysname, user_access tinyint, user_access_desc nvarchar(60), is_read_only bit, is_auto_close_on bit, is_auto_shrink_on bit, state tinyint, state_desc nvarchar(60), is_in_standby bit, is_cleanly_shutdown bit, is_supplemental_logging_enabled bit, snapshot_isolation_state tinyint, snapshot_isolation_state_desc nvarchar(60), is_read_committed_snapshot_on bit, recovery_model tinyint, recovery_model_desc nvarchar(60), page_verify_option tinyint, page_verify_option_desc nvarchar(60), is_auto_create_stats_on bit, is_auto_update_stats_on bit, is_fulltext_enabled bit, is_trustworthy_on bit, is_db_chaining_on bit, is_parameterization_forced bit, is_published bit, is_subscribed bit, is_merge_published bit, is_distributor bit, is_encrypted bit, log_reuse_wait tinyint, log_reuse_wait_desc nvarchar(60), containment tinyint, containment_desc nvarchar(60), is_broker_enabled bit";
+            const string dbCols = "name sysname, database_id int, source_database_id int, owner_sid varbinary(85), create_date datetime, compatibility_level tinyint, collation_name sysname, user_access tinyint, user_access_desc nvarchar(60), is_read_only bit, is_auto_close_on bit, is_auto_shrink_on bit, state tinyint, state_desc nvarchar(60), is_in_standby bit, is_cleanly_shutdown bit, is_supplemental_logging_enabled bit, snapshot_isolation_state tinyint, snapshot_isolation_state_desc nvarchar(60), is_read_committed_snapshot_on bit, recovery_model tinyint, recovery_model_desc nvarchar(60), page_verify_option tinyint, page_verify_option_desc nvarchar(60), is_auto_create_stats_on bit, is_auto_update_stats_on bit, is_fulltext_enabled bit, is_trustworthy_on bit, is_db_chaining_on bit, is_parameterization_forced bit, is_published bit, is_subscribed bit, is_merge_published bit, is_distributor bit, is_encrypted bit, log_reuse_wait tinyint, log_reuse_wait_desc nvarchar(60), containment tinyint, containment_desc nvarchar(60), is_broker_enabled bit, is_auto_update_stats_async_on bit, replica_id uniqueidentifier";
             Add("sys.databases", dbCols,
                 "SELECT d.name, d.database_id, NULL, X'01', d.create_date, d.compatibility_level, '" + Collation.Name + "', " +
-                "CASE d.user_access WHEN 'SINGLE_USER' THEN 1 WHEN 'RESTRICTED_USER' THEN 2 ELSE 0 END, d.user_access, d.is_read_only, 0, 0, d.state, " +
+                "CASE d.user_access WHEN 'SINGLE_USER' THEN 1 WHEN 'RESTRICTED_USER' THEN 2 ELSE 0 END, d.user_access, d.is_read_only, " + Option("AUTO_CLOSE", 0) + ", " + Option("AUTO_SHRINK", 0) + ", d.state, " +
                 "CASE d.state WHEN 0 THEN 'ONLINE' WHEN 1 THEN 'RESTORING' WHEN 2 THEN 'RECOVERING' WHEN 3 THEN 'RECOVERY_PENDING' WHEN 4 THEN 'SUSPECT' WHEN 5 THEN 'EMERGENCY' WHEN 6 THEN 'OFFLINE' END, " +
-                "0, 0, 0, 0, 'OFF', 0, CASE d.recovery_model WHEN 'FULL' THEN 1 WHEN 'BULK_LOGGED' THEN 2 ELSE 3 END, d.recovery_model, 2, 'CHECKSUM', 1, 1, 0, " +
-                "CASE WHEN d.database_id = 4 THEN 1 ELSE 0 END, 0, 0, 0, 0, 0, 0, 0, 0, 'NOTHING', 0, 'NONE', CASE WHEN d.database_id = 4 THEN 1 ELSE 0 END FROM {m}.__databases d");
+                "0, CASE d.state WHEN 6 THEN 1 ELSE 0 END, 0, 0, 'OFF', 0, CASE d.recovery_model WHEN 'FULL' THEN 1 WHEN 'BULK_LOGGED' THEN 2 ELSE 3 END, d.recovery_model, 2, 'CHECKSUM', " +
+                Option("AUTO_CREATE_STATISTICS", 1) + ", " + Option("AUTO_UPDATE_STATISTICS", 1) + ", 0, " +
+                "CASE WHEN d.database_id = 4 THEN 1 ELSE 0 END, 0, 0, 0, 0, 0, 0, 0, 0, 'NOTHING', 0, 'NONE', CASE WHEN d.database_id = 4 THEN 1 ELSE 0 END, " +
+                Option("AUTO_UPDATE_STATISTICS_ASYNC", 0) + ", NULL FROM {m}.__databases d");
             Add("sys.sysdatabases", "name sysname, dbid smallint, sid varbinary(85), mode smallint, status int, status2 int, crdate datetime, reserved datetime, category int, cmptlevel tinyint, filename nvarchar(260), version smallint",
                 "SELECT d.name, d.database_id, X'01', 0, 65536 + CASE d.recovery_model WHEN 'SIMPLE' THEN 8 ELSE 0 END + CASE d.state WHEN 6 THEN 512 ELSE 0 END + " +
                 "CASE WHEN d.is_read_only = 1 THEN 1024 ELSE 0 END + CASE d.user_access WHEN 'SINGLE_USER' THEN 4096 WHEN 'RESTRICTED_USER' THEN 2048 ELSE 0 END, 0, " +
@@ -103,6 +105,9 @@ namespace SqlServerStandIn
                 "SELECT d.database_id, f.file_id, NULL, f.type, CASE f.type WHEN 0 THEN 'ROWS' ELSE 'LOG' END, CASE f.type WHEN 0 THEN 1 ELSE 0 END, CASE f.type WHEN 0 THEN d.name ELSE d.name || '_log' END, " +
                 "t('dbfile', d.database_id, f.type), d.state, CASE d.state WHEN 0 THEN 'ONLINE' ELSE 'OFFLINE' END, t('filepages', d.database_id, f.type), -1, 8192, 0, d.is_read_only, 0, 0, 0 " +
                 "FROM {m}.__databases d CROSS JOIN (SELECT 1 AS file_id, 0 AS type UNION ALL SELECT 2, 1) f");
+            Add("sys.dm_os_sys_info", "cpu_count int, hyperthread_ratio int, physical_memory_kb bigint",
+                $"SELECT {Environment.ProcessorCount}, {Math.Max(1, Environment.ProcessorCount / Wmi.Sockets)}, {Wmi.PhysicalMemory / 1024}");
+            Add("sys.dm_os_cluster_nodes", "NodeName nvarchar(256), status int, status_description nvarchar(60), is_current_owner bit", "SELECT NULL, NULL, NULL, NULL WHERE 0");
             Add("sys.configurations", "configuration_id int, name nvarchar(35), value sql_variant, minimum sql_variant, maximum sql_variant, value_in_use sql_variant, description nvarchar(255), is_dynamic bit, is_advanced bit",
                 "SELECT c.configuration_id, c.name, c.value, c.minimum, c.maximum, c.value_in_use, c.description, c.is_dynamic, c.is_advanced FROM {m}.__configurations c");
             Add("sys.server_principals", "name sysname, principal_id int, sid varbinary(85), type char(1), type_desc nvarchar(60), is_disabled int, create_date datetime, modify_date datetime, default_database_name sysname, default_language_name sysname",
@@ -133,6 +138,10 @@ namespace SqlServerStandIn
                 "SELECT {db}, s.name, o.name, {db}, s.name, p.name, CASE o.type WHEN 'PK' THEN 'PRIMARY KEY' WHEN 'UQ' THEN 'UNIQUE' WHEN 'F' THEN 'FOREIGN KEY' ELSE 'CHECK' END, 'NO', 'NO' " +
                 "FROM {a}.__objects o JOIN {a}.__objects p ON p.object_id = o.parent_object_id JOIN {a}.__schemas s ON s.schema_id = o.schema_id WHERE o.type IN ('PK','UQ','F','C')");
         }
+
+        /// <summary>A database option set by ALTER DATABASE ... SET option ON|OFF, as a bit.</summary>
+        static string Option(string name, int unset) =>
+            $"COALESCE((SELECT CASE o.value WHEN 'ON' THEN 1 ELSE 0 END FROM {{m}}.__database_options o WHERE o.database_id = d.database_id AND o.name = '{name}'), {unset})";
 
         static readonly string[] ServerViews = { "sys.databases", "sys.sysdatabases", "dbo.sysdatabases", "sys.master_files", "sys.configurations", "sys.server_principals", "sys.sql_logins", "sys.server_role_members" };
 
@@ -213,6 +222,34 @@ namespace SqlServerStandIn
                 case "host_id": return System.Diagnostics.Process.GetCurrentProcess().Id.ToString();
                 case "app_name": return s.AppName;
                 case "serverproperty": return ServerProperty(s, S(a[0]));
+                case "connectionproperty":
+                    switch (S(a[0])?.ToLowerInvariant())
+                    {
+                        case "net_transport": return "TCP";
+                        case "protocol_type": return "TSQL";
+                        case "local_net_address": return "127.0.0.1";
+                        case "local_tcp_port": return (long)server.Port;
+                        default: return null;
+                    }
+                case "fileproperty":
+                {
+                    // the data file is the database's SQLite file, the log its write-ahead log
+                    bool log = (s.Db.Name + "_log").Equals(S(a[0]), StringComparison.OrdinalIgnoreCase);
+                    if (!log && !s.Db.Name.Equals(S(a[0]), StringComparison.OrdinalIgnoreCase)) return null;
+                    switch (S(a[1])?.ToLowerInvariant())
+                    {
+                        case "islogfile": return log ? 1L : 0L;
+                        case "isprimaryfile": return log ? 0L : 1L;
+                        case "isreadonly": return 0L;
+                        case "spaceused":
+                        {
+                            if (log) return (s.Db.FileSize("-wal") + 8191) / 8192;
+                            long Pragma(string p) => (long)s.Scalar($"PRAGMA {Sql.Q(s.Db.Alias)}.{p}");
+                            return ((Pragma("page_count") - Pragma("freelist_count")) * Pragma("page_size") + 8191) / 8192;
+                        }
+                        default: return null;
+                    }
+                }
                 case "databasepropertyex": return DatabaseProperty(s, S(a[0]), S(a[1]), ex: true);
                 case "databaseproperty": return DatabaseProperty(s, S(a[0]), S(a[1]), ex: false);
                 case "has_dbaccess":
@@ -337,7 +374,8 @@ namespace SqlServerStandIn
         }
 
         public static byte[] Sid(int id) => new byte[] { 1, 5, 0, 0, 0, 0, 0, 5, (byte)(id >> 8), (byte)id };
-        static string LoginById(Server server, int id, Session s) => id == s.Login.Id ? s.Login.Name : null;
+        static string LoginById(Server server, int id, Session s) => id == s.Login.Id ? s.Login.Name
+            : (string)s.Scalar($"SELECT name FROM {Sql.Q(server.GetDatabase("master").Alias)}.__logins WHERE principal_id = @i", new Dictionary<string, object> { ["@i"] = id });
 
         static int SizeOf(SqlType t)
         {

@@ -456,6 +456,7 @@ namespace SqlServerStandIn
                 case SubqueryExpr s:
                 {
                     string sql = SubSelect(s.Query, scope, out var cols);
+                    if (s.Query.ForXml != null) return ForXmlPath(s.Query.ForXml, sql, cols);
                     return new Tx("(" + sql + ")", cols.Count > 0 ? cols[0].Type : SqlType.Null);
                 }
                 case CaseExpr c: return CaseSql(c, scope);
@@ -470,6 +471,22 @@ namespace SqlServerStandIn
                 case Star _: throw new TsqlException(102, 15, 1, "Incorrect syntax near '*'.");
             }
             throw new TsqlException(102, 15, 1, "Unsupported expression.");
+        }
+
+        /// <summary>A FOR XML PATH subquery as one value: each row's columns as elements (unnamed ones as text), rows concatenated.</summary>
+        static Tx ForXmlPath(ForXml x, string sql, List<ResultColumn> cols)
+        {
+            if (x.Mode != "PATH") throw new TsqlException(8624, 16, 1, "The stand-in runs FOR XML in a subquery only in PATH mode.");
+            var parts = cols.Select((c, i) =>
+            {
+                string v = $"replace(replace(replace(CAST({Sql.Q(c.Name == "" ? "__c" + i : c.Name)} AS TEXT), '&', '&amp;'), '<', '&lt;'), '>', '&gt;')";
+                return "COALESCE(" + (c.Name == "" ? v : $"'<{c.Name}>' || {v} || '</{c.Name}>'") + ", '')";
+            });
+            string row = string.Join(" || ", parts), element = x.ElementName ?? "row";
+            if (element != "") row = $"'<{element}>' || {row} || '</{element}>'";
+            string all = $"group_concat({row}, '')";
+            if (x.Root != null) all = $"'<{x.Root}>' || {all} || '</{x.Root}>'";
+            return new Tx($"(SELECT {all} FROM ({sql}))", x.Type ? SqlType.Xml : SqlType.NVarCharMax);
         }
 
         string SubSelect(SelectStmt s, Scope scope, out List<ResultColumn> cols)

@@ -49,6 +49,13 @@ namespace SqlServerStandIn
             p = p.Trim();
             if (p.StartsWith("data(") && p.EndsWith(")")) p = p.Substring(5, p.Length - 6);
             if (p.StartsWith("string(") && p.EndsWith(")")) p = p.Substring(7, p.Length - 8);
+            // sql:variable("@v") is the variable's value: a number, or a string literal
+            p = System.Text.RegularExpressions.Regex.Replace(p, @"sql:variable\(\s*[""']([@\w]+)[""']\s*\)", m =>
+            {
+                var v = Session.Current.GetVar(m.Groups[1].Value).Value;
+                string text = Values.ToText(v ?? "", 0);
+                return v is string || v == null ? (text.Contains("'") ? "\"" + text + "\"" : "'" + text + "'") : text;
+            });
             // XQuery's namespace wildcard *:name is written with local-name() in XPath 1.0
             return System.Text.RegularExpressions.Regex.Replace(p, @"\*:([A-Za-z_][\w.\-]*)", "*[local-name()='$1']");
         }
