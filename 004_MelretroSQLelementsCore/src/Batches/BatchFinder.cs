@@ -48,16 +48,17 @@ namespace Melretro.SQLelements.Core.Batches
         /// </summary>
         public static string GetEnumWMI(SqlServerVersion ver, string wmiNamespace, string wmiClassName, string[] props)
         {
-            return GetBatch("EnumWMI", WmiReplacements(wmiNamespace, wmiClassName, props, false), ver);
+            return GetBatch("EnumWMI", WmiReplacements(wmiNamespace, wmiClassName, props, false, false), ver);
         }
 
         /// <summary>
-        /// The batch that reads the named properties of a WMI class in root\cimv2, optionally only
-        /// of the object named after the instance's computer.
+        /// The batch that reads the named properties of a WMI class in root\cimv2 as Name/Value
+        /// rows, optionally only of the object named after the instance's computer: the same walk
+        /// as <see cref="GetEnumWMI"/>, returning its rows as pairs.
         /// </summary>
         public static string GetWMIObjProps(SqlServerVersion ver, string className, string[] props, bool appendMachineName)
         {
-            return GetBatch("WMIObjProps", WmiReplacements(WmiHelper.WMI_Namespace_CIMV2, className, props, appendMachineName), ver);
+            return GetBatch("EnumWMI", WmiReplacements(WmiHelper.WMI_Namespace_CIMV2, className, props, appendMachineName, true), ver);
         }
 
         public static string GetWMIObjProps(SqlServerVersion ver, string className, WmiObjectNameType[] props, bool appendMachineName)
@@ -65,7 +66,7 @@ namespace Melretro.SQLelements.Core.Batches
             return GetWMIObjProps(ver, className, props.Select(p => p.Name).ToArray(), appendMachineName);
         }
 
-        private static ReplaceNameValue[] WmiReplacements(string wmiNamespace, string wmiClassName, string[] props, bool appendMachineName)
+        private static ReplaceNameValue[] WmiReplacements(string wmiNamespace, string wmiClassName, string[] props, bool appendMachineName, bool namedValues)
         {
             return new[]
             {
@@ -73,6 +74,7 @@ namespace Melretro.SQLelements.Core.Batches
                 new ReplaceNameValue { Name = "WMI_CLASS_NAME", Value = SqlServerHelper.EscapeQuotes(wmiClassName) },
                 new ReplaceNameValue { Name = "WMI_PROPERTY_NAMES", Value = SqlServerHelper.EscapeQuotes(string.Join(",", props)) },
                 new ReplaceNameValue { Name = "WMI_APPEND_MACHINE_NAME", Value = appendMachineName ? "1" : "0" },
+                new ReplaceNameValue { Name = "WMI_NAMED_VALUES", Value = namedValues ? "1" : "0" },
                 new ReplaceNameValue { Name = "OLE_CONTEXT", Value = CoreSettings.OleContext.ToString() }
             };
         }
