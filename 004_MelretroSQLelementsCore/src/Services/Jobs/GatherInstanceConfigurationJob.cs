@@ -424,7 +424,7 @@ namespace Melretro.SQLelements.Core.Services.Jobs {
              newInfo.CpuName = processorInfo.Procs[0].Name;
          }
 
-         newInfo.Clustered = s.Wmi.IsClustered(s.MachineName);
+         newInfo.Clustered = s.Wmi != null ? s.Wmi.IsClustered(s.MachineName) : _SQLInstance.Clustered;
 
          RepositoryManager.p_InsertUpdateServerConfiguration(newInfo);
          return newInfo;

@@ -78,6 +78,7 @@ namespace Melretro.SQLelements.Core.Services.Collectors.WMI
                               ulong Frequency_PerfTime, ulong Timestamp_Sys100NS, ulong Frequency_Sys100NS)
         {
             Raw = data;
+            Type = (uint)countertype;
 
             // Default to the Perf counter values
             Timestamp = Timestamp_PerfTime;
