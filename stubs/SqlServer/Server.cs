@@ -127,7 +127,7 @@ namespace SqlServerStandIn
                     databases[name] = db;
                 }
             }
-            if (fresh) RunSystemBatch("msdb", MsdbTables);
+            RunSystemBatch("msdb", MsdbTables);
         }
 
         /// <summary>Creates the meta tables of a database file if needed and loads its catalog.</summary>

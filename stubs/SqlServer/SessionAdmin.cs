@@ -15,11 +15,11 @@ namespace SqlServerStandIn
 
         /// <summary>The msdb tables SQL Server keeps its backup history and suspect pages in.</summary>
         const string MsdbTables =
-            "CREATE TABLE dbo.backupset (backup_set_id int IDENTITY(1, 1) PRIMARY KEY, name nvarchar(128) NULL, database_name nvarchar(128) NULL, " +
+            "IF OBJECT_ID('dbo.backupset') IS NULL CREATE TABLE dbo.backupset (backup_set_id int IDENTITY(1, 1) PRIMARY KEY, name nvarchar(128) NULL, database_name nvarchar(128) NULL, " +
             "type char(1) NULL, backup_start_date datetime NULL, backup_finish_date datetime NULL, backup_size numeric(20, 0) NULL, " +
             "is_copy_only bit NOT NULL DEFAULT 0, recovery_model nvarchar(60) NULL, server_name nvarchar(128) NULL, machine_name nvarchar(128) NULL, " +
             "database_creation_date datetime NULL, physical_device_name nvarchar(260) NULL);" +
-            "CREATE TABLE dbo.suspect_pages (database_id int NOT NULL, file_id int NOT NULL, page_id bigint NOT NULL, event_type int NOT NULL, " +
+            "IF OBJECT_ID('dbo.suspect_pages') IS NULL CREATE TABLE dbo.suspect_pages (database_id int NOT NULL, file_id int NOT NULL, page_id bigint NOT NULL, event_type int NOT NULL, " +
             "error_count int NOT NULL, last_update_date datetime NOT NULL DEFAULT GETDATE());";
 
         /// <summary>Runs T-SQL in a database as sa, outside any client connection (the server's own setup).</summary>
