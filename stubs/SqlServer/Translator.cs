@@ -164,7 +164,8 @@ namespace SqlServerStandIn
                 var t = Expr(it.Expr, scope);
                 string n = names != null && cols.Count < names.Count ? names[cols.Count]
                     : it.Alias ?? it.AssignVar ?? (it.Expr is ColumnRef cr ? ColumnName(cr, scope) : "");
-                items.Add(t.Sql + " AS " + Sql.Q(n == "" ? "__c" + cols.Count : n));
+                // SELECT DISTINCT compares strings as SQL Server's case-insensitive collation does.
+                items.Add(t.Sql + (q.Distinct && t.Type.IsString ? " COLLATE NOCASE" : "") + " AS " + Sql.Q(n == "" ? "__c" + cols.Count : n));
                 cols.Add(new ResultColumn(n, t.Type));
             }
             sb.Append(string.Join(", ", items));
