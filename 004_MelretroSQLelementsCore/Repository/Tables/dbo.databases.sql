@@ -1,0 +1,47 @@
+-- The databases of an instance, by name, as the DatabaseFiles batch reports them; removed ones
+-- keep their row with removed set. The row holds the latest availability and performance sample.
+IF OBJECT_ID(N'dbo.databases', N'U') IS NULL
+    CREATE TABLE dbo.databases
+    (
+        database_id                   int IDENTITY(1,1) NOT NULL CONSTRAINT PK_databases PRIMARY KEY,
+        instance_id                   int           NOT NULL,
+        name                          nvarchar(256) NOT NULL,
+        owner                         nvarchar(128) NULL,
+        sql_db_id                     int           NULL,
+        state                         int           NULL,
+        sysdb                         bit           NOT NULL CONSTRAINT DF_databases_sysdb DEFAULT 0,
+        page_count                    bigint        NULL,
+        create_date                   datetime      NULL,
+        compatibility_level           tinyint       NULL,
+        collation_name                nvarchar(128) NULL,
+        user_access                   tinyint       NULL,
+        is_read_only                  bit           NULL,
+        is_auto_close_on              bit           NULL,
+        is_auto_shrink_on             bit           NULL,
+        is_in_standby                 bit           NULL,
+        is_cleanly_shutdown           bit           NULL,
+        snapshot_isolation_state      tinyint       NULL,
+        is_read_committed_snapshot_on bit           NULL,
+        recovery_model                tinyint       NULL,
+        page_verify_option            tinyint       NULL,
+        is_auto_create_stats_on       bit           NULL,
+        is_auto_update_stats_on       bit           NULL,
+        is_auto_update_stats_async_on bit           NULL,
+        is_encrypted                  bit           NULL,
+        last_backup                   datetime      NULL,
+        last_full_backup              datetime      NULL,
+        last_diff_backup              datetime      NULL,
+        last_log_backup               datetime      NULL,
+        suspect_page_count            smallint      NULL,
+        last_dbcc_checkdb             datetime      NULL,
+        enabled                       bit           NOT NULL CONSTRAINT DF_databases_enabled DEFAULT 1,
+        availability                  int           NULL,
+        status                        int           NULL,
+        availability_date             datetime      NULL,
+        transactions_per_sec          bigint        NULL,
+        performance_date              datetime      NULL,
+        found                         datetime      NOT NULL CONSTRAINT DF_databases_found DEFAULT GETUTCDATE(),
+        removed                       datetime      NULL,
+        last_update                   datetime      NOT NULL CONSTRAINT DF_databases_last_update DEFAULT GETUTCDATE()
+    );
+GO
