@@ -5,6 +5,9 @@ using Melretro.CoreServices.Common.Core;
 using Melretro.SQLelements.Common.Rest;
 using Melretro.SQLelements.Core.CommonLayer;
 using Melretro.Tests.Infrastructure;
+using CreateInstance = Melretro.CoreServices.Common.Core.CreateInstance;
+using CreateInstanceResults = Melretro.CoreServices.Common.Core.CreateInstanceResults;
+using CreateInstances = Melretro.CoreServices.Common.Core.CreateInstances;
 using Xunit;
 
 namespace Melretro.Tests
