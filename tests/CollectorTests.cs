@@ -1,4 +1,3 @@
-extern alias core;
 using System;
 using System.Data.SqlClient;
 using System.IO;
@@ -7,11 +6,11 @@ using Melretro.SQLelements.Common.Helpers;
 using Melretro.SQLelements.Common.SqlServer;
 using Melretro.SQLelements.Core.Enums;
 using Melretro.Tests.Infrastructure;
-using core::Melretro.SQLelements.Core.Repository.Data;
-using core::Melretro.SQLelements.Core.Services.Collectors;
-using core::Melretro.SQLelements.Core.Services.Collectors.SQL;
+using Melretro.SQLelements.Core.Repository.Data;
+using Melretro.SQLelements.Core.Services.Collectors;
+using Melretro.SQLelements.Core.Services.Collectors.SQL;
 using Xunit;
-using DatabaseAvailability = core::Melretro.SQLelements.Core.Enums.DatabaseAvailability;
+using DatabaseAvailability = Melretro.SQLelements.Core.Enums.DatabaseAvailability;
 
 namespace Melretro.Tests
 {
