@@ -9,4 +9,5 @@ global using Melretro.SQLelements.Common.SqlServer;
 global using Melretro.SQLelements.Core.Enums;
 global using Melretro.SQLelements.Core.CommonLayer;
 global using Melretro.SQLelements.Core.Repository;
+global using Melretro.SQLelements.Core.Services.ServiceProcess;
 global using Melretro.SQLelements.Service.Security;

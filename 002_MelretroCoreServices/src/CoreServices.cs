@@ -351,7 +351,7 @@ namespace Melretro.CoreServices
         /// </summary>
         private static void SetAuthenticationManager(ServiceHostBase host)
         {
-            var inspector = new Authentication.AuthenticationInspector(new Authentication.CustomAuthenticationManager());
+            var inspector = new Common.Diagnostics.Web.AuthenticationInspector(new Authentication.CustomAuthenticationManager().Authenticate);
             foreach (ServiceEndpoint endpoint in host.Description.Endpoints)
             {
                 endpoint.Behaviors.Add(inspector);

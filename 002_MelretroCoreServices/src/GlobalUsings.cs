@@ -2,9 +2,11 @@
 // declared in 001 (src/Shared) in the namespaces of the SQLelements parts that name them; the
 // CoreServices service files find them through these.
 global using Melretro.SQLelements.Common;
+global using Melretro.SQLelements.Common.Diagnostics;
 global using Melretro.SQLelements.Common.Extensions;
 global using Melretro.SQLelements.Common.Helpers;
 global using Melretro.SQLelements.Common.Rest;
 global using Melretro.SQLelements.Core.CommonLayer;
 global using Melretro.SQLelements.Core.Repository;
+global using Melretro.SQLelements.Core.Services.ServiceProcess;
 global using Melretro.SQLelements.Service.Security;

@@ -44,6 +44,27 @@ namespace Melretro.SQLelements.Common.Extensions
             return items == null ? String.Empty : String.Join(delimiter, items);
         }
 
+        /// <summary>True when the index is a position in the list, e.g. args.IsValidIndex(0) for a first argument.</summary>
+        public static bool IsValidIndex<T>(this IList<T> items, int index)
+        {
+            return items != null && index >= 0 && index < items.Count;
+        }
+
+        /// <summary>The position of the first item equal to value, or -1.</summary>
+        public static int IndexOf<T>(this T[] items, T value)
+        {
+            return Array.IndexOf(items, value);
+        }
+
+    }
+
+    public static class BooleanExtensions
+    {
+        /// <summary>True only for a value that is set and true.</summary>
+        public static bool IsTrue(this bool? value)
+        {
+            return value == true;
+        }
     }
 
     public static class EnumExtensions

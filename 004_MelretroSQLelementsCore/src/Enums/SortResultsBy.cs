@@ -9,6 +9,7 @@ namespace Melretro.SQLelements.Core.Enums
         DatabaseCount,
         DataSize,
         LogSize,
-        Activity
+        Activity,
+        InstanceName
     }
 }

@@ -16,7 +16,8 @@ namespace Melretro.CoreServices.Common.Diagnostics.Web
     /// <summary>
     /// Logs every error an operation of the endpoint throws and answers it with a JSON string
     /// holding the error message: a WebFaultException with its own status, ArgumentException
-    /// with 400, a failed token check with 401 and anything else with 500.
+    /// with 400, a failed token check with 401, a denied access with 403 and anything else with
+    /// 500.
     /// </summary>
     public class ErrorHandlerBehavior : IEndpointBehavior, IErrorHandler
     {
@@ -63,6 +64,10 @@ namespace Melretro.CoreServices.Common.Diagnostics.Web
             else if (error is SecurityTokenValidationException)
             {
                 status = HttpStatusCode.Unauthorized;
+            }
+            else if (error is System.ServiceModel.Security.SecurityAccessDeniedException)
+            {
+                status = HttpStatusCode.Forbidden;
             }
 
             fault = Message.CreateMessage(version, null, error.Message, new DataContractJsonSerializer(typeof(string)));

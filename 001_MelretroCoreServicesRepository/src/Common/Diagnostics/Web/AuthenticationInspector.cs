@@ -1,17 +1,24 @@
 using System;
-using System.Net;
+using System.Collections.ObjectModel;
+using System.IdentityModel.Policy;
 using System.Reflection;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Security;
-using System.ServiceModel.Web;
 
-namespace Melretro.CoreServices.Authentication
+namespace Melretro.CoreServices.Common.Diagnostics.Web
 {
     /// <summary>
-    /// Calls CustomAuthenticationManager before each operation of the endpoint, in place of WCF
+    /// A ServiceAuthenticationManager's Authenticate: the policies for the request, which it may
+    /// change (e.g. with the caller's principal).
+    /// </summary>
+    public delegate ReadOnlyCollection<IAuthorizationPolicy> AuthenticateHandler(ReadOnlyCollection<IAuthorizationPolicy> authPolicy, Uri listenUri, ref Message message);
+
+    /// <summary>
+    /// Calls a service's authentication manager (CoreServices' and SQLelements'
+    /// CustomAuthenticationManager) before each operation of the endpoint, in place of WCF
     /// 4.5's authentication step, which Mono lacks. Where the runtime gives the request no
     /// security context (Mono neither evaluates the host's authorization policies nor calls its
     /// ServiceAuthorizationManager), it builds one from those policies and asks that manager.
@@ -19,13 +26,13 @@ namespace Melretro.CoreServices.Authentication
     /// endpoint's error handler only there, and only wrapped as reflection wraps an operation's
     /// own exception.
     /// </summary>
-    internal class AuthenticationInspector : IEndpointBehavior
+    public class AuthenticationInspector : IEndpointBehavior
     {
-        private readonly CustomAuthenticationManager _manager;
+        private readonly AuthenticateHandler _authenticate;
 
-        public AuthenticationInspector(CustomAuthenticationManager manager)
+        public AuthenticationInspector(AuthenticateHandler authenticate)
         {
-            _manager = manager;
+            _authenticate = authenticate;
         }
 
         private void Authenticate()
@@ -35,13 +42,15 @@ namespace Melretro.CoreServices.Authentication
                 OperationContext context = OperationContext.Current;
                 DispatchRuntime runtime = context.EndpointDispatcher.DispatchRuntime;
                 Message request = context.RequestContext.RequestMessage;
-                var policies = _manager.Authenticate(runtime.ExternalAuthorizationPolicies, context.EndpointDispatcher.EndpointAddress.Uri, ref request);
+                var policies = _authenticate(runtime.ExternalAuthorizationPolicies, context.EndpointDispatcher.EndpointAddress.Uri, ref request);
                 if (request.Properties.Security == null)
                 {
                     request.Properties.Security = new SecurityMessageProperty { ServiceSecurityContext = new ServiceSecurityContext(policies) };
                     if (!runtime.ServiceAuthorizationManager.CheckAccess(context))
                     {
-                        throw new WebFaultException(HttpStatusCode.Forbidden);
+                        // Answered 403 by ErrorHandlerBehavior (WebFaultException, which Mono
+                        // lacks, cannot be named in this library).
+                        throw new SecurityAccessDeniedException("Access is denied.");
                     }
                 }
             }

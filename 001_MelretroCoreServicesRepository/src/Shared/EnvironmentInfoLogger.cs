@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 using TracerX;
 
-namespace Melretro.CoreServices.Common.Diagnostics
+namespace Melretro.SQLelements.Common.Diagnostics
 {
     /// <summary>
     /// Writes facts about the process and machine to the log at start-up.

@@ -4,7 +4,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using TracerX;
 
-namespace Melretro.CoreServices.Common.Diagnostics
+namespace Melretro.SQLelements.Common.Diagnostics
 {
     /// <summary>
     /// Writes a dump of the failing process beside the log file (Windows' dbghelp.dll).

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Reflection;
 using TracerX;
 
-namespace Melretro.CoreServices.Common.Diagnostics
+namespace Melretro.SQLelements.Common.Diagnostics
 {
     /// <summary>
     /// Logs the public properties of an object, one "Name = value" line each.
@@ -19,6 +19,14 @@ namespace Melretro.CoreServices.Common.Diagnostics
         {
             return property.IsDefined(typeof(ApplicationScopedSettingAttribute), true) ||
                    property.IsDefined(typeof(UserScopedSettingAttribute), true);
+        }
+
+        /// <summary>
+        /// Logs every public property of obj at info level, down to depth levels.
+        /// </summary>
+        public static void Dump(Logger log, object obj, int depth)
+        {
+            Dump(log, obj, depth, null, null);
         }
 
         /// <summary>
