@@ -234,7 +234,9 @@ namespace Melretro.SQLelements.Core.Services
                     _timer = new ServiceTimer(new TimerCallback(this.CheckForJobsToRun), _waitInterval);
                     _timer.Start();
 
-                    _currentStatus = SchedulerStatus.Started;
+                    // A licence refused in CheckPreReqs has suspended collection; the status
+                    // keeps saying so.
+                    _currentStatus = _suspended ? SchedulerStatus.Suspended : SchedulerStatus.Started;
                     _lastErrorMessage = null;
 
                     // Keeps this thread busy until Stop sets _stopped.

@@ -61,7 +61,7 @@ namespace Melretro.SQLelements.Service.Web
         private static readonly Logger _logX = Logger.GetLogger("WebService");
 
         private static readonly object _lock = new object();
-        private static WebServiceHost _host;
+        private static readonly List<WebServiceHost> _hosts = new List<WebServiceHost>();
         private static Scheduler _scheduler;
 
         #region Hosting
@@ -72,7 +72,8 @@ namespace Melretro.SQLelements.Service.Web
         }
 
         /// <summary>
-        /// Opens the host; false (logged) when it cannot, so the caller can retry.
+        /// Opens a host for each API version; false (logged) when they cannot open, so the caller
+        /// can retry.
         /// </summary>
         public static bool Start()
         {
@@ -82,35 +83,40 @@ namespace Melretro.SQLelements.Service.Web
                 {
                     try
                     {
-                        var host = new WebServiceHost(typeof(WebService), new Uri(CoreSettings.BaseUrl + "/"));
                         // The caller's token (or the service's own) is checked before each
                         // operation, as CoreServices does it under Mono.
                         var authentication = new AuthenticationInspector(new CustomAuthenticationManager().Authenticate);
-                        AddEndpoint(host, typeof(IWebService1), "v1", authentication);
-                        AddEndpoint(host, typeof(IWebService2), "v2", authentication);
-                        host.Authorization.ExternalAuthorizationPolicies = new ReadOnlyCollection<IAuthorizationPolicy>(new IAuthorizationPolicy[] { new CustomAuthorizationPolicy() });
-                        host.Open();
-                        _host = host;
+                        _hosts.Add(OpenHost(typeof(IWebService1), "v1", authentication));
+                        _hosts.Add(OpenHost(typeof(IWebService2), "v2", authentication));
                         _logX.InfoFormat("SQLelements REST Service started at {0}", CoreSettings.BaseUrl);
                         return true;
                     }
                     catch (Exception ex)
                     {
                         ExceptionLogger.Log(_logX, "Failed to start the SQLelements REST Service", ex);
+                        CloseHosts();
                         return false;
                     }
                 }
             }
         }
 
-        private static void AddEndpoint(WebServiceHost host, Type contract, string address, AuthenticationInspector authentication)
+        /// <summary>
+        /// One host a version: Mono's WebServiceHost wants the endpoint of a service with several
+        /// contracts at the host's base address.
+        /// </summary>
+        private static WebServiceHost OpenHost(Type contract, string version, AuthenticationInspector authentication)
         {
-            ServiceEndpoint endpoint = host.AddServiceEndpoint(contract, EmptyBodyEncodingBindingElement.Wrap(new WebHttpBinding(WebHttpSecurityMode.TransportCredentialOnly)), address);
+            var host = new WebServiceHost(typeof(WebService), new Uri(string.Format("{0}/{1}/", CoreSettings.BaseUrl, version)));
+            ServiceEndpoint endpoint = host.AddServiceEndpoint(contract, EmptyBodyEncodingBindingElement.Wrap(new WebHttpBinding(WebHttpSecurityMode.TransportCredentialOnly)), "");
             endpoint.Behaviors.Add(new ErrorHandlerBehavior());
             endpoint.Behaviors.Add(new WebHttpBehaviorEx() { HelpEnabled = true });
             endpoint.Behaviors.Add(new DeleteBodyBehavior());
             endpoint.Behaviors.Add(authentication);
             endpoint.Behaviors.Add(new RestApiLogger());
+            host.Authorization.ExternalAuthorizationPolicies = new ReadOnlyCollection<IAuthorizationPolicy>(new IAuthorizationPolicy[] { new CustomAuthorizationPolicy() });
+            host.Open();
+            return host;
         }
 
         public static void Stop()
@@ -119,20 +125,28 @@ namespace Melretro.SQLelements.Service.Web
             {
                 lock (_lock)
                 {
-                    try
-                    {
-                        if (_host != null && (_host.State == CommunicationState.Opened || _host.State == CommunicationState.Opening))
-                        {
-                            _host.Close();
-                        }
-                        _host = null;
-                    }
-                    catch (Exception ex)
-                    {
-                        ExceptionLogger.Log(_logX, "Failed to stop the SQLelements REST Service", ex);
-                    }
+                    CloseHosts();
                 }
             }
+        }
+
+        private static void CloseHosts()
+        {
+            foreach (WebServiceHost host in _hosts)
+            {
+                try
+                {
+                    if (host.State == CommunicationState.Opened || host.State == CommunicationState.Opening)
+                    {
+                        host.Close();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ExceptionLogger.Log(_logX, "Failed to stop the SQLelements REST Service", ex);
+                }
+            }
+            _hosts.Clear();
         }
 
         /// <summary>

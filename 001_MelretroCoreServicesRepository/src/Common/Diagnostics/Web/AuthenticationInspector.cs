@@ -21,7 +21,8 @@ namespace Melretro.CoreServices.Common.Diagnostics.Web
     /// CustomAuthenticationManager) before each operation of the endpoint, in place of WCF
     /// 4.5's authentication step, which Mono lacks. Where the runtime gives the request no
     /// security context (Mono neither evaluates the host's authorization policies nor calls its
-    /// ServiceAuthorizationManager), it builds one from those policies and asks that manager.
+    /// ServiceAuthorizationManager), it builds one from those policies and asks that manager, or
+    /// evaluates them where the host has none.
     /// It runs inside the operation's invoker because Mono answers a failure through the
     /// endpoint's error handler only there, and only wrapped as reflection wraps an operation's
     /// own exception.
@@ -45,8 +46,16 @@ namespace Melretro.CoreServices.Common.Diagnostics.Web
                 var policies = _authenticate(runtime.ExternalAuthorizationPolicies, context.EndpointDispatcher.EndpointAddress.Uri, ref request);
                 if (request.Properties.Security == null)
                 {
-                    request.Properties.Security = new SecurityMessageProperty { ServiceSecurityContext = new ServiceSecurityContext(policies) };
-                    if (!runtime.ServiceAuthorizationManager.CheckAccess(context))
+                    var security = new ServiceSecurityContext(policies);
+                    request.Properties.Security = new SecurityMessageProperty { ServiceSecurityContext = security };
+                    if (runtime.ServiceAuthorizationManager == null)
+                    {
+                        // A host without a manager of its own (Mono sets none) grants the request
+                        // once its policies are evaluated, which may refuse the caller, as WCF's
+                        // default manager does.
+                        var evaluated = security.AuthorizationContext;
+                    }
+                    else if (!runtime.ServiceAuthorizationManager.CheckAccess(context))
                     {
                         // Answered 403 by ErrorHandlerBehavior (WebFaultException, which Mono
                         // lacks, cannot be named in this library).
