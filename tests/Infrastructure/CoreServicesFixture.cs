@@ -101,7 +101,7 @@ namespace Melretro.Tests.Infrastructure
             }
         }
 
-        private static void CopyFolder(string from, string to)
+        internal static void CopyFolder(string from, string to)
         {
             foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
             {
