@@ -33,7 +33,8 @@ namespace Melretro.SQLelements.Service.SoapUI
         {
             XmlWriterSettings settings = new XmlWriterSettings();
             settings.Indent = true;
-            using (XmlWriter writer = XmlWriter.Create(Path.Combine(path, TestCaseFilename), settings))
+            using (StreamWriter sw = File.CreateText(Path.Combine(path, TestCaseFilename)))
+            using (XmlWriter writer = XmlWriter.Create(sw, settings))
             {
                 writer.WriteStartDocument();
                 writer.WriteStartElement(SoapUIHelper.NS_PREFIX, "testCase", SoapUIHelper.NS);

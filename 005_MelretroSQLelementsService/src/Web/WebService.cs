@@ -186,8 +186,8 @@ namespace Melretro.SQLelements.Service.Web
                 object http;
                 if (flags.HasFlag(LoggingFlags.RestAPIResponse) && reply != null)
                 {
-                    _logX.InfoFormat("REST response: {0} {1}", correlationState,
-                        reply.Properties.TryGetValue(HttpResponseMessageProperty.Name, out http) ? ((HttpResponseMessageProperty)http).StatusCode : HttpStatusCode.OK);
+                    HttpStatusCode status = reply.Properties.TryGetValue(HttpResponseMessageProperty.Name, out http) ? ((HttpResponseMessageProperty)http).StatusCode : 0;
+                    _logX.InfoFormat("REST response: {0} {1}", correlationState, status == 0 ? HttpStatusCode.OK : status);
                 }
                 if (flags.HasFlag(LoggingFlags.RestAPIResponseBody) && reply != null && !reply.IsEmpty)
                 {
