@@ -37,10 +37,12 @@ namespace SqlServerStandIn
 
     sealed partial class Server
     {
-        public const string ProductVersion = "13.0.6300.2";
+        /// <summary>SQL Server 2016 SP2; MSSQL_PRODUCT_VERSION (major.minor.build.revision) makes it another version.</summary>
+        public static readonly string ProductVersion = Environment.GetEnvironmentVariable("MSSQL_PRODUCT_VERSION") ?? "13.0.6300.2";
         public const string ProductLevel = "SP2";
         public const string Edition = "Developer Edition (64-bit)";
-        public static readonly byte[] VersionBytes = { 13, 0, 0x18, 0x9C };   // 13.0.6300
+        static readonly int[] VersionParts = ProductVersion.Split('.').Select(int.Parse).ToArray();
+        public static readonly byte[] VersionBytes = { (byte)VersionParts[0], (byte)VersionParts[1], (byte)(VersionParts[2] >> 8), (byte)VersionParts[2] };
         public readonly string DataFolder;
         public readonly int Port;
         public readonly DateTime StartTime = DateTime.Now;

@@ -245,7 +245,9 @@ namespace SqlServerStandIn
                         {
                             if (log) return (s.Db.FileSize("-wal") + 8191) / 8192;
                             long Pragma(string p) => (long)s.Scalar($"PRAGMA {Sql.Q(s.Db.Alias)}.{p}");
-                            return ((Pragma("page_count") - Pragma("freelist_count")) * Pragma("page_size") + 8191) / 8192;
+                            // pages still in the write-ahead log are not in the data file yet
+                            long used = ((Pragma("page_count") - Pragma("freelist_count")) * Pragma("page_size") + 8191) / 8192;
+                            return Math.Min(used, (s.Db.FileSize() + 8191) / 8192);
                         }
                         default: return null;
                     }
