@@ -1,5 +1,6 @@
 -- Records an availability check of the database (@availability a DatabaseAvailability,
--- @status its DatabaseStatus flags).
+-- @status its DatabaseStatus flags); the availability is also the database's state, which the
+-- database state alert reads.
 IF OBJECT_ID(N'dbo.p_UpdateDatabaseAvailability', N'P') IS NOT NULL
     DROP PROCEDURE dbo.p_UpdateDatabaseAvailability;
 GO
@@ -14,7 +15,7 @@ BEGIN
     DECLARE @now datetime = GETUTCDATE();
 
     UPDATE dbo.databases
-    SET availability = @availability, status = @status, availability_date = @now
+    SET availability = @availability, state = @availability, status = @status, availability_date = @now
     WHERE database_id = @database_id;
 
     IF @@ROWCOUNT > 0

@@ -1,5 +1,5 @@
 -- Records the same availability (e.g. instance down) for every database of the instance that
--- is not removed.
+-- is not removed, as its availability and its state.
 IF OBJECT_ID(N'dbo.p_UpdateDatabaseAvailabilityAll', N'P') IS NOT NULL
     DROP PROCEDURE dbo.p_UpdateDatabaseAvailabilityAll;
 GO
@@ -13,7 +13,7 @@ BEGIN
     DECLARE @now datetime = GETUTCDATE();
 
     UPDATE dbo.databases
-    SET availability = @availability, availability_date = @now
+    SET availability = @availability, state = @availability, availability_date = @now
     WHERE instance_id = @instance_id AND removed IS NULL;
 
     INSERT INTO dbo.database_availability_history (database_id, availability, status, availability_date)
