@@ -92,22 +92,28 @@ namespace Melretro.SQLelements.Core.Enums
 
         #region Group bounds
 
-        // RawPerformanceCounter groups the disk, network and instance metrics between these
-        // bounds; no collector reads them.
-        [Description("CurrentDiskQueueLength")]
-        DiskReadCurrentQueueLength,
+        // The first and last metric of the disk, network and instance groups by which
+        // RawPerformanceCounter counts stored samples; each bears the description of the metric
+        // it names, which GetWMICounter reads. The network group is BytesSentPerSec to
+        // PacketsReceivedPerSec, the instance group the four general statistics. The disk group
+        // stops at PercentDiskTime: reaching PercentIdleTime would take in the network, process
+        // and database metrics between, stored under adapter and database IDs that volume IDs
+        // share. A volume thus never counts as fully sampled and is cooked against a second
+        // sample of the same run, as a new volume is.
+        [Description("DiskReadsPerSec")]
+        DiskReadCurrentQueueLength = DiskReadsPerSec,
 
-        [Description("CurrentDiskQueueLength")]
-        DiskIoCurrentDiskQueueLength,
+        [Description("PercentDiskTime")]
+        DiskIoCurrentDiskQueueLength = PercentDiskTime,
 
         [Description("BytesSentPerSec")]
-        NetworkBytesSentPerSec,
+        NetworkBytesSentPerSec = BytesSentPerSec,
 
-        [Description("OutputQueueLength")]
-        NetworkOutputQueueLength,
+        [Description("PacketsReceivedPerSec")]
+        NetworkOutputQueueLength = PacketsReceivedPerSec,
 
-        [Description("PageFaultsPerSec")]
-        InstancePageFaultsPerSec,
+        [Description("UserConnections")]
+        InstancePageFaultsPerSec = InstanceUserConnections,
 
         #endregion Group bounds
     }
