@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Melretro.SQLelements.Common;
+using Melretro.SQLelements.Common.Helpers;
 using Melretro.SQLelements.Common.SqlServer;
 using Melretro.SQLelements.Core.Alerts;
 using Melretro.SQLelements.Core.Repository;
@@ -12,8 +14,9 @@ using TracerX;
 namespace Melretro.SQLelements.Core.Services.Jobs
 {
     /// <summary>
-    /// Reads the size and use of every database file of the instance, stores the database, file
-    /// and instance capacity, and raises or clears the data, log and volume capacity alerts.
+    /// Reads the size and use of every database file of the instance and the volumes of its host
+    /// with their mount points, stores the database, file, instance and volume capacity, and
+    /// raises or clears the data, log and volume capacity alerts.
     /// </summary>
     class GatherInstanceCapacityJob : BaseJob
     {
@@ -49,8 +52,10 @@ namespace Melretro.SQLelements.Core.Services.Jobs
                         {
                             return;
                         }
-                        collector = new DatabaseCapacityCollector(version, new CollectorState(this._SQLInstance.GetConnectionInfo(), conn, null));
+                        var state = new CollectorState(this._SQLInstance.GetConnectionInfo(), conn, this._SQLInstance.UseOleForWmi ? null : new WmiHelper { Authentication = this._SQLInstance.WmiAuthToken });
+                        collector = new DatabaseCapacityCollector(version, state);
                         collector.Run();
+                        UpdateVolumes(version, state, conn);
                     }
                     if (!collector.IsDataValid)
                     {
@@ -108,6 +113,54 @@ namespace Melretro.SQLelements.Core.Services.Jobs
                 {
                     ExceptionLogger.Log(logX, string.Format("GatherInstanceCapacityJob.SubJobPerform() Exception for instance {0}", this.SQLInstanceName), ex);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Stores each volume of the host with its capacity and free space, and the directories it
+        /// is mounted at; volumes and mount points no longer there are marked removed. Nothing is
+        /// changed when WMI cannot be read.
+        /// </summary>
+        void UpdateVolumes(SqlServerVersion version, CollectorState state, ISqlConnection conn)
+        {
+            var volumeCollector = new WMIVolumeCollector(version, state);
+            volumeCollector.Run();
+            if (!volumeCollector.IsDataValid)
+            {
+                return;
+            }
+
+            string systemName = SqlServerHelper.GetComputerNamePhysicalNetBIOS(conn);
+            var volumeIds = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            foreach (var volume in volumeCollector.Volumes)
+            {
+                volumeIds[volume.DeviceID] = RepositoryManager.p_InsertUpdateVolume(this.SQLInstanceID, volume.Name, volume.DeviceID, volume.DriveLetter,
+                    volume.DriveType, volume.Capacity, volume.FreeSpace, systemName);
+            }
+            foreach (var volume in RepositoryManager.p_GetVolumes(this.SQLInstanceID).Where(v => !v.IsRemoved && !volumeIds.ContainsValue(v.ID)))
+            {
+                RepositoryManager.p_RemoveVolume(volume.ID);
+            }
+
+            var mountPointCollector = new WMIMountPointCollector(version, state);
+            mountPointCollector.Run();
+            if (!mountPointCollector.IsDataValid)
+            {
+                return;
+            }
+
+            var mountPointIds = new List<int>();
+            foreach (var mountPoint in mountPointCollector.MountPoints)
+            {
+                int volumeId;
+                if (volumeIds.TryGetValue(mountPoint.Volume, out volumeId))
+                {
+                    mountPointIds.Add(RepositoryManager.p_InsertUpdateMountPoint(volumeId, mountPoint.Directory));
+                }
+            }
+            foreach (var mountPoint in RepositoryManager.p_GetMountPoints(this.SQLInstanceID).Where(m => !m.IsRemoved && !mountPointIds.Contains(m.ID)))
+            {
+                RepositoryManager.p_RemoveMountPoint(mountPoint.ID);
             }
         }
     }
