@@ -14,14 +14,23 @@ namespace Melretro.Tests.Infrastructure
     {
         private readonly Process process;
 
-        public StandInSqlServer()
+        public StandInSqlServer() : this(null)
+        {
+        }
+
+        /// <summary>A stand-in that reports the given product version (major.minor.build.revision).</summary>
+        internal StandInSqlServer(string productVersion)
         {
             Port = FreePort();
             DataFolder = Path.Combine(Path.GetTempPath(), "melretro-sql-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataFolder);
             SaPassword = "Sa-" + Guid.NewGuid().ToString("N");
             process = Start("mono", string.Format("\"{0}\" {1} \"{2}\"", RepoPath("stubs/SqlServer/bin/Debug/net48/SqlServer.exe"), Port, DataFolder),
-                info => info.EnvironmentVariables["MSSQL_SA_PASSWORD"] = SaPassword);
+                info =>
+                {
+                    info.EnvironmentVariables["MSSQL_SA_PASSWORD"] = SaPassword;
+                    if (productVersion != null) info.EnvironmentVariables["MSSQL_PRODUCT_VERSION"] = productVersion;
+                });
             WaitFor(TimeSpan.FromSeconds(30), () =>
             {
                 using (var client = new TcpClient())
@@ -43,6 +52,12 @@ namespace Melretro.Tests.Infrastructure
         public string InstanceName
         {
             get { return "127.0.0.1," + Port; }
+        }
+
+        /// <summary>Stops the server, keeping its data folder.</summary>
+        public void Stop()
+        {
+            Stop(process);
         }
 
         public void Dispose()
