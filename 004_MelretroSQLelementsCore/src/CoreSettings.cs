@@ -75,6 +75,11 @@ namespace Melretro.SQLelements.Core
     public static int DefaultUrlPort = 9275;
 
     /// <summary>
+    /// The UDP port discovery sends its SQL Server Browser (SSRP) queries to; the browser listens on 1434.
+    /// </summary>
+    public static int SsrpPort = 1434;
+
+    /// <summary>
     /// Built from the local host name on each read, so a caller on another machine only reaches it
     /// if that name resolves there; the port is DefaultUrlPort.
     /// </summary>

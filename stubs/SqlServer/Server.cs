@@ -19,12 +19,15 @@ namespace SqlServerStandIn
         {
             if (args.Length < 2 || !int.TryParse(args[0], out int port))
             {
-                Console.Error.WriteLine("usage: mono SqlServer.exe <port> <datafolder>");
+                Console.Error.WriteLine("usage: mono SqlServer.exe <port> <datafolder> [<SSRP port, 1434 unless given>]");
                 return 2;
             }
             var server = new Server(Path.GetFullPath(args[1]), port);
             server.Start();
             Console.WriteLine($"SQL Server stand-in {Server.ProductVersion} listening on 127.0.0.1:{port}, data in {server.DataFolder}");
+            int ssrpPort = args.Length > 2 ? int.Parse(args[2]) : 1434;
+            try { new SsrpResponder(server, ssrpPort); Console.WriteLine($"answering SSRP on UDP 127.0.0.1:{ssrpPort}"); }
+            catch (System.Net.Sockets.SocketException e) { Console.Error.WriteLine($"not answering SSRP: UDP port {ssrpPort}: {e.Message}"); }
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }

@@ -319,6 +319,15 @@ namespace Melretro.SQLelements.Common.SqlServer
                 try
                 {
                     // Do not call ClearPool() here - this will HANG expired connections, i.e. those that are idle longer than ConnectionTimeout.
+                    // Inside a TransactionScope the connection is closed once its transaction has
+                    // ended: Mono's Transaction.Dispose rolls back a transaction that is still
+                    // active, and SqlClient disposes its copy of it while committing when the
+                    // connection was closed before, so the commit would end in an abort.
+                    var conn = m_conn;
+                    var transaction = System.Transactions.Transaction.Current;
+                    if (transaction != null)
+                        transaction.TransactionCompleted += (sender, e) => conn.Dispose();
+                    else
                     using (m_conn) 
                         { ; }
                 }

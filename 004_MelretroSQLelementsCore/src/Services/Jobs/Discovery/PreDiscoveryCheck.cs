@@ -71,6 +71,7 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery {
         private readonly object state;
         private readonly byte[] buffer = new byte[4096];
         private readonly MemoryStream received = new MemoryStream();
+        private readonly ManualResetEventSlim returned = new ManualResetEventSlim(false);
         private Socket socket;
         private Timer timer;
         private int completed;
@@ -83,7 +84,9 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery {
 
         /// <summary>
         /// Raised once for every probe that BeginVersionTcp started, on success and on failure,
-        /// on a pool thread. The sender is the probe.
+        /// on a pool thread, and never before BeginVersionTcp has returned the probe (a refused
+        /// connect may fail at once, before its caller has counted the probe). The sender is the
+        /// probe.
         /// </summary>
         public static event EventHandler<PreDiscoveryCheckCompleteEventArgs> OnPreDiscoveryCheckComplete;
 
@@ -101,7 +104,9 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery {
             }
 
             var probe = new PreDiscoveryCheck(host, port, state);
-            return probe.Start() ? probe : null;
+            var started = probe.Start();
+            probe.returned.Set();
+            return started ? probe : null;
         }
 
         /// <summary>
@@ -210,17 +215,20 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery {
                 logX.VerboseFormat("TCP probe of {0}:{1} failed: {2}", host, port, failure);
             }
 
-            var handler = OnPreDiscoveryCheckComplete;
-            if (handler == null) {
-                return;
-            }
+            ThreadPool.QueueUserWorkItem(unused => {
+                returned.Wait();
+                var handler = OnPreDiscoveryCheckComplete;
+                if (handler == null) {
+                    return;
+                }
 
-            try {
-                handler(this, new PreDiscoveryCheckCompleteEventArgs(state, isSuccess, version, port));
-            }
-            catch (Exception ex) {
-                ExceptionLogger.Log(logX, "PreDiscoveryCheck completion handler failed", ex);
-            }
+                try {
+                    handler(this, new PreDiscoveryCheckCompleteEventArgs(state, isSuccess, version, port));
+                }
+                catch (Exception ex) {
+                    ExceptionLogger.Log(logX, "PreDiscoveryCheck completion handler failed", ex);
+                }
+            });
         }
 
         private void Close() {

@@ -64,12 +64,6 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery {
         }
 
         /// <summary>
-        /// The UDP port queries are sent to; the SQL Server Browser listens on 1434. Another port
-        /// reaches a browser stand-in.
-        /// </summary>
-        public static int Port { get; set; } = 1434;
-
-        /// <summary>
         /// Raised on a pool thread once for each instance in each answer.
         /// </summary>
         public event Action<SsrpDiscoveredInstance> OnInstanceDiscovered;
@@ -92,7 +86,7 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery {
         }
 
         /// <summary>
-        /// Sends CLNT_UCAST_EX to the browser port of <paramref name="address"/>. The answers, if
+        /// Sends CLNT_UCAST_EX to the browser port (CoreSettings.SsrpPort) of <paramref name="address"/>. The answers, if
         /// any, arrive later through OnInstanceDiscovered.
         /// </summary>
         /// <exception cref="InvalidOperationException">Start was not called.</exception>
@@ -110,7 +104,7 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery {
                 throw new InvalidOperationException("SsrpClient.Start must be called before SendDiscover.");
             }
 
-            socket.SendTo(new[] { ClntUcastEx }, new IPEndPoint(address, Port));
+            socket.SendTo(new[] { ClntUcastEx }, new IPEndPoint(address, CoreSettings.SsrpPort));
         }
 
         /// <summary>
