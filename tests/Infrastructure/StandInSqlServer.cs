@@ -14,13 +14,18 @@ namespace Melretro.Tests.Infrastructure
     {
         private readonly Process process;
 
-        public StandInSqlServer()
+        public StandInSqlServer() : this(0)
+        {
+        }
+
+        /// <summary>Also answers SSRP (the SQL Server Browser's protocol) on this UDP port (0: on 1434, when it is free).</summary>
+        internal StandInSqlServer(int ssrpPort)
         {
             Port = FreePort();
             DataFolder = Path.Combine(Path.GetTempPath(), "melretro-sql-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataFolder);
             SaPassword = "Sa-" + Guid.NewGuid().ToString("N");
-            process = Start("mono", string.Format("\"{0}\" {1} \"{2}\"", RepoPath("stubs/SqlServer/bin/Debug/net48/SqlServer.exe"), Port, DataFolder),
+            process = Start("mono", string.Format("\"{0}\" {1} \"{2}\" {3}", RepoPath("stubs/SqlServer/bin/Debug/net48/SqlServer.exe"), Port, DataFolder, ssrpPort == 0 ? "" : ssrpPort.ToString()),
                 info => info.EnvironmentVariables["MSSQL_SA_PASSWORD"] = SaPassword);
             WaitFor(TimeSpan.FromSeconds(30), () =>
             {

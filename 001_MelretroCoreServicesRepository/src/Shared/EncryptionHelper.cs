@@ -26,8 +26,15 @@ namespace Melretro.SQLelements.Common.Helpers
             }
         });
 
+        /// <summary>
+        /// Encrypts the text; null stays null (a discovery range without a password keeps none).
+        /// </summary>
         public static string QuickEncrypt(string plainText)
         {
+            if (plainText == null)
+            {
+                return null;
+            }
             using (Aes aes = Aes.Create())
             {
                 aes.Key = Key.Value;
@@ -47,10 +54,14 @@ namespace Melretro.SQLelements.Common.Helpers
 
         /// <summary>
         /// Reverses QuickEncrypt. Text that is not base64 throws FormatException, and text
-        /// encrypted under another key throws CryptographicException.
+        /// encrypted under another key throws CryptographicException; null stays null.
         /// </summary>
         public static string QuickDecrypt(string cipherText)
         {
+            if (cipherText == null)
+            {
+                return null;
+            }
             byte[] data = Convert.FromBase64String(cipherText);
             using (Aes aes = Aes.Create())
             {
