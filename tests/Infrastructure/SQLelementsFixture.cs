@@ -21,11 +21,18 @@ namespace Melretro.Tests.Infrastructure
         private readonly string workFolder;
         private readonly string program;
         private readonly string ntlmUsers;
+        private readonly string repositoryHost;
         private Process service;
 
-        public SQLelementsFixture()
+        public SQLelementsFixture() : this(null)
+        {
+        }
+
+        /// <param name="repositoryHost">The SQL stand-in that holds the service's repository (by default CoreServices' own).</param>
+        internal SQLelementsFixture(string repositoryHost)
         {
             CoreServices = new CoreServicesFixture();
+            this.repositoryHost = repositoryHost ?? CoreServices.Sql.InstanceName;
             workFolder = Path.Combine(Path.GetTempPath(), "melretro-se-" + Guid.NewGuid().ToString("N"));
             program = Path.Combine(workFolder, "bin");
             // Mono's SqlClient asks GSSAPI (gss-ntlmssp) for the integrated login, which reads its account from this file.
@@ -54,7 +61,7 @@ namespace Melretro.Tests.Infrastructure
         private void Start()
         {
             service = StandInSqlServer.Start("mono", string.Format("/usr/lib/mono/4.5/mono-service.exe -d:\"{0}\" -l:\"{1}\" Melretro.SQLelements.Service.exe HOST:{2}",
-                program, Path.Combine(workFolder, Guid.NewGuid().ToString("N") + ".lock"), CoreServices.Sql.InstanceName),
+                program, Path.Combine(workFolder, Guid.NewGuid().ToString("N") + ".lock"), repositoryHost),
                 info => info.EnvironmentVariables["NTLM_USER_FILE"] = ntlmUsers);
             StandInSqlServer.WaitFor(TimeSpan.FromMinutes(3), () => Call<GetServiceStatusResponse>(HttpVerb.GET, "v1/GetServiceStatus").CanRun == true);
         }
