@@ -565,7 +565,7 @@ namespace Melretro.SQLelements.Core
             RepositoryManager.p_RestoreInstance(instance.ID);
 
             // Inform the product using this library of the restored instance.
-            EvbeRen.SetApplicationInstance(instance.Name, false);
+            EvbeRen.SetApplicationInstance(instance.Name, instance.IsRegistered);
         }
 
         internal static Instance UpdateInstance(Instance instance)

@@ -32,14 +32,5 @@ namespace Melretro.SQLelements.Core.Repository
                 return r.Read() ? new EnvironmentOverview(r) : null;
             }
         }
-
-        /// <summary>Takes the instance out of management: it stays known as a discovered instance.</summary>
-        public static void p_UnregisterInstance(int instance_id)
-        {
-            using (ISqlConnection connection = OpenConnection())
-            {
-                connection.ExecuteNonQueryStoredProc("p_UnregisterInstance", SqlServerHelper.NewParameter("@instance_id", SqlDbType.Int, instance_id));
-            }
-        }
     }
 }

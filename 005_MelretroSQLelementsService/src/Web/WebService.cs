@@ -614,17 +614,14 @@ namespace Melretro.SQLelements.Service.Web
         }
 
         /// <summary>
-        /// The instance stays known as a discovered one; CoreServices learns it is no longer
-        /// managed.
+        /// The instance is removed as InstanceManager removes one, which also tells CoreServices
+        /// that it is no longer managed.
         /// </summary>
         public void UnregisterSQLInstance(string instance_id)
         {
             using (_logX.InfoCall("UnregisterSQLInstance"))
             {
-                Instance instance = GetInstance(instance_id);
-                RepositoryManager.p_UnregisterInstance(instance.ID);
-                EvbeRen.SetApplicationInstance(instance.Name, false);
-                LicenseManager.UpdateRegisteredInstanceCount();
+                InstanceManager.RemoveInstance(ProductID(instance_id));
             }
         }
 
