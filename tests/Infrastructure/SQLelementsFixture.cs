@@ -78,9 +78,9 @@ namespace Melretro.Tests.Infrastructure
         }
 
         /// <summary>The HTTP status and the JSON error message a failing request is answered with.</summary>
-        public Tuple<HttpStatusCode, string> Failure(HttpVerb verb, string path)
+        public Tuple<HttpStatusCode, string> Failure(HttpVerb verb, string path, object body = null)
         {
-            var error = Assert.Throws<WebException>(() => Send(verb, path));
+            var error = Assert.Throws<WebException>(() => Send(verb, path, body));
             var response = (HttpWebResponse)error.Response;
             using (var reader = new StreamReader(response.GetResponseStream()))
             {
