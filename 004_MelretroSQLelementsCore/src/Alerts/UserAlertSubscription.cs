@@ -26,15 +26,13 @@ namespace Melretro.SQLelements.Core.Alerts
         /// to a particular instance
         /// </summary>
         /// <param name="instanceId">Instance Id (from Instances table)</param>
-        /// <returns>The user's default opt-in setting</returns>
+        /// <returns>The user's opt-in setting for the instance, or the default one</returns>
         public bool GetOptIn(int? instanceId = null)
         {
-            // Both branches return the default opt-in, so neither the instance id nor
-            // InstanceOptIns affects the result.
             if (!instanceId.HasValue)
                 return _defaultOptIn;
 
-            return _defaultOptIn;
+            return InstanceOptIns.TryGetValue(instanceId.Value, out bool optIn) ? optIn : _defaultOptIn;
         }
 
         /// <summary>
