@@ -6,6 +6,7 @@ namespace Melretro.SQLelements.Core.Repository
     using Melretro.SQLelements.Common;
     using Melretro.SQLelements.Common.Helpers;
     using Melretro.SQLelements.Common.SqlServer;
+    using Melretro.SQLelements.Core.Repository.Data;
     using CoreRepositoryUpdater = Melretro.CoreServices.Repository.RepositoryUpdater;
 
     /// <summary>
@@ -26,8 +27,8 @@ namespace Melretro.SQLelements.Core.Repository
 
         /// <summary>
         /// Points the repository at CoreSettings.RepositoryHost and RepositoryDatabase, creates or
-        /// upgrades it, and connects to it; true once it is connected. A failure is logged, so the
-        /// caller can try again later.
+        /// upgrades it, connects to it and reads the stored availability check options; true once
+        /// it is connected. A failure is logged, so the caller can try again later.
         /// </summary>
         public static bool Initialize()
         {
@@ -51,6 +52,7 @@ namespace Melretro.SQLelements.Core.Repository
                     using (OpenConnection())
                     {
                     }
+                    ProductConfig.ReadAvailabilitySettings();
                     _initialized = true;
                 }
                 catch (Exception e)

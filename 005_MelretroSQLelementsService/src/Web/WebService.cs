@@ -845,15 +845,12 @@ namespace Melretro.SQLelements.Service.Web
             return result;
         }
 
+        /// <summary>
+        /// The options in use: RepositoryManager.Initialize has read the stored ones.
+        /// </summary>
         public AvailabilityCheckOptions GetAvailabilityCheckOptions()
         {
-            return new AvailabilityCheckOptions
-            {
-                AvailabilityCheckInterval = ProductConfig.GetProductConfig_intValWithDefault(CoreSettings.Availability_CheckInterval_Key, CoreSettings.AvailabilityCheckInterval),
-                AvailabilityCheckConnectTimeout = ProductConfig.GetProductConfig_intValWithDefault(CoreSettings.Availability_ConnectTimeout_Key, CoreSettings.AvailabilityCheckConnectTimeout),
-                AvailabilityDownAlertWaitTime = ProductConfig.GetProductConfig_intValWithDefault(CoreSettings.Availability_DownAlertWaitTime_Key, CoreSettings.AvailabilityDownAlertWaitTime),
-                AvailabilitySlowAlertWaitTime = ProductConfig.GetProductConfig_intValWithDefault(CoreSettings.Availability_SlowAlertWaitTime_Key, CoreSettings.AvailabilitySlowAlertWaitTime)
-            };
+            return new AvailabilityCheckOptions();
         }
 
         /// <summary>

@@ -199,6 +199,17 @@ namespace Melretro.SQLelements.Core.Repository.Data
             CoreSettings.emailSettings.Footer = GetProductConfig_stringValWithDefault("EMail.Footer", "");
         }
         /// <summary>
+        /// Reads the stored availability check options into CoreSettings, where the availability
+        /// job and alerts take them; a missing key is stored with the value CoreSettings has.
+        /// </summary>
+        public static void ReadAvailabilitySettings()
+        {
+            CoreSettings.AvailabilityCheckInterval = GetProductConfig_intValWithDefault(CoreSettings.Availability_CheckInterval_Key, CoreSettings.AvailabilityCheckInterval);
+            CoreSettings.AvailabilityCheckConnectTimeout = GetProductConfig_intValWithDefault(CoreSettings.Availability_ConnectTimeout_Key, CoreSettings.AvailabilityCheckConnectTimeout);
+            CoreSettings.AvailabilityDownAlertWaitTime = GetProductConfig_intValWithDefault(CoreSettings.Availability_DownAlertWaitTime_Key, CoreSettings.AvailabilityDownAlertWaitTime);
+            CoreSettings.AvailabilitySlowAlertWaitTime = GetProductConfig_intValWithDefault(CoreSettings.Availability_SlowAlertWaitTime_Key, CoreSettings.AvailabilitySlowAlertWaitTime);
+        }
+        /// <summary>
         /// Keys and types must match ReadEmailSettings one for one or a round trip loses values.
         /// </summary>
         public static void WriteEmailSettings()
