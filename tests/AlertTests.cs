@@ -6,9 +6,11 @@ using Melretro.SQLelements.Common;
 using Melretro.SQLelements.Common.Helpers;
 using Melretro.SQLelements.Core;
 using Melretro.SQLelements.Core.Alerts;
+using Melretro.SQLelements.Core.CommonLayer;
 using Melretro.SQLelements.Core.Repository;
 using Melretro.SQLelements.Core.Repository.Data;
 using Melretro.SQLelements.Core.Services.Jobs;
+using Melretro.SQLelements.Service.Web;
 using Melretro.Tests.Infrastructure;
 using Xunit;
 
@@ -29,17 +31,21 @@ namespace Melretro.Tests
             CoreSettings.AvailabilityCheckConnectTimeout = 1;
         }
 
-        private static void Subscribe(int userId, bool defaultOptIn, int instanceId, bool? instanceOptIn)
+        /// <summary>A user CoreServices tells the service of (NotifyChange) and, unless null, the user's subscription.</summary>
+        private static void Subscribe(int userId, bool? defaultOptIn, int instanceId, bool? instanceOptIn)
         {
-            RepositoryManager.p_InsertUpdateUserSettings(new UserSettings { UserId = userId, EmailAddress = "user" + userId + "@mail.example" });
-            var subscription = new UserAlertSubscription(userId, defaultOptIn);
+            new WebService().ReceiveChangeNotification(new ChangeNotification { ResourceId = userId, ResourceType = "U", ChangeType = ChangeType.Upsert,
+                ChangedObject = new User { Id = userId, EmailAddress = "user" + userId + "@mail.example" } });
+            if (!defaultOptIn.HasValue) return;
+            var subscription = new UserAlertSubscription(userId, defaultOptIn.Value);
             if (instanceOptIn.HasValue) subscription.InstanceOptIns[instanceId] = instanceOptIn.Value;
             RepositoryManager.p_InsertUpdateAlertSubscriptions(subscription);
         }
 
         /// <summary>
         /// An instance that goes down is mailed, with its template's title, preview and advice, to the
-        /// users who opted in for it, by default or for that instance alone.
+        /// users who opted in for it, by default or for that instance alone, and to a user who never
+        /// chose (opted in).
         /// </summary>
         [Fact]
         public void AnInstanceDownIsMailedToTheUsersWhoOptedInForIt()
@@ -53,7 +59,7 @@ namespace Melretro.Tests
                 {
                     Subscribe(9101, false, monitored.ID, true);
                     Subscribe(9102, true, monitored.ID, false);
-                    Subscribe(9103, true, monitored.ID, null);
+                    Subscribe(9103, null, monitored.ID, null);
                     Subscribe(9104, false, monitored.ID, null);
                     monitored.Sql.Stop();
                     SqlConnection.ClearAllPools();

@@ -846,10 +846,11 @@ namespace Melretro.SQLelements.Service.Web
         }
 
         /// <summary>
-        /// The options in use: RepositoryManager.Initialize has read the stored ones.
+        /// The stored options, which the availability checks use.
         /// </summary>
         public AvailabilityCheckOptions GetAvailabilityCheckOptions()
         {
+            ProductConfig.ReadAvailabilitySettings();
             return new AvailabilityCheckOptions();
         }
 
@@ -1241,8 +1242,8 @@ namespace Melretro.SQLelements.Service.Web
         }
 
         /// <summary>
-        /// CoreServices' news of a user: a changed user's address is kept for the alert mail; a
-        /// deleted user's address and alert subscriptions are dropped.
+        /// CoreServices' news of a user: a changed user's address and subscription are kept for the
+        /// alert mail; a deleted user's address and alert subscriptions are dropped.
         /// </summary>
         public void ReceiveChangeNotification(ChangeNotification notification)
         {
@@ -1260,6 +1261,11 @@ namespace Melretro.SQLelements.Service.Web
                 else if (notification.ChangedObject is User user)
                 {
                     RepositoryManager.p_InsertUpdateUserSettings((UserSettings)user);
+                    // A user who never chose is subscribed by default, as the repository answers.
+                    foreach (UserAlertSubscription subscription in RepositoryManager.p_GetAlertSubscriptions(user.Id))
+                    {
+                        AlertManager.Default.CacheAlertSubscriptions(subscription);
+                    }
                 }
             }
         }
