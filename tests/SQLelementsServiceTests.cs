@@ -75,16 +75,25 @@ namespace Melretro.Tests
             Assert.Matches(@"WebService: Process .* working set [\d,]+ bytes", log);
         }
 
+        /// <summary>
+        /// The CoreServices URL (in the program's settings) and the availability check options (in
+        /// the repository) are kept across a restart.
+        /// </summary>
         [Fact]
-        public void CoreServicesUrlIsKeptInTheSettingsAcrossARestart()
+        public void SettingsAreKeptAcrossARestart()
         {
             string url = service.CoreServices.BaseUrl.Replace("localhost", "127.0.0.1").TrimEnd('/');
             Assert.Equal(System.Net.HttpStatusCode.BadRequest, service.Failure(HttpVerb.PUT, "v1/SetCoreServicesBaseUrl?url=not-a-url").Item1);
+            Func<AvailabilityCheckOptions, string> values = o => string.Join(",", o.AvailabilityCheckInterval, o.AvailabilityCheckConnectTimeout, o.AvailabilityDownAlertWaitTime, o.AvailabilitySlowAlertWaitTime);
+            Assert.Equal("30,15,0,0", values(service.Call<AvailabilityCheckOptions>(HttpVerb.GET, "v1/Alerts/GetAvailabilityCheckOptions")));
 
             service.Send(HttpVerb.PUT, "v1/SetCoreServicesBaseUrl?url=" + Uri.EscapeDataString(url));
+            service.Send(HttpVerb.PUT, "v1/Alerts/SetAvailabilityCheckOptions", new AvailabilityCheckOptions
+                { AvailabilityCheckInterval = 120, AvailabilityCheckConnectTimeout = 5, AvailabilityDownAlertWaitTime = 10, AvailabilitySlowAlertWaitTime = 20 });
             service.Restart();
 
             Assert.Equal(url, service.Call<string>(HttpVerb.GET, "v1/GetCoreServicesBaseUrl"));
+            Assert.Equal("120,5,10,20", values(service.Call<AvailabilityCheckOptions>(HttpVerb.GET, "v1/Alerts/GetAvailabilityCheckOptions")));
         }
 
         [Fact]
