@@ -842,15 +842,13 @@ namespace Melretro.SQLelements.Service.Web
             return result;
         }
 
+        /// <summary>
+        /// The stored options, which the availability checks use.
+        /// </summary>
         public AvailabilityCheckOptions GetAvailabilityCheckOptions()
         {
-            return new AvailabilityCheckOptions
-            {
-                AvailabilityCheckInterval = ProductConfig.GetProductConfig_intValWithDefault(CoreSettings.Availability_CheckInterval_Key, CoreSettings.AvailabilityCheckInterval),
-                AvailabilityCheckConnectTimeout = ProductConfig.GetProductConfig_intValWithDefault(CoreSettings.Availability_ConnectTimeout_Key, CoreSettings.AvailabilityCheckConnectTimeout),
-                AvailabilityDownAlertWaitTime = ProductConfig.GetProductConfig_intValWithDefault(CoreSettings.Availability_DownAlertWaitTime_Key, CoreSettings.AvailabilityDownAlertWaitTime),
-                AvailabilitySlowAlertWaitTime = ProductConfig.GetProductConfig_intValWithDefault(CoreSettings.Availability_SlowAlertWaitTime_Key, CoreSettings.AvailabilitySlowAlertWaitTime)
-            };
+            ProductConfig.ReadAvailabilitySettings();
+            return new AvailabilityCheckOptions();
         }
 
         /// <summary>
@@ -1241,8 +1239,8 @@ namespace Melretro.SQLelements.Service.Web
         }
 
         /// <summary>
-        /// CoreServices' news of a user: a changed user's address is kept for the alert mail; a
-        /// deleted user's address and alert subscriptions are dropped.
+        /// CoreServices' news of a user: a changed user's address and subscription are kept for the
+        /// alert mail; a deleted user's address and alert subscriptions are dropped.
         /// </summary>
         public void ReceiveChangeNotification(ChangeNotification notification)
         {
@@ -1260,6 +1258,11 @@ namespace Melretro.SQLelements.Service.Web
                 else if (notification.ChangedObject is User user)
                 {
                     RepositoryManager.p_InsertUpdateUserSettings((UserSettings)user);
+                    // A user who never chose is subscribed by default, as the repository answers.
+                    foreach (UserAlertSubscription subscription in RepositoryManager.p_GetAlertSubscriptions(user.Id))
+                    {
+                        AlertManager.Default.CacheAlertSubscriptions(subscription);
+                    }
                 }
             }
         }
