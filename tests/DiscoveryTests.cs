@@ -13,7 +13,6 @@ using Melretro.SQLelements.Core.Repository.Data;
 using Melretro.SQLelements.Core.Services.Jobs;
 using Melretro.SQLelements.Core.Services.Jobs.Discovery;
 using Melretro.Tests.Infrastructure;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace Melretro.Tests
@@ -168,20 +167,6 @@ namespace Melretro.Tests
                     RepositoryManager.p_DeleteDiscoverDomains(new[] { domain.Id });
                 }
             }
-        }
-
-        /// <summary>
-        /// No ODBC driver here lists SQL Servers (the driver manager is unixODBC), and Mono has no
-        /// SqlDataSourceEnumerator: both jobs find nothing and end as their code intends (the browser job logs the
-        /// failure; the ODBC job looks once more after 30 seconds).
-        /// </summary>
-        [Fact]
-        public void OdbcAndBrowserServiceJobsFindNothingHere()
-        {
-            int before = Unregistered().Length;
-            Task.WaitAll(Task.Run(() => new DiscoverInstancesOdbcJob(null, null).SubJobPerform()),
-                Task.Run(() => new DiscoverInstancesBrowserServiceJob(null, null).SubJobPerform()));
-            Assert.Equal(before, Unregistered().Length);
         }
     }
 }

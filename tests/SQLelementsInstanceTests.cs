@@ -111,6 +111,7 @@ namespace Melretro.Tests
                 Assert.True(Managed(name));
                 service.Send(HttpVerb.PUT, "v1/Instances/UnregisterSQLInstance?instance_id=" + id);
                 Assert.False(Managed(name));
+                Assert.Equal(Get<SQLInstanceCollection>("GetRegisteredSQLInstances").Count, service.Call<LicenseDetails>(HttpVerb.GET, "v1/License/GetLicense").MonitoredServers);
                 Assert.Contains(Get<SQLInstanceCollection>("GetRemovedSQLInstances"), i => i.SQLServerName == name);
             }
         }

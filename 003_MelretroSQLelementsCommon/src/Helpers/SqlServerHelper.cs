@@ -216,11 +216,10 @@ namespace Melretro.SQLelements.Common.Helpers
             return Convert.ToInt32(ExecuteScalar(connection, "SELECT CAST(SERVERPROPERTY('IsClustered') AS int)")) == 1;
         }
 
-        /// <summary>True when the instance's collation compares case-sensitively (a _CS_ collation).</summary>
+        /// <summary>True when the instance compares case-sensitively; the connection is left on master.</summary>
         public static bool IsSqlServerCaseSensitive(ISqlConnection connection)
         {
-            string collation = ExecuteScalar(connection, "SELECT CAST(SERVERPROPERTY('Collation') AS nvarchar(128))") as string;
-            return collation != null && collation.IndexOf("_CS", StringComparison.OrdinalIgnoreCase) >= 0;
+            return CoreSqlServerHelper.IsSqlServerCaseSensitive(Sql(connection));
         }
 
         public static void LogInstanceVersion(ISqlConnection connection)

@@ -614,15 +614,12 @@ namespace Melretro.SQLelements.Service.Web
         }
 
         /// <summary>
-        /// The instance is removed as InstanceManager removes one, which also tells CoreServices
+        /// The instance is removed as RemoveSQLInstance removes one, which also tells CoreServices
         /// that it is no longer managed.
         /// </summary>
         public void UnregisterSQLInstance(string instance_id)
         {
-            using (_logX.InfoCall("UnregisterSQLInstance"))
-            {
-                InstanceManager.RemoveInstance(ProductID(instance_id));
-            }
+            RemoveSQLInstance(instance_id);
         }
 
         public WebDashboardInstanceCollection GetDashboardInstances()
