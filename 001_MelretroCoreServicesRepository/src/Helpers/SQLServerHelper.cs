@@ -493,6 +493,7 @@ namespace Melretro.CoreServices.Repository.Helpers
 
                     DataTable table = new DataTable();
                     int columnCount;
+                    List<int> ordinals = new List<int>();
 
                     // DEFECT 1-3OH5H4 fix: account for multiple columns with the same name.
 
@@ -503,10 +504,11 @@ namespace Melretro.CoreServices.Repository.Helpers
                         DataColumn column = new DataColumn(reader.GetName(columnCount), reader.GetFieldType(columnCount));
 
                         // A repeated column name is skipped. Only the first column with that name
-                        // gets a DataColumn, but each row still supplies a value for every field.
+                        // gets a DataColumn, and only its field is copied into each row.
                         if (!table.Columns.Contains(column.ColumnName))
                         {
                             table.Columns.Add(column);
+                            ordinals.Add(columnCount);
                         }
                     }
 
@@ -514,10 +516,13 @@ namespace Melretro.CoreServices.Repository.Helpers
                     // result set.
                     foreach (DbDataRecord record in reader)
                     {
-                        // The array is sized to the reader's field count, not to the table's
-                        // column count. Rows.Add matches the values to columns by position.
-                        object[] values = new object[record.FieldCount];
-                        record.GetValues(values);
+                        // The array is sized to the table's column count and holds the fields
+                        // that got a column. Rows.Add matches the values to columns by position.
+                        object[] values = new object[ordinals.Count];
+                        for (int i = 0; i < ordinals.Count; i++)
+                        {
+                            values[i] = record.GetValue(ordinals[i]);
+                        }
                         table.Rows.Add(values);
                     }
 
@@ -579,6 +584,7 @@ namespace Melretro.CoreServices.Repository.Helpers
 
                     DataTable table = new DataTable();
                     int columnCount;
+                    List<int> ordinals = new List<int>();
 
                     // DEFECT 1-3OH5H4 fix: account for multiple columns with the same name.
 
@@ -591,13 +597,17 @@ namespace Melretro.CoreServices.Repository.Helpers
                         if (!table.Columns.Contains(column.ColumnName))
                         {
                             table.Columns.Add(column);
+                            ordinals.Add(columnCount);
                         }
                     }
 
                     foreach (DbDataRecord record in reader)
                     {
-                        object[] values = new object[record.FieldCount];
-                        record.GetValues(values);
+                        object[] values = new object[ordinals.Count];
+                        for (int i = 0; i < ordinals.Count; i++)
+                        {
+                            values[i] = record.GetValue(ordinals[i]);
+                        }
                         table.Rows.Add(values);
                     }
 
@@ -772,6 +782,7 @@ namespace Melretro.CoreServices.Repository.Helpers
 
                     DataTable table = new DataTable();
                     int columnCount;
+                    List<int> ordinals = new List<int>();
 
                     // DEFECT 1-3OH5H4 fix: account for multiple columns with the same name.
 
@@ -782,13 +793,17 @@ namespace Melretro.CoreServices.Repository.Helpers
                         if (!table.Columns.Contains(column.ColumnName))
                         {
                             table.Columns.Add(column);
+                            ordinals.Add(columnCount);
                         }
                     }
 
                     foreach (DbDataRecord record in reader)
                     {
-                        object[] values = new object[record.FieldCount];
-                        record.GetValues(values);
+                        object[] values = new object[ordinals.Count];
+                        for (int i = 0; i < ordinals.Count; i++)
+                        {
+                            values[i] = record.GetValue(ordinals[i]);
+                        }
                         table.Rows.Add(values);
                     }
 
@@ -828,11 +843,29 @@ namespace Melretro.CoreServices.Repository.Helpers
             ArgumentHelper.AssertNotNull(connectionInfo, "connectionInfo");
             ArgumentHelper.AssertNotNullOrEmpty(procName, "procName");
 
-            // The connection is disposed when this using block ends, before the caller reads the
-            // returned reader.
-            using (SqlConnection connection = OpenConnection(connectionInfo))
+            // The connection stays open for the returned reader and is closed when the reader is
+            // closed.
+            SqlConnection connection = OpenConnection(connectionInfo);
+            try
             {
-                return ExecuteStoredProcedureQueryR(connection, procName, parameters);
+                using (SqlCommand command = new SqlCommand(procName, connection))
+                {
+                    command.CommandType = CommandType.StoredProcedure;
+                    command.CommandTimeout = DefaultCommandTimout;
+                    if (parameters != null)
+                    {
+                        command.Parameters.AddRange(parameters);
+                    }
+
+                    SqlDataReader reader = command.ExecuteReader(CommandBehavior.CloseConnection);
+                    command.Parameters.Clear();
+                    return reader;
+                }
+            }
+            catch (Exception)
+            {
+                connection.Dispose();
+                throw;
             }
         }
 
