@@ -297,7 +297,7 @@ namespace Melretro.CoreServices.Repository
 
                 var datetime_row = result.Rows[0];
                 // Column 1 is [value] and column 0 is [datetime], as in the SELECT above.
-                if (datetime_row[1] == null)
+                if (datetime_row[1] == null || datetime_row[1] is DBNull)
                 {
                     return;
                 }
@@ -382,9 +382,12 @@ namespace Melretro.CoreServices.Repository
                         // 1767: foreign key references an invalid table
                         if (exception.Number == 1767)
                         {
-                            // SqlExceptions with any other number are swallowed without a retry,
-                            // so that script is simply skipped.
+                            // SqlExceptions with any other number are rethrown without a retry.
                             failedTableCreationList.Add(scriptName);
+                        }
+                        else
+                        {
+                            throw;
                         }
                     }
                 }
