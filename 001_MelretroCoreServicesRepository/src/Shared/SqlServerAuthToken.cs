@@ -81,8 +81,7 @@ namespace Melretro.SQLelements.Common.SqlServer
         }
 
         /// <summary>
-        /// Equality compares only the hash of username and password, so the security model is
-        /// ignored and two different credentials that share a hash compare equal.
+        /// Equality compares the security model, the username ignoring case and the password.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -91,7 +90,7 @@ namespace Melretro.SQLelements.Common.SqlServer
                 return false;
             }
 
-            return hashcode.Equals(((SqlServerAuthToken)obj).hashcode);
+            return Equals((SqlServerAuthToken)obj);
         }
 
         public override int GetHashCode()
@@ -114,7 +113,11 @@ namespace Melretro.SQLelements.Common.SqlServer
                 return false;
             }
 
-            return hashcode.Equals(other.hashcode);
+            return hashcode.Equals(other.hashcode)
+                && securityModel == other.securityModel
+                && String.Equals(username != null ? username.ToLower() : String.Empty,
+                    other.username != null ? other.username.ToLower() : String.Empty)
+                && String.Equals(password ?? String.Empty, other.password ?? String.Empty);
         }
 
         #endregion
