@@ -494,9 +494,23 @@ namespace Melretro.CoreServices.Repository.SqlServer
 
         public override int GetHashCode()
         {
-            // The hash is based on object identity while Equals compares values, so equal
-            // instances can land in different hash buckets.
-            return base.GetHashCode();
+            // The hash is based on the same fields that Equals compares, so equal instances
+            // share a hash code.
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + (applicationName != null ? applicationName.GetHashCode() : 0);
+                hash = hash * 31 + (instanceName != null ? instanceName.GetHashCode() : 0);
+                hash = hash * 31 + (databaseName != null ? databaseName.GetHashCode() : 0);
+                hash = hash * 31 + (sqlUsername != null ? sqlUsername.GetHashCode() : 0);
+                hash = hash * 31 + (sqlPassword != null ? sqlPassword.GetHashCode() : 0);
+                hash = hash * 31 + securityModel.GetHashCode();
+                hash = hash * 31 + connectionTimeout;
+                hash = hash * 31 + (pooled ? 1 : 0);
+                hash = hash * 31 + maxPoolSize;
+                hash = hash * 31 + (disableNetworkResolution ? 1 : 0);
+                return hash;
+            }
         }
     }
 }
