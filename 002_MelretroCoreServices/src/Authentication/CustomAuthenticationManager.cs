@@ -56,6 +56,11 @@ namespace Melretro.CoreServices.Authentication
 
 		/// <remarks>user name and principal are cached</remarks>
 		private Dictionary<string, CachedCredential> cache = new Dictionary<string, CachedCredential>();
+
+		private bool TryGetCached(string key, out CachedCredential credential)
+		{
+			lock (cache) return cache.TryGetValue(key, out credential);
+		}
 		/// <summary>
 		/// Authenticate the current principal
 		/// </summary>
@@ -167,9 +172,9 @@ namespace Melretro.CoreServices.Authentication
                             if (userClaim.ClaimType == ClaimTypes.NameIdentifier || userClaim.ClaimType == ClaimTypes.Name)
                             {
                                 cachedUserName = userClaim.Resource;
-                                if (!cache.TryGetValue(cachedUserName.ToLower(), out credential)) continue;
+                                if (!TryGetCached(cachedUserName.ToLower(), out credential)) continue;
                                 if (credential.Expires > DateTime.UtcNow) break;
-                                cache.Remove(cachedUserName.ToLower());
+                                lock (cache) cache.Remove(cachedUserName.ToLower());
                                 credential = null;
                             }
                         }
@@ -189,7 +194,7 @@ namespace Melretro.CoreServices.Authentication
                     var up = new UserPrincipal(user, simple, cachedRoles.ToArray());
 
                     credential = new CachedCredential { Expires = DateTime.UtcNow, Principal = up };
-                    cache.Add(cachedUserName.ToLower(), credential);
+                    lock (cache) cache[cachedUserName.ToLower()] = credential;
                 }
 
                 message.Properties["Principal"] = credential.Principal;
@@ -270,10 +275,10 @@ namespace Melretro.CoreServices.Authentication
 							if (userClaim.ClaimType == ClaimTypes.NameIdentifier || userClaim.ClaimType == ClaimTypes.Name)
 							{
 							    cachedUserName = userClaim.Resource;
-							    if (!cache.TryGetValue(cachedUserName.ToLower(), out credential)) continue;
+							    if (!TryGetCached(cachedUserName.ToLower(), out credential)) continue;
 							    // if we are within the timespan for cached credentialls return it; otherwise remove and continue
 							    if (credential.Expires > DateTime.UtcNow) break;
-							    cache.Remove(cachedUserName.ToLower());
+							    lock (cache) cache.Remove(cachedUserName.ToLower());
 							    credential = null;
 							}
 						}
@@ -296,7 +301,7 @@ namespace Melretro.CoreServices.Authentication
                 var simple = new SimplePrincipal(identity, cachedGroups.ToArray());
                 var principal = new UserPrincipal(serverUser, simple, cachedRoles.ToArray());
                 credential = new CachedCredential { Expires = DateTime.UtcNow, Principal = principal };
-                cache.Add(cachedUserName.ToLower(), credential);
+                lock (cache) cache[cachedUserName.ToLower()] = credential;
             }
 
             message.Properties["Principal"] = credential.Principal;
@@ -330,13 +335,13 @@ namespace Melretro.CoreServices.Authentication
             // check cache
             CachedCredential credential = null;
             string cachedUserName = authorizationTokenValues[0].ToLower();
-		    if (cache.TryGetValue(cachedUserName, out credential))
+		    if (TryGetCached(cachedUserName, out credential))
 		    {
                 // if we are within the timespan for cached credentialls return it; otherwise remove and continue
                 if (credential.Expires > DateTime.UtcNow) message.Properties["Principal"] = credential.Principal;
 		        else
 		        {
-                    cache.Remove(cachedUserName);
+                    lock (cache) cache.Remove(cachedUserName);
                     credential = null;
 		        }
 		    }
@@ -357,7 +362,7 @@ namespace Melretro.CoreServices.Authentication
                 var up = new UserPrincipal(user, principal, roles);
                 credential = new CachedCredential { Expires = DateTime.UtcNow, Principal = up };
                 
-                cache.Add(cachedUserName, credential);
+                lock (cache) cache[cachedUserName] = credential;
 
 		    }
             
