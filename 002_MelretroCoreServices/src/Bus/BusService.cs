@@ -819,7 +819,7 @@ namespace Melretro.CoreServices.Bus
             }
 
             // If the action is delete, check if all tags exists, if not return an error, else start deleting if all the tags input as a group are valid
-            if (action == "delete")
+            if (action != null && action.ToLower() == "delete")
             {
                 // Get all the tags in the repository
                 var allTags = RepositoryHelper.GetTags();
