@@ -203,7 +203,7 @@ namespace Melretro.CoreServices
                 {
                     // Inner exception will be what was thrown, and is more 
                     // important in most cases. 
-                    throw ex.InnerException;
+                    LogX.Error("Run cancelled due to exception: ", ex.InnerException ?? ex);
                 }
                 catch (Exception ex)
                 {
