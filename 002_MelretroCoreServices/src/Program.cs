@@ -66,111 +66,131 @@ namespace Melretro.CoreServices
                     Mutex globalServicesInstance = null;
 
                     bool grantedInitialOwnership;
-                    // Only one holder of the mutex named "EvbeRen" may pass. A later instance
+                    // Only one holder of the machine-wide mutex named "Global\EvbeRen" may pass. A later instance
                     // waits up to 30 seconds for the current holder to release it, then gives up.
                     // The mutex is held until this using block ends.
-                    using (globalServicesInstance = new Mutex(true, "EvbeRen", out grantedInitialOwnership))
+                    using (globalServicesInstance = new Mutex(true, @"Global\EvbeRen", out grantedInitialOwnership))
                     {
                         Log.Info("grantedInitialOwnership = ", grantedInitialOwnership);
-                        if (!grantedInitialOwnership &&
-                            !globalServicesInstance.WaitOne(TimeSpan.FromSeconds(30)))
+                        bool ownsMutex = grantedInitialOwnership;
+                        if (!ownsMutex)
+                        {
+                            try
+                            {
+                                ownsMutex = globalServicesInstance.WaitOne(TimeSpan.FromSeconds(30));
+                            }
+                            catch (AbandonedMutexException)
+                            {
+                                // The previous holder exited without releasing; ownership passes to this thread.
+                                ownsMutex = true;
+                            }
+                        }
+
+                        if (!ownsMutex)
                         {
                             Log.Error("Another instance of the Service is already running. Only one instance may be run at a time. Aborting service startup.");
                             return;
                         }
 
-                        // The crash handlers are attached only after the single-instance check, so
-                        // an instance that is turned away installs nothing.
-                        AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
-                        TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
-
-                        // Log some interesting info at INFO level startup...
-                        Task.Factory.StartNew(() => EnvironmentInfoLogger.Log());
-
-                        // Settings are loaded before the command line is parsed, so HOST and
-                        // DATABASE switches overwrite the values from settings. Reversing this
-                        // order would let settings win.
-                        if (!LoadProperties())
+                        try
                         {
-                            return;
-                        }
+                            // The crash handlers are attached only after the single-instance check, so
+                            // an instance that is turned away installs nothing.
+                            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+                            TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
 
-                        // More than one hosted service is really not practical; each service will write to the
-                        //  HTTP.SYS Reserved URLs node, so only one of the services will be able to open the 
-                        //  reserved URL.
+                            // Log some interesting info at INFO level startup...
+                            Task.Factory.StartNew(() => EnvironmentInfoLogger.Log());
 
-                        Log.Info("Init CoreServices()");
-
-                        // The service object is created before the command-line overrides are
-                        // applied. Only code that reads Constants later sees the overridden
-                        // values.
-                        ServiceBase[] servicesToRun = new ServiceBase[]
+                            // Settings are loaded before the command line is parsed, so HOST and
+                            // DATABASE switches overwrite the values from settings. Reversing this
+                            // order would let settings win.
+                            if (!LoadProperties())
                             {
-                                new CoreServices()
-                            };
+                                return;
+                            }
 
-                        // Have to process the command-line args before starting the service!
-                        bool consoleMode = false;
-                        if (args != null)
-                        {
-                            Log.InfoFormat("Processing {0} command line arguments", args.Count());
+                            // More than one hosted service is really not practical; each service will write to the
+                            //  HTTP.SYS Reserved URLs node, so only one of the services will be able to open the 
+                            //  reserved URL.
 
-                            foreach (string arg in args)
-                            {
-                                // Only the text between the first and second colon is used as the
-                                // value. For example, "HOST:srv:1433" gives "srv". A switch with
-                                // no colon has no value and is ignored.
-                                string[] linearg = arg.Split(':');
-                                // Unrecognised switches are skipped without any message.
-                                switch (linearg[0].ToUpper())
+                            Log.Info("Init CoreServices()");
+
+                            // The service object is created before the command-line overrides are
+                            // applied. Only code that reads Constants later sees the overridden
+                            // values.
+                            ServiceBase[] servicesToRun = new ServiceBase[]
                                 {
-                                    case "CONSOLE":
-                                    case "-CONSOLE":
-                                        // The console switch has effect only in an interactive
-                                        // session. When started by the service control manager,
-                                        // the process always runs as a service.
-                                        consoleMode = Environment.UserInteractive;
-                                        break;
+                                    new CoreServices()
+                                };
 
-                                    // Override Host settings
-                                    case "HOST":
-                                    case "-HOST":
-                                    case "REPOSITORYHOST":
-                                    case "-REPOSITORYHOST":
-                                        if (linearg.Count() > 1)
-                                        {
-                                            Constants.RepositoryHost = linearg[1];
-                                            Log.InfoFormat("CLI override of RepositoryHost option: {0}", linearg[1]);
-                                        }
+                            // Have to process the command-line args before starting the service!
+                            bool consoleMode = false;
+                            if (args != null)
+                            {
+                                Log.InfoFormat("Processing {0} command line arguments", args.Count());
 
-                                        break;
+                                foreach (string arg in args)
+                                {
+                                    // Only the text between the first and second colon is used as the
+                                    // value. For example, "HOST:srv:1433" gives "srv". A switch with
+                                    // no colon has no value and is ignored.
+                                    string[] linearg = arg.Split(':');
+                                    // Unrecognised switches are skipped without any message.
+                                    switch (linearg[0].ToUpper())
+                                    {
+                                        case "CONSOLE":
+                                        case "-CONSOLE":
+                                            // The console switch has effect only in an interactive
+                                            // session. When started by the service control manager,
+                                            // the process always runs as a service.
+                                            consoleMode = Environment.UserInteractive;
+                                            break;
 
-                                    // Override Database settings
-                                    case "DATABASE":
-                                    case "-DATABASE":
-                                    case "REPOSITORYDATABASE":
-                                    case "-REPOSITORYDATABASE":
-                                        if (linearg.Count() > 1)
-                                        {
-                                            Constants.RepositoryDatabase = linearg[1];
-                                            Log.InfoFormat("CLI override of RepositoryDatabase option: {0}", linearg[1]);
-                                        }
+                                        // Override Host settings
+                                        case "HOST":
+                                        case "-HOST":
+                                        case "REPOSITORYHOST":
+                                        case "-REPOSITORYHOST":
+                                            if (linearg.Count() > 1)
+                                            {
+                                                Constants.RepositoryHost = linearg[1];
+                                                Log.InfoFormat("CLI override of RepositoryHost option: {0}", linearg[1]);
+                                            }
 
-                                        break;
+                                            break;
+
+                                        // Override Database settings
+                                        case "DATABASE":
+                                        case "-DATABASE":
+                                        case "REPOSITORYDATABASE":
+                                        case "-REPOSITORYDATABASE":
+                                            if (linearg.Count() > 1)
+                                            {
+                                                Constants.RepositoryDatabase = linearg[1];
+                                                Log.InfoFormat("CLI override of RepositoryDatabase option: {0}", linearg[1]);
+                                            }
+
+                                            break;
+                                    }
                                 }
                             }
-                        }
 
-                        if (consoleMode)
-                        {
-                            TracerX.Logger.GetLogger("Root").ConsoleTraceLevel = TracerX.TraceLevel.Verbose;
-                            ((CoreServices)servicesToRun[0]).RunFromConsole();
+                            if (consoleMode)
+                            {
+                                TracerX.Logger.GetLogger("Root").ConsoleTraceLevel = TracerX.TraceLevel.Verbose;
+                                ((CoreServices)servicesToRun[0]).RunFromConsole();
+                            }
+                            else
+                            {
+                                Log.Info("ServiceBase.Run(servicesToRun) request...");
+                                ServiceBase.Run(servicesToRun);
+                                Log.Info("ServiceBase.Run(servicesToRun) exit.");
+                            }
                         }
-                        else
+                        finally
                         {
-                            Log.Info("ServiceBase.Run(servicesToRun) request...");
-                            ServiceBase.Run(servicesToRun);
-                            Log.Info("ServiceBase.Run(servicesToRun) exit.");
+                            globalServicesInstance.ReleaseMutex();
                         }
                     }
                 }
