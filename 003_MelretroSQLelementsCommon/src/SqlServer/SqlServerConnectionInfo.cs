@@ -439,7 +439,14 @@ namespace Melretro.SQLelements.Common.SqlServer
         /// <returns>a hash code</returns>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = (instanceName == null ? 0 : instanceName.GetHashCode());
+                hash = hash * 31 + (databaseName == null ? 0 : databaseName.GetHashCode());
+                hash = hash * 31 + (sqlUsername == null ? 0 : sqlUsername.GetHashCode());
+                hash = hash * 31 + (int)securityModel;
+                return hash;
+            }
         }
     }   
 }
