@@ -117,9 +117,8 @@ namespace Melretro.SQLelements.Common.SqlServer
                 return false;
             }
 
-            // Equality rests solely on the stored hash code, so any two infos with the same hash
-            // code compare equal.
-            return this.hashcode.Equals(((SqlServerDatabaseInfo)obj).hashcode);
+            // Equality compares the names and the case flag, using the same rule as the typed overload.
+            return this.Equals((SqlServerDatabaseInfo)obj);
         }
 
         /// <summary>
@@ -152,8 +151,12 @@ namespace Melretro.SQLelements.Common.SqlServer
                 return false;
             }
 
-            // Same hash-code-only rule as Equals(object); null returns false.
-            return this.hashcode.Equals(other.hashcode);
+            // Instance names compare case-insensitively; database names follow the case flag,
+            // which must match as well. Null returns false.
+            return this.hashcode.Equals(other.hashcode)
+                && this.isCaseSensitive == other.isCaseSensitive
+                && String.Equals(NormalizeName(this.instanceName, false), NormalizeName(other.instanceName, false))
+                && String.Equals(NormalizeName(this.databaseName, isCaseSensitive), NormalizeName(other.databaseName, isCaseSensitive));
         }
 
         #endregion
@@ -165,6 +168,15 @@ namespace Melretro.SQLelements.Common.SqlServer
             // The case flag is not hashed itself.
             this.hashcode = ArgumentHelper.GetHashCode(this.instanceName != null ? this.instanceName.ToLower() : String.Empty,
                 this.databaseName != null ? (isCaseSensitive ? databaseName : this.databaseName.ToLower()) : String.Empty);
+        }
+
+        private static string NormalizeName(string value, bool caseSensitive)
+        {
+            if (value == null)
+            {
+                return String.Empty;
+            }
+            return caseSensitive ? value : value.ToLower();
         }
     }
 }
