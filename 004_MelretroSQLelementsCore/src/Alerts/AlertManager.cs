@@ -86,6 +86,7 @@ namespace Melretro.SQLelements.Core.Alerts
 
                 lock (_cacheLock)
                 {
+                    _userSettings.Clear();
                     foreach (UserSettings setting in RepositoryManager.p_GetUserSettings(null))
                     {
                         // Users with no e-mail address are never cached, so they cannot be
@@ -97,6 +98,7 @@ namespace Melretro.SQLelements.Core.Alerts
                     }
                 }
 
+                _subscriptions.Clear();
                 foreach (UserAlertSubscription subscription in RepositoryManager.p_GetAlertSubscriptions(null))
                 {
                     _subscriptions.Add(subscription.UserId, subscription);
