@@ -37,7 +37,7 @@ namespace Melretro.SQLelements.Core.Alerts
                 if (!IsEnabled || severity == Severity.OK)
                 {
                     // Clearing goes by volume ID, so a volume that turns non-alertable or reports
-                    // no space also clears its earlier alert.
+                    // no capacity also clears its earlier alert.
                     Clear(instance, volume.ID);
                     return;
                 }
@@ -68,9 +68,9 @@ namespace Melretro.SQLelements.Core.Alerts
 
             double capacity = volume.Capacity;
             double free = volume.FreeSpace;
-            // Zero or negative capacity or free space is treated as no data and gives OK; a
-            // completely full volume with free space 0 therefore also reads OK.
-            if (capacity <= 0 || free <= 0)
+            // Zero or negative capacity, or negative free space, is treated as no data and gives OK; a
+            // completely full volume with free space 0 reads 100 percent full.
+            if (capacity <= 0 || free < 0)
             {
                 pctfull = 0;
                 return Severity.OK;
