@@ -91,14 +91,17 @@ namespace Melretro.SQLelements.Core.CommonLayer
                     }
                 }
 
-                // Errors from the lookup are swallowed so that a failed lookup still falls through
-                // to registration, which then decides whether to throw.
+                // With throwError false, errors from the lookup are swallowed so that a failed
+                // lookup still falls through to registration, which then decides whether to throw.
                 Application app = null;
                 try
                 {
                     app = GetApplication(throwError);
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    if (throwError) throw new ApplicationException(CORE_SERVICES_ERROR, e);
+                }
                 if (app == null)
                 {
                     Log.VerboseFormat("Failed to find application {0}", APP_ABBREVIATION);
