@@ -288,7 +288,7 @@ namespace Melretro.SQLelements.Core.Repository.Data
             {
                 SqlServerHelper.NewParameter("@name", SqlDbType.NVarChar, 256, string.IsNullOrEmpty(Name) ? null : Name.Trim().ToUpper()),
                 SqlServerHelper.NewParameter("@enabled", SqlDbType.Bit, Enabled),
-                SqlServerHelper.NewParameter("@security_model", SqlDbType.Int, (int)SqlAuthToken.SecurityModel),
+                SqlServerHelper.NewParameter("@security_model", SqlDbType.Int, (int)(SqlAuthToken ?? SqlServerAuthToken.DefaultIntegrated).SecurityModel),
                 SqlServerHelper.NewParameter("@use_ole_for_wmi", SqlDbType.Bit, UseOleForWmi),
                 SqlServerHelper.NewParameter("@clustered", SqlDbType.Bit, Clustered),
                 SqlServerHelper.NewParameter("@case_sensitive", SqlDbType.Bit, CaseSensitive),
