@@ -100,8 +100,8 @@ namespace Melretro.SQLelements.Core.Services.Collectors
 
             try
             {
-              // The name is looked up only once. If the lookup throws, the field stays null, so it
-              // is retried on the next call, and the scope is still built with null.
+              // The name is looked up only once. If the lookup throws, the field stays null and the
+              // exception is passed on, so it is retried on the next call.
               if ( null == _machineName )
               {
                 _machineName = GetMachineName();
@@ -110,6 +110,7 @@ namespace Melretro.SQLelements.Core.Services.Collectors
             catch (Exception e)
             {
               ExceptionLogger.Log( string.Format( "GetWmiScope({0}) Exception:", wmiNamespace ), e );
+              throw;
             }
 
             ManagementScope scope;
