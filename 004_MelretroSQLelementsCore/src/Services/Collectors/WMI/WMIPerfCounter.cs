@@ -277,9 +277,13 @@ namespace Melretro.SQLelements.Core.Services.Collectors.WMI
                     delta = Raw - previous.Value;
                     elapsed = Timestamp - previous.Timestamp;
                     // Inverted timer: the delta measures idle time, so busy is 100 minus the idle
-                    // percentage. This type is not clamped, so a negative result reaches the cast
-                    // below.
+                    // percentage. A negative result is clamped to zero before the cast below.
                     rawValue = 100 * (1 - delta / elapsed);
+
+                    if (rawValue < 0)
+                    {
+                        rawValue = 0;
+                    }
                     break;
 
                 case PERF_100NSEC_TIMER_INV:
