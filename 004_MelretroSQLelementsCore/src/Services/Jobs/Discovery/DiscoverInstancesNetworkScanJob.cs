@@ -62,6 +62,7 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery
             public string computerName;
 
             private Dictionary<int, string> missingInstance;
+            private bool missingWritten;
             public bool HaveMissingInstances
             {
                 get
@@ -90,6 +91,11 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery
                 try
                 {
                     Monitor.Enter(diclock, ref lockTaken);
+                    if (missingWritten)
+                    {
+                        DiscoverIoManager.Instance.AddInstance(name);
+                        return;
+                    }
                     if (missingInstance == null)
                         missingInstance = new Dictionary<int, string>();
                     missingInstance.Add(port,name );
@@ -150,6 +156,7 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery
                 try
                 {
                     Monitor.Enter(diclock, ref lockTaken);
+                    missingWritten = true;
                     if(HaveMissingInstances)
                     {
                         foreach (var name in missingInstance.Values)
@@ -481,12 +488,10 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery
                         catch (UnauthorizedAccessException)
                         {
                             LOGX.DebugFormat("Discovery job (Registry) for {0} caught UnauthorizedAccessException.", _address);
-                            return;
                         }
                         catch (SecurityException)
                         {
                             LOGX.DebugFormat("Discovery job (Registry) for {0} caught SecurityException.", _address);
-                            return;
                         }
                         catch (System.Exception e)
                         {
@@ -612,6 +617,7 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery
                     catch (UnauthorizedAccessException)
                     {
                         LOGX.DebugFormat("Discovery job (WMI) for {0} caught UnauthorizedAccessException.", _address);
+                        _status.WriteMissingInstances();
                         return;
                     }
                     catch (ManagementException me)
@@ -622,6 +628,7 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery
                         if (code == ManagementStatus.AccessDenied || code == ManagementStatus.PrivilegeNotHeld)
                         {
                             LOGX.DebugFormat("Discovery job (WMI) for {0} caught ManagementException ({1}).", _address, me.ErrorCode);
+                            _status.WriteMissingInstances();
                             return;
                         }
                     }
