@@ -68,15 +68,15 @@ namespace Melretro.SQLelements.Core.Services.Jobs.Discovery {
         }
 
         /// <summary>
-        /// Only the other range's two end points are tested against this range. A null range gives
-        /// false.
+        /// The other range's two end points are tested against this range, and this range's start
+        /// against the other range. A null range gives false.
         /// </summary>
         public bool Overlaps(IPAddressRange range) {
             if (range == null) {
                 return false;
             }
 
-            return GetContains(range.StartAddress) || GetContains(range.EndAddress);
+            return GetContains(range.StartAddress) || GetContains(range.EndAddress) || range.GetContains(StartAddress);
         }
 
         public bool Contains(IPAddressRange range) {
