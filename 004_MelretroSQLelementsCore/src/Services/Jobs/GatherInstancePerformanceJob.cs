@@ -519,9 +519,12 @@ namespace Melretro.SQLelements.Core.Services.Jobs
             processCollector.Run();
             if (processCollector.IsDataValid)
             {
+                // Only the server process is stored, since all instance counters share object ID 0.
+                var serverPid = SqlServerHelper.GetProcessID(conn);
                 foreach (var p in processCollector.Processes)
                 {
-                    InsertUpdateRawCounters(0, p.Counters);
+                    if ((int) p.IDProcess.Raw == serverPid)
+                        InsertUpdateRawCounters(0, p.Counters);
                 }
             }
 
@@ -564,8 +567,11 @@ namespace Melretro.SQLelements.Core.Services.Jobs
                     ph = new InstancePerformanceHistory();
                 }
 
+                var pid = SqlServerHelper.GetProcessID(conn);
                 foreach (var p in processCollector.Processes)
                 {
+                    if ((int) p.IDProcess.Raw != pid)
+                        continue;
                     foreach (var c in p.Counters)
                     {
                         var cc = c;
@@ -573,7 +579,6 @@ namespace Melretro.SQLelements.Core.Services.Jobs
                     }
                 }
 
-                var pid = SqlServerHelper.GetProcessID(conn);
                 // The process row that belongs to the database server is found by matching its
                 // process ID, which is returned by the server over the connection.
                 var sqlp = processCollector.Processes.FirstOrDefault(p => (int) p.IDProcess.Cooked == pid);
