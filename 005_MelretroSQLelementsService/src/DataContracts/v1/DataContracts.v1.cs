@@ -21,13 +21,22 @@ using Melretro.SQLelements.Service.Web.Extensions;
 namespace Melretro.SQLelements.Service.DataContracts.v1
 {
     /// <summary>
-    /// Defaults come from CoreSettings when the object is constructed. Values sent by a client
+    /// Defaults come from CoreSettings when the object is constructed or deserialized. Values sent by a client
     /// replace them on deserialization.
     /// </summary>
     [DataContract]
     public class AvailabilityCheckOptions
     {
         public AvailabilityCheckOptions()
+        {
+            AvailabilityCheckInterval = CoreSettings.AvailabilityCheckInterval;
+            AvailabilityCheckConnectTimeout = CoreSettings.AvailabilityCheckConnectTimeout;
+            AvailabilityDownAlertWaitTime = CoreSettings.AvailabilityDownAlertWaitTime;
+            AvailabilitySlowAlertWaitTime = CoreSettings.AvailabilitySlowAlertWaitTime;
+        }
+
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
         {
             AvailabilityCheckInterval = CoreSettings.AvailabilityCheckInterval;
             AvailabilityCheckConnectTimeout = CoreSettings.AvailabilityCheckConnectTimeout;
