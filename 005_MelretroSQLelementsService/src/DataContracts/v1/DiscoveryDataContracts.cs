@@ -165,6 +165,16 @@ namespace Melretro.SQLelements.Service.DataContracts.v1
         [DataMember]
         public int Port { get { return item.Port; } set { item.Port = value; } }
 
+        /// <summary>
+        /// The serializer does not run constructors, so this creates the wrapped object before any
+        /// member setter writes through to it.
+        /// </summary>
+        [OnDeserializing]
+        private void deserialization_initwrapper(StreamingContext c)
+        {
+            this.item = new DiscoverPort(0);
+        }
+
         public ExtensionDataObject ExtensionData { get; set; }
     }
 }
