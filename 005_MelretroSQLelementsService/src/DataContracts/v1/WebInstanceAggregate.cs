@@ -109,7 +109,7 @@ namespace Melretro.SQLelements.Service.DataContracts.v1
 						break;
 					}
 
-				case SortResultsBy.InstanceName:
+				case SortResultsBy.InstanceCount:
 					{
 						this.Sort((i1, i2) => i2.InstanceCount.CompareTo(i1.InstanceCount));
 						break;
