@@ -168,7 +168,7 @@ namespace Melretro.SQLelements.Service.Security
                             {
                                 finalname = c.Resource;
                                 // check cache for previous stored role/group credentials data.
-                                if (cache.TryGetValue(finalname.ToLower(), out cc))
+                                lock (cache) if (cache.TryGetValue(finalname.ToLower(), out cc))
                                 {
                                     // valid cached credentials, no need to process anything else
                                     if (cc.Expires > DateTime.UtcNow) 
@@ -199,7 +199,7 @@ namespace Melretro.SQLelements.Service.Security
                     UserPrincipal user = new UserPrincipal(token.User, simplePrincipal, finalroles.ToArray());
                     cc = new CachedCredential { Expires = DateTime.UtcNow, Principal = user};
                     // cache credentials
-                    cache.Add(finalname.ToLower(), cc);
+                    lock (cache) cache[finalname.ToLower()] = cc;
                 }
                 message.Properties["Principal"] = cc.Principal;
 			return base.Authenticate(authPolicy, listenUri, ref message);
@@ -241,7 +241,7 @@ namespace Melretro.SQLelements.Service.Security
                         {
                             finalname = c.Resource;
                             // check cache for previous stored role/group credentials data.
-                            if (cache.TryGetValue(finalname.ToLower(), out cc))
+                            lock (cache) if (cache.TryGetValue(finalname.ToLower(), out cc))
                             {
                                 // valid cached credentials, no need to process anything else
                                 if (cc.Expires > DateTime.UtcNow)
@@ -273,7 +273,7 @@ namespace Melretro.SQLelements.Service.Security
                 UserPrincipal pal = new UserPrincipal(user, simplePrincipal, finalroles.ToArray());
                 cc = new CachedCredential { Expires = DateTime.UtcNow, Principal = pal};
                 // cache credentials
-                cache.Add(finalname.ToLower(), cc);
+                lock (cache) cache[finalname.ToLower()] = cc;
             }
 
             message.Properties["Principal"] = cc.Principal;
