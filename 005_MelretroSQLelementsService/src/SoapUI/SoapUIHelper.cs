@@ -795,9 +795,9 @@ namespace Melretro.SQLelements.Service.SoapUI
             
             MethodInfo m = _methodMap[methodName];
 
-            // The returned step count is discarded, so the following step reuses order 1 and
-            // numbering overlaps the setup steps.
-            WriteGetSQLInstanceTestSteps(tc, step, path, prop, m);
+            // The returned step count continues numbering, so the following steps come after the
+            // setup steps.
+            step = WriteGetSQLInstanceTestSteps(tc, step, path, prop, m);
             
             SoapUITestStepRest test1 = new SoapUITestStepRest()
             {
