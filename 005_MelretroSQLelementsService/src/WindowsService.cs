@@ -149,7 +149,8 @@ namespace Melretro.SQLelements.Service
             // seconds.
             try
             {
-                using Mutex myMutex = new Mutex(true, "Melretro SQL Elements", out bool grantedInitialOwnership);
+                Mutex myMutex = new Mutex(true, @"Global\Melretro SQL Elements", out bool grantedInitialOwnership);
+                _instanceMutex = myMutex;
                 // The named mutex is shared machine-wide by name, so a second copy of the process
                 // sees it already owned.
                 _logX.Info("grantedInitialOwnership = ", grantedInitialOwnership);
@@ -425,6 +426,8 @@ namespace Melretro.SQLelements.Service
         /// object Startup used.
         /// </summary>
         private static Scheduler _scheduler = null; //singleton
+
+        private static Mutex _instanceMutex;
         
         private delegate bool RetryActionDelegate();
 
