@@ -1,5 +1,6 @@
 using System.Data;
 using System.Data.SqlClient;
+using System.Linq;
 using Melretro.CoreServices.Repository.Helpers;
 using Melretro.CoreServices.Repository.SqlServer;
 using Melretro.Tests.Infrastructure;
@@ -50,6 +51,11 @@ END");
                     SqlServerHelper.NewParameter("@Name", SqlDbType.NVarChar, ""), SqlServerHelper.NewParameter("@Id", SqlDbType.Int, null, ParameterDirection.Output)));
                 Assert.Equal(50000, error.Number);
                 Assert.Equal(16, error.Class);
+
+                // A repeated column name keeps the first column and its value in each row.
+                DataTable items = SqlServerHelper.ExecuteQuery(connection, "SELECT Name, Id AS Name FROM dbo.Items WHERE Id < 3 ORDER BY Id");
+                Assert.Equal(1, items.Columns.Count);
+                Assert.Equal(new object[] { "first", "second" }, items.Rows.Cast<DataRow>().Select(r => r[0]));
             }
         }
     }
