@@ -94,6 +94,10 @@ namespace Melretro.Tests
 
             Assert.Equal(url, service.Call<string>(HttpVerb.GET, "v1/GetCoreServicesBaseUrl"));
             Assert.Equal("120,5,10,20", values(service.Call<AvailabilityCheckOptions>(HttpVerb.GET, "v1/Alerts/GetAvailabilityCheckOptions")));
+
+            // Options a client leaves out keep their current values.
+            new RestClient(service.BaseUrl + "v1/Alerts/SetAvailabilityCheckOptions") { Method = HttpVerb.PUT, PostData = "{\"AvailabilityCheckInterval\":60}" }.MakeRequest();
+            Assert.Equal("60,5,10,20", values(service.Call<AvailabilityCheckOptions>(HttpVerb.GET, "v1/Alerts/GetAvailabilityCheckOptions")));
         }
 
         [Fact]
