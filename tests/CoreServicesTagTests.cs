@@ -83,6 +83,8 @@ namespace Melretro.Tests
 
             Assert.Equal(HttpStatusCode.NotImplemented, service.StatusOf(HttpVerb.PUT, path + "?action=move", Tags("t5inst d")));
             Assert.Equal(HttpStatusCode.Forbidden, service.StatusOf(HttpVerb.PUT, path + "?action=delete", Tags("t5inst d", "t5inst none")));
+            // The action is named as documented, with a capital.
+            Assert.Equal(HttpStatusCode.Forbidden, service.StatusOf(HttpVerb.PUT, path + "?action=Delete", Tags("t5inst none")));
         }
 
         [Fact]
