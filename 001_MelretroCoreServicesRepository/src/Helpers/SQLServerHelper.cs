@@ -495,7 +495,7 @@ namespace Melretro.CoreServices.Repository.Helpers
                     int columnCount;
                     List<int> ordinals = new List<int>();
 
-                    // DEFECT 1-3OH5H4 fix: account for multiple columns with the same name.
+                    // Account for multiple columns with the same name.
 
                     for (columnCount = 0; columnCount < reader.FieldCount; columnCount++)
                     {
@@ -586,7 +586,7 @@ namespace Melretro.CoreServices.Repository.Helpers
                     int columnCount;
                     List<int> ordinals = new List<int>();
 
-                    // DEFECT 1-3OH5H4 fix: account for multiple columns with the same name.
+                    // Account for multiple columns with the same name.
 
                     for (columnCount = 0; columnCount < reader.FieldCount; columnCount++)
                     {
@@ -784,7 +784,7 @@ namespace Melretro.CoreServices.Repository.Helpers
                     int columnCount;
                     List<int> ordinals = new List<int>();
 
-                    // DEFECT 1-3OH5H4 fix: account for multiple columns with the same name.
+                    // Account for multiple columns with the same name.
 
                     for (columnCount = 0; columnCount < reader.FieldCount; columnCount++)
                     {
