@@ -1,93 +1,96 @@
 using System;
-using System.Collections.Generic;
 using System.Data.SqlClient;
 using Melretro.SQLelements.Common.Extensions;
+using Melretro.SQLelements.Common.Helpers;
 
 namespace Melretro.SQLelements.Core.Repository.Data
 {
     /// <summary>
-    /// Consumes the reader to its end, one DatabaseSummary per row.
+    ///  Holds Database related info that the Instance detail page needs
     /// </summary>
-    class DatabaseSummaryCollection : List<DatabaseSummary>
+    [Serializable()]
+    internal class SingleInstanceViewDatabase : ICloneable
     {
-        public DatabaseSummaryCollection()
-        {
-        }
-
-        public DatabaseSummaryCollection(SqlDataReader r)
-            : this()
-        {
-            while (r.Read())
-            {
-                Add(new DatabaseSummary(r));
-            }
-        }
-    }
-
-    /// <summary>
-    /// One transactions-per-second sample for a database at PerformanceDate.
-    /// </summary>
-    [Serializable]
-    class DatabasePerformanceHistory : ICloneable
-    {
+        public string Name { get; set; }
         public int ID { get; set; }
-        public int DatabaseID { get; set; }
+        public int InstanceID { get; set; }
+        public long PageCount { get; set; }
+        /// <summary>
+        /// Sizes are computed from the page counts on every read, so they never drift from them and
+        /// hold no field of their own when serialized.
+        /// </summary>
+        public double SizeMB { get { return MathHelper.PageCountToMB(PageCount); } }
+        public int State { get; set; }
+        public bool SystemDatabase { get; set; }
+        public bool Enabled { get; set; }
+        public int Availability { get; set; }
+        public DateTime AvailabilityDate { get; set; }
+        public long DataPageCount { get; set; }
+        public long LogPageCount { get; set; }
+        public double DataSizeMB { get { return MathHelper.PageCountToMB(DataPageCount); } }
+        public double LogSizeMB { get { return MathHelper.PageCountToMB(LogPageCount); } }
+        public int AlertCount { get; set; }
         public long TransactionsPerSec { get; set; }
-        public DateTime PerformanceDate { get; set; }
+        /// <summary>
+        /// This is the instance-level flag, kept apart from the database's own Enabled.
+        /// </summary>
+        public bool InstanceEnabled { get; set; }
+        public byte RecoveryModel { get; set; }
 
-        public DatabasePerformanceHistory()
+        #region Constructor
+
+        public SingleInstanceViewDatabase()
+        { }
+
+        public SingleInstanceViewDatabase(SqlDataReader r)
         {
-
-        }
-
-        public DatabasePerformanceHistory(SqlDataReader r)
-        {
-            ID = r.ReadColumn<int>("database_performance_history_id");
-            DatabaseID = r.ReadColumn<int>("database_id");
+            Name = r.ReadColumn<string>("name");
+            ID = r.ReadColumn<int>("database_id");
+            InstanceID = r.ReadColumn<int>("instance_id");
+            PageCount = r.ReadColumn<long>("page_count");
+            State = r.ReadColumn<int>("state");
+            SystemDatabase = r.ReadColumn<bool>("sysdb");
+            Enabled = r.ReadColumn<bool>("enabled");
+            Availability = r.ReadColumn<int>("availability");
+            AvailabilityDate = r.ReadColumn<DateTime>("availability_date");
+            DataPageCount = r.ReadColumn<long>("data_page_count");
+            LogPageCount = r.ReadColumn<long>("log_page_count");
+            AlertCount = r.ReadColumn<int>("alert_count");
             TransactionsPerSec = r.ReadColumn<long>("transactions_per_sec");
-            PerformanceDate = r.ReadColumn<DateTime>("performance_date");
+            InstanceEnabled = r.ReadColumn<bool>("instance_enabled");
+            RecoveryModel = r.ReadColumn<byte>("recovery_model");
         }
 
-        #region ICloneable Members
-        public object Clone()
-        {
-            return this.MemberwiseClone() as DatabasePerformanceHistory;
-        }
         #endregion
 
+        public object Clone()
+        {
+            // A shallow copy is enough because every field is a value type or a string, so the
+            // clone shares no mutable state with the original.
+            SingleInstanceViewDatabase ret = this.MemberwiseClone() as SingleInstanceViewDatabase;
+            return ret;
+        }
+
+        /// <summary>
+        /// The hash uses ID alone, which stays consistent with Equals because Equals also requires
+        /// the ID to match.
+        /// </summary>
         public override int GetHashCode()
         {
-            return this.ID.GetHashCode();
+            return ID.GetHashCode();
         }
-        /// <summary>
-        /// Identity is the history row ID alone; the other fields are ignored.
-        /// </summary>
+
         public override bool Equals(object obj)
         {
-            DatabasePerformanceHistory objecToCompare = obj as DatabasePerformanceHistory;
-            if (objecToCompare == null)
-                return base.Equals(obj);
-
-            return this.ID == objecToCompare.ID;
-        }
-    }
-
-    /// <summary>
-    /// Consumes the reader to its end; an empty result gives an empty list.
-    /// </summary>
-    class DatabasePerformanceHistoryCollection : List<DatabasePerformanceHistory>
-    {
-        public DatabasePerformanceHistoryCollection()
-        {
+            return Equals(obj as SingleInstanceViewDatabase);
         }
 
-        public DatabasePerformanceHistoryCollection(SqlDataReader r)
-            : this()
+        public bool Equals(SingleInstanceViewDatabase obj)
         {
-            while (r.Read())
-            {
-                Add(new DatabasePerformanceHistory(r));
-            }
+            // object.Equals against null is false for an existing instance, so a null argument
+            // never matches.
+            if (obj == null) return base.Equals(obj);
+            return ID == obj.ID && Name == obj.Name;
         }
     }
 }
