@@ -33,7 +33,7 @@ namespace Melretro.Tests.Infrastructure
             // A copy of the program whose settings name a free port, so a test run does not meet a
             // CoreServices already serving the default port.
             string program = Path.Combine(workFolder, "bin");
-            CopyFolder(StandInSqlServer.RepoPath("002_MelretroCoreServices/bin/Debug/net48"), program);
+            CopyFolder(StandInSqlServer.RepoPath("Melretro.CoreServices/bin/Debug/net48"), program);
             int port = StandInSqlServer.FreePort();
             var config = XDocument.Load(Path.Combine(program, "Melretro.CoreServices.exe.config"));
             config.Descendants("setting").Single(e => (string)e.Attribute("name") == "ServicePort").Element("value").Value = port.ToString();

@@ -37,7 +37,7 @@ namespace Melretro.Tests.Infrastructure
             program = Path.Combine(workFolder, "bin");
             // Mono's SqlClient asks GSSAPI (gss-ntlmssp) for the integrated login, which reads its account from this file.
             ntlmUsers = Path.Combine(workFolder, "ntlm_user");
-            CoreServicesFixture.CopyFolder(StandInSqlServer.RepoPath("005_MelretroSQLelementsService/bin/Debug/net48"), program);
+            CoreServicesFixture.CopyFolder(StandInSqlServer.RepoPath("Melretro.SQLelements.Service/bin/Debug/net48"), program);
             File.WriteAllText(ntlmUsers, "LOCAL:sqlelements:secret\n");
             int port = StandInSqlServer.FreePort();
             string configFile = Path.Combine(program, "Melretro.SQLelements.Service.exe.config");

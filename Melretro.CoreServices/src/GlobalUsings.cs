@@ -1,6 +1,6 @@
 // The types both programs share (the SQL Server plumbing, the bus and token data contracts) are
-// declared in 001 (src/Shared) in the namespaces of the SQLelements parts that name them; the
-// CoreServices service files find them through these.
+// declared in Melretro.CoreServices.Repository (src/Shared) in the namespaces of the SQLelements
+// parts that name them; the CoreServices service files find them through these.
 global using Melretro.SQLelements.Common;
 global using Melretro.SQLelements.Common.Diagnostics;
 global using Melretro.SQLelements.Common.Extensions;
