@@ -517,13 +517,13 @@ namespace Melretro.SQLelements.Core.Services.Jobs
 
 		    var processCollector = new WMIPerfProcessCollector(ver ,state);
             processCollector.Run();
+            // Only the server process is stored, since all instance counters share object ID 0.
+            var pid = SqlServerHelper.GetProcessID(conn);
             if (processCollector.IsDataValid)
             {
-                // Only the server process is stored, since all instance counters share object ID 0.
-                var serverPid = SqlServerHelper.GetProcessID(conn);
                 foreach (var p in processCollector.Processes)
                 {
-                    if ((int) p.IDProcess.Raw == serverPid)
+                    if ((int) p.IDProcess.Raw == pid)
                         InsertUpdateRawCounters(0, p.Counters);
                 }
             }
@@ -567,7 +567,6 @@ namespace Melretro.SQLelements.Core.Services.Jobs
                     ph = new InstancePerformanceHistory();
                 }
 
-                var pid = SqlServerHelper.GetProcessID(conn);
                 foreach (var p in processCollector.Processes)
                 {
                     if ((int) p.IDProcess.Raw != pid)
