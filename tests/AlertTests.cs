@@ -109,6 +109,20 @@ namespace Melretro.Tests
             }
         }
 
+        /// <summary>
+        /// Where more is better the thresholds are minimums: a reading under the critical one is
+        /// critical, one under the warning one a warning.
+        /// </summary>
+        [Fact]
+        public void AMoreIsBetterReadingTakesTheSeverityOfTheLowestThresholdItIsUnder()
+        {
+            var definition = (InstanceAlertDefinition)AlertDefinition.CreateAlertDefinition(new AlertMetaData { ID = (int)AlertMetrics.InstanceSlow,
+                Enabled = true, IsMoreBetter = true, IsCriticalSupported = true, IsWarningSupported = true, IsInformationalSupported = true });
+            definition.AddThreshold(new AlertThreshold { Critical = 10, Warning = 30, Informational = 50 });
+            Assert.Equal(new[] { Severity.Critical, Severity.Warning, Severity.Informational, Severity.OK },
+                new double?[] { 5, 25, 45, 60 }.Select(v => definition.Evaluate(new Instance { ID = 1 }, v)).ToArray());
+        }
+
         private static Alert Stale(MonitoredInstance monitored)
         {
             return RepositoryManager.p_GetInstanceRecommendations(monitored.ID, false)

@@ -70,24 +70,24 @@ namespace Melretro.SQLelements.Core.Alerts
             // A null reading is treated as 0, which with IsMoreBetter falls under every minimum
             // threshold and can raise an alert.
             double val = value.GetValueOrDefault();
-            // When more is better, checks run from Informational down to Critical, so the
-            // thresholds are expected to descend, e.g. Informational 50, Warning 30, Critical 10;
-            // a value of 25 matches Informational first.
+            // When more is better, the thresholds descend, e.g. Informational 50, Warning 30,
+            // Critical 10, and checks run from Critical up to Informational: a value of 25 is a
+            // Warning.
             if (_metadata.IsMoreBetter)
             {
                 // treat thresholds as minimums, ie alert if we've exceeded the lower limit
 
-                if (_metadata.IsInformationalSupported && val <= tp.Informational)
+                if (_metadata.IsCriticalSupported && val <= tp.Critical)
                 {
-                    return Severity.Informational;
+                    return Severity.Critical;
                 }
                 if (_metadata.IsWarningSupported && val <= tp.Warning)
                 {
                     return Severity.Warning;
                 }
-                if (_metadata.IsCriticalSupported && val <= tp.Critical)
+                if (_metadata.IsInformationalSupported && val <= tp.Informational)
                 {
-                    return Severity.Critical;
+                    return Severity.Informational;
                 }
 
                 return Severity.OK;
