@@ -51,5 +51,13 @@ namespace Melretro.Tests
             Assert.False(metadata.Single(m => m.ID == (int)AlertMetrics.DatabaseAutoShrinkEnabled).Enabled);
             Assert.Equal(17, RepositoryManager.p_GetAlertThresholds(null, null, null, null, null).Count);
         }
+
+        /// <summary>A name that matches no instance is reported as not found.</summary>
+        [Fact]
+        public void ANameOfNoInstanceIsNotFound()
+        {
+            var e = Assert.Throws<Melretro.SQLelements.Core.Exceptions.CoreException>(() => InstanceManager.GetUnifiedInstanceID(@"NOSUCH1\SQL"));
+            Assert.Equal((int)Melretro.SQLelements.Core.Exceptions.CoreErrorCode.FailedToFindInstance, e.ErrorCode);
+        }
     }
 }

@@ -681,8 +681,9 @@ namespace Melretro.SQLelements.Core
             {
                 instance = GetInstanceFromCache(product_instance_id);
             }
-            // If neither lookup finds an instance, a null is passed on even when common IDs are
-            // turned off.
+            if (instance == null)
+                throw new CoreException(CoreErrorCode.FailedToFindInstance,
+                    string.Format("Failed to find a registered instance for {0}", product_instance_id));
             if (!UseCommonInstanceID && instance != null)
                 return instance.ID;
 
