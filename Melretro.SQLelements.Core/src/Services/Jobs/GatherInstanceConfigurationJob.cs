@@ -97,6 +97,8 @@ namespace Melretro.SQLelements.Core.Services.Jobs {
       void UpdateInstanceProperties(SqlServerConnectionInfo ci, ISqlConnection conn, SqlServerVersion ver, CollectorState s) {
          var props = new InstancePropertiesCollector(ver, s);
          props.Run();
+         if (!props.IsDataValid)
+            return;
 
          // The lock covers the read, modify and write of the instance row so that concurrent
          // updates to the same instance are not lost.
