@@ -684,7 +684,7 @@ namespace Melretro.SQLelements.Core
             if (instance == null)
                 throw new CoreException(CoreErrorCode.FailedToFindInstance,
                     string.Format("Failed to find a registered instance for {0}", product_instance_id));
-            if (!UseCommonInstanceID && instance != null)
+            if (!UseCommonInstanceID)
                 return instance.ID;
 
             return GetUnifiedInstanceID(instance);
